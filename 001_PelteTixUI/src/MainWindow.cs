@@ -1,0 +1,380 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using PelteTix.Core;
+using PelteTix.Thermo;
+using PelteTix.UI.Dialogs;
+using PelteTix.UI.Rendering;
+using PelteTix.UI.Session;
+using ScottPlot;
+using ScottPlot.Avalonia;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Threading;
+using PelteTixCore = PelteTix.Core.PelteTix;
+
+// Named controls are assigned by the generated InitializeComponent.
+#pragma warning disable CS8618 // non-nullable fields assigned in generated InitializeComponent
+
+namespace PelteTix.UI;
+
+/// <summary>The burn simulator's main window.</summary>
+public partial class MainWindow : Window
+{
+  // One observable collection per grid — DataGrid cell editing
+  // writes straight back into these rows' settable properties.
+  private readonly ObservableCollection<GrainRow> _grainRows = [];
+  private readonly ObservableCollection<string> _propellantChoices = [];
+  private readonly ObservableCollection<TestDataRow> _testDataRows = [];
+
+  private string? _currentFilePath;
+  private bool _hasSimData;
+  /// <summary>
+  /// Pairs with _simulatePending. Requests that arrive while this is true are not started directly.
+  /// </summary>
+  private bool _simRunning;
+  // Simulate() requests arriving mid-run are remembered and replayed as one
+  // follow-up run.
+  private bool _simulatePending;
+  private CancellationTokenSource? _simCts;
+  // Show the out-of-trials popup only once.
+  private bool _outOfTrialsAlertShown;
+  // Set while the window rebuilds its own UI so the field TextChanged
+  // handlers don't mark the document as edited spuriously.
+  private bool _suppressFieldEvents;
+  private bool _suppressErosiveSync; // breaks recompute loops between linked fields.
+  private bool _isDirty;
+  private bool _closeConfirmed;
+  private bool _closing;        // exit irrevocably in progress; never cancel Closing.
+  // Warnings the last Simulate() raised.
+  private readonly List<string> _simIssues = [];
+  // Errors the last Simulate() raised; kept apart from the warnings.
+  private readonly List<string> _criticalIssues = [];
+  // Window/display behaviour settings.
+  private AppSettings _appSettings = AppSettings.Default;
+  /// <summary>
+  /// Starts at UpperLeft, which is one of the three LegendCorners; LowerRight is not among them.
+  /// </summary>
+  private Alignment _legendAlignment = Alignment.UpperLeft;
+  // True while the thrust-curve legend is minimized.
+  private bool _legendMinimized;
+  // Burn-time marker on the plot.
+  private ScottPlot.Plottables.VerticalLine _erodePlayhead;
+
+  // Display unit mode. The simulation still runs in US customary units; this
+  // only governs the displayed fields.
+  private bool _metricUnits;
+
+  /// <summary>
+  /// Index is the row's slot in GrainTypeByIndex, not its position in this list. Slots 6 and 12
+  /// hold GrainType.None and are left out here, so from Schneiderman D on, Index runs ahead of
+  /// position: Schneiderman D sits at position 6 but has Index 7.
+  /// </summary>
+  private static readonly (int Index, string Name)[] AllGrainTypes =
+  [
+    (0, "Tube - End Burner"),
+    (1, "Tube - Side Burner"),
+    (2, "Rod and Tube - Side Burner"),
+    (3, "Rod and Tube - End Burns Upstream"),
+    (4, "Finocyl - Side Burner"),
+    (5, "Finocyl - End Burner"),
+    (7, "Schneiderman D - End Burner"),
+    (8, "I-Burner"),
+    (9, "Endburning Grain"),
+    (10, "Sidewall-Restricted Endburn — Conocyl"),
+    (11, "Sidewall-Restricted Endburn — Submerged Cone"),
+    (13, "Custom Grain Type"),
+  ];
+
+  // Nominal combo rows -> Core.GrainType ordinals.
+  private static readonly int[] GrainTypeByIndex =
+  [
+    (int)GrainType.Tube,            // 0 Tube - End Burner
+    (int)GrainType.SideBurningTube, // 1 Tube - Side Burner
+    (int)GrainType.RodAndTube,      // 2 Rod and Tube - Side Burner
+    (int)GrainType.RodAndTubeEnd3,  // 3 Rod and Tube - End Burns Upstream
+    (int)GrainType.Finocyl,         // 4 Finocyl - Side Burner
+    (int)GrainType.FinocylEnd5,     // 5 Finocyl - End Burner
+    (int)GrainType.None,            // 6 reserved placeholder, never offered
+    (int)GrainType.Schneiderman,    // 7 Schneiderman D - End Burner
+    (int)GrainType.IBurner,         // 8 I-Burner
+    (int)GrainType.EndBurning,      // 9 Endburning Grain
+    (int)GrainType.Conocyl,        // 10 Sidewall-Restricted Endburn - Conocyl
+    (int)GrainType.SubmergedCone,  // 11 Sidewall-Restricted Endburn - Submerged Cone
+    (int)GrainType.None,            // 12 reserved placeholder, never offered
+    (int)GrainType.Custom,          // 13 Custom Grain Type (Core GrainType 13)
+  ];
+
+  // Core GrainType ordinals -> display names.
+  private static readonly string[] GrainTypeNames =
+    ["None", .. AllGrainTypes.Select(gt => gt.Name)];
+
+  // Guards grid<->splitter height sync against re-entrancy.
+  private bool _updatingContentRowHeight;
+  private bool _suppressBurnTimeConventionSync;
+
+  // Days between silent update checks.
+  private const int VersionCheckIntervalDays = 7;
+
+  // Entitlement notices already shown this session.
+  private bool _revocationNoticeShown;
+  private bool _expiryNoticeShown;
+
+  // Collapsible sections: each header toggles its body between visible and
+  // hidden.
+  private bool _grainEditorExpanded;
+  private bool _crossSectionExpanded;
+  // Whether each area has been dragged off its default split.
+  private bool _grainEditorOverridden;
+  private bool _crossSectionOverridden;
+  // Whether the graph area has been dragged off its default fill.
+  private bool _graphSectionOverridden;
+
+  // ▼ expanded / ▶ collapsed chevrons.
+  private static Geometry? _expandedChevron;
+  private static Geometry? _collapsedChevron;
+
+  // Compact hint shown next to a collapsed header.
+  private const string CollapsedHint = "hidden - click to show";
+
+  private const double GrainGridRowHeight = 26.0;   // standard DataGrid row.
+  private const double GrainGridHeaderHeight = 34.0; // standard DataGrid header.
+
+  // Measured grid metrics; the constants are the fallback.
+  private double _measuredGridRowHeight;
+  private double _measuredGridHeaderHeight;
+
+  // True once saved layout state was applied or seeded.
+  private bool _layoutRestored;
+
+  private bool _motorSectionExpanded;
+  private bool _propellantSectionExpanded;
+  private bool _resultsSectionExpanded;
+  private bool _graphSectionExpanded;
+  // Row heights in star units.
+  private double _grainStarHeight;
+  /// <summary>
+  /// Star heights divide the space in proportion to one another, so scaling every star row by the
+  /// same factor gives the same layout.
+  /// </summary>
+  private double _graphStarHeight;
+
+  // The graph row's minimum height.
+  private const double GraphRowMinHeight = 120.0;
+
+  private static readonly string s_titleBase = "Galdevio Burn Physics: Northern Radical Burn Simulator";
+
+  // Latches geometry errors for the current grain.
+  private readonly GeometryErrorLatch _geometryErrors = new();
+
+  // Propellant editor state:
+  //   _propellantEditing        - fields currently hold a loaded propellant
+  //   _propellantEditOriginalName - its name at load
+  private bool _propellantEditing;
+  private string? _propellantEditOriginalName;
+
+  // The propellant bound to the burn-rate thumbnail.
+  private Propellant? _burnRatePlotPropellant;
+
+  // psi floor of the thumbnail's Y axis.
+  private const double BurnRatePlotMinimumMaxPsi = 1500.0;
+
+  // Custom grain shape being edited.
+  private CustomGrainShape? _editorCustomShape;
+
+  private const string RevolvedScalesProfileTip =
+    "Stretches the imported profile to this size. The profile fixes the " +
+    "grain's shape and proportions; length and diameter say how big it is.";
+
+  // Imported revolution profile.
+  private MeridionalOutline? _editorRevolvedProfile;
+
+  // Shape design being edited.
+  private GrainShapeDesign? _editorShapeDesign;
+
+  // Set while the section tab selection is changed programmatically.
+  private bool _restoringSectionTab;
+
+  // Default heights of the axial and 3D bands.
+  private const double DefaultAxialBandHeight = 210;
+  private const double DefaultView3DBandHeight = 380;
+
+  private double _axialBandHeight;
+  private double _view3DBandHeight;
+
+  // Guards band <-> slider feedback.
+  private bool _bandSliderSyncing;
+
+  // Cross-section preview size limits.
+  private const double MinCrossSectionPreview = 90.0;
+  private const double MaxCrossSectionPreview = 200.0;
+  private const double CrossSectionColumnFurniture = 0.0;
+
+  // Remembers the split's height the moment a fill pass replaces it.
+  private double _bandFillPriorSplit;
+  private const double MinSectionBandHeight = 150.0;
+  private const double MaxSectionBandHeight = 2400.0;
+
+  // Erosion preview result for the selected grain.
+  private ErosionResult? _erodeResult;
+
+  // Slider maximum with nothing erodible selected.
+  private const double PlaceholderErodeMaximum = 10.0;
+
+  private const int ErodePreviewBitmapPx = 220;
+
+  // Erosion playback icons and state.
+  private static Geometry? _erodePlayIcon;
+
+  private static Geometry? _erodeStopIcon;
+  private DispatcherTimer? _erodePlayTimer;
+  private bool _erodePlaying;
+
+  private bool _erodeResetting;
+
+  // Burn time of the current simulation, in seconds.
+  private double _burnSweepSeconds;
+
+  // Wall-clock floor between playback steps (about 30 Hz).
+  private const double ErodePlayMinIntervalMs = 33.0;
+
+  // Grain cell editing state.
+  private bool _grainCellEditing;
+  private bool _grainCellEditSeeded;
+  private bool _suppressGrainRowEvents;
+
+  // Grain type writes held during a grid cell edit.
+  private readonly List<string> _gridTypeTrace = [];
+
+  // Name of the propellant being saved; null for Save As.
+  private string? _propSaveAsDialogName;
+
+  // Thermo editor state.
+  private string? _thermoEditorReadback;
+  private string? _thermoPromptAnsweredWith;
+
+  private string? _thermoTargetName;
+
+  /// <summary>
+  /// Plain text of the results shown last.
+  /// </summary>
+  private string? _resultsPlainText;
+
+  private const string PhantomRowViewMessage =
+    "No grain selected - click a grain row to show the motor";
+
+  // Nozzle field tooltips.
+  private const string ThroatPickerTip =
+    "Nozzle throat diameter - what Kn is measured against, and the strongest single " +
+    "lever on chamber pressure.\n\n" +
+    "Right-click this field for two shortcuts:\n" +
+    "• 1/64\" increments - the sizes throats are actually drilled and reamed to. " +
+    "Picking one replaces the fractional part of the value and keeps the whole " +
+    "inches, so 1.25 becomes 1.078125 when you pick 5/64\".\n" +
+    "• Loki Nozzle #'s - Loki's nozzle number is simply the throat in 64ths, so " +
+    "#24 is 24/64\" = 0.3750\". Picking one also fills in Exit dia for the sizes " +
+    "Loki publishes one for (38mm, 54mm and 76mm).\n\n" +
+    "The menu always reads in inches, since both catalogs are inch-based, but the " +
+    "value written into the field is converted to whatever units are currently " +
+    "displayed.";
+
+  /// <summary>
+  /// Exit dia is filled from LokiNozzleCatalog. Entries whose exit diameter is null, such as 54mm
+  /// #64 and 76mm #92 and #96, have none to fill.
+  /// </summary>
+  private const string ExitDiaTip =
+    "Nozzle exit diameter. Used with the throat above to compute the expansion ratio, " +
+    "and so the thrust coefficient, whenever Thrust method is Nozzle geometry.\n\n" +
+    "Right-clicking Throat dia and picking a Loki nozzle number fills this in too, " +
+    "for the motor sizes Loki publishes an exit diameter for. " +
+    "Action > Find Best Nozzle Exit Diameter... will solve for it against your " +
+    "ambient pressure.";
+
+  // One catalog row: nozzle number = throat in 64ths of an inch; exit dia is
+  // null where Loki doesn't publish one for that motor size.
+  private static readonly (string Label, (int Number, double? ExitDiaInches)[] Rows)[] LokiNozzleCatalog =
+  [
+    (
+      "38mm",
+      [
+        (6, 0.0781250),
+        (8, 0.1093750),
+        (10, 0.1406250),
+        (12, 0.1718750),
+        (14, 0.2031250),
+        (16, 0.2343750),
+        (20, 0.2968750),
+        (24, 0.3437500),
+        (28, 0.3750000),
+        (32, 0.4375000),
+      ]
+    ),
+    (
+      "54mm",
+      [
+        (20, 0.3125000),
+        (24, 0.3667000),
+        (28, 0.4115000),
+        (30, 0.4570000),
+        (32, 0.4863000),
+        (36, 0.5512000),
+        (40, 0.6087000),
+        (44, 0.6642000),
+        (48, 0.7171000),
+        (52, 0.7702000),
+        (56, 0.8227000),
+        (60, 0.8750000),
+        (64, null),
+      ]
+    ),
+    (
+      "76mm",
+      [
+        (24, 0.4780100),
+        (28, 0.5390000),
+        (32, 0.6001000),
+        (36, 0.6621000),
+        (40, 0.7200000),
+        (44, 0.7802000),
+        (46, 0.8170000),
+        (48, 0.8414000),
+        (52, 0.9075000),
+        (56, 0.9645000),
+        (60, 1.0263000),
+        (64, 1.0900000),
+        (72, 1.1679000),
+        (80, 1.2806000),
+        (88, 1.3993000),
+        (92, null),
+        (96, null),
+      ]
+    ),
+  ];
+
+  // Motor-level nozzle convention.
+  private bool? _motorNozzleStacked;
+
+  private PelteTix.UI.Dialogs.CharacterizeWindow? _characterizeWindow;
+
+  // The Action menu's "Find Best Nozzle Exit Diameter..." window.
+  private PelteTix.UI.Dialogs.NozzleOptimizerWindow? _nozzleOptimizerWindow;
+
+  // ===== Thrust-plot legend =====
+
+  private static readonly Alignment[] LegendCorners =
+  [
+    Alignment.LowerLeft, Alignment.UpperLeft, Alignment.UpperRight,
+  ];
+
+  // Size of the legend's per-series chip and the series stroke width.
+  private const float LegendChipSize = 14f;
+  private const float SeriesLineWidth = 2f;
+
+  private static Action<object>? ObjectAction;
+}
