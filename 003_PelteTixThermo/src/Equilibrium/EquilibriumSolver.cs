@@ -258,7 +258,7 @@ public sealed class EquilibriumSolver
         Array.Clear(_dnjC, 0, _dnjC.Length);
         _dlnN = 0d;
         _dlnT = 0d;
-        _thermo.EvaluateAt(_t, deriv: false);
+        _thermo.EvaluateAt(_t, includeCondensed: false);
         _hasConvergedState = false;
     }
 
@@ -303,7 +303,7 @@ public sealed class EquilibriumSolver
         Array.Clear(_dnjC, 0, _dnjC.Length);
         _dlnN = 0d;
         _dlnT = 0d;
-        _thermo.EvaluateAt(_t, deriv: true);
+        _thermo.EvaluateAt(_t, includeCondensed: true);
     }
 
     // ----------------------------------------------------------------------------------
@@ -575,7 +575,7 @@ public sealed class EquilibriumSolver
             _t = Math.Exp(Math.Log(_t) + rlx * _dlnT);
 
         // Properties are refreshed at the new temperature before the next matrix.
-        _thermo.EvaluateAt(_t, deriv: true);
+        _thermo.EvaluateAt(_t, includeCondensed: true);
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ public sealed class RocketSolver
         for (int pass = 1; pass <= MaxThroatIterations; pass++)
         {
             throat = _equilibrium.Solve(mixture,
-                EquilibriumProblem.Isentropic(entropyOverR, pressure), allowGasCondensation: true);
+                EquilibriumProblem.Isentropic(entropyOverR, pressure), continueFromPrevious: true);
             if (!throat.Converged)
             {
                 return throat;
@@ -225,7 +225,7 @@ public sealed class RocketSolver
                 // This branch ends the search after one more solve. Its result is returned whether
                 // or not it is sonic, and Solve checks whether it converged.
                 return _equilibrium.Solve(mixture,
-                    EquilibriumProblem.Isentropic(entropyOverR, pressure), allowGasCondensation: true);
+                    EquilibriumProblem.Isentropic(entropyOverR, pressure), continueFromPrevious: true);
             }
         }
 
@@ -241,7 +241,7 @@ public sealed class RocketSolver
         failureReason = null;
 
         var state = _equilibrium.Solve(mixture,
-            EquilibriumProblem.Isentropic(entropyOverR, pressureBar), allowGasCondensation: true);
+            EquilibriumProblem.Isentropic(entropyOverR, pressureBar), continueFromPrevious: true);
         if (!state.Converged)
         {
             failureReason = state.FailureReason;
@@ -283,7 +283,7 @@ public sealed class RocketSolver
         {
             double pressure = problem.ChamberPressureBar / Math.Exp(lnPressureRatio);
             var state = _equilibrium.Solve(mixture,
-                EquilibriumProblem.Isentropic(entropyOverR, pressure), allowGasCondensation: true);
+                EquilibriumProblem.Isentropic(entropyOverR, pressure), continueFromPrevious: true);
             if (!state.Converged)
             {
                 failureReason = state.FailureReason;
