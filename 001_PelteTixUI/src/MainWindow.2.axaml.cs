@@ -143,6 +143,19 @@ public partial class MainWindow
 
     private async void OnGrainGridKeyDown(object? sender, KeyEventArgs e)
     {
+        // While a cell is being edited, a plain Enter commits it and every other key is left to
+        // the editor.
+        if (_grainCellEditing && e.Key == Key.Return && e.KeyModifiers == KeyModifiers.None)
+        {
+            e.Handled = true;
+            GrainGrid.CommitEdit();
+            return;
+        }
+        if (_grainCellEditing)
+            return;
+        // Keys typed into text boxes or open drop-down lists belong to those controls.
+        if (e.Source is TextBox or ComboBoxItem)
+            return;
         // Delete and Insert are checked before the DataContext test, so they work from anywhere
         // inside the grid but only without modifiers.
         if (GrainGrid.IsKeyboardFocusWithin && e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None)
@@ -155,6 +168,20 @@ public partial class MainWindow
         {
             await AddGrainAsync(SelectedGrainIndex());
             e.Handled = true;
+            return;
+        }
+        // Alt+Up/Down and F4 are marked handled only when a drop-down actually opened.
+        if ((e.Key == Key.F4 || (e.Key is Key.Up or Key.Down && e.KeyModifiers.HasFlag(KeyModifiers.Alt)))
+            && TryOpenCurrentCellDropDown())
+        {
+            e.Handled = true;
+            return;
+        }
+        // Enter or Space on the phantom row adds a grain.
+        if ((e.Key == Key.Return || e.Key == Key.Space) && PhantomRowSelected)
+        {
+            e.Handled = true;
+            await AddGrainAsync(0);
             return;
         }
         // The remaining keys are handled only when they come from a control bound to a grain row.
@@ -190,6 +217,8 @@ public partial class MainWindow
 
         // Left/Right from a closed combo were already swallowed above, and an open combo is
         // rejected by ArrowsBelongToGrid, so in practice only Up (-1) and Down (+1) get here.
+        // Focus goes back to the grid, off the combo the arrow came from.
+        GrainGrid.Focus();
         MoveGrainRowSelection(e.Key is Key.Down or Key.Right ? 1 : -1);
         e.Handled = true;
     }
@@ -394,13 +423,6 @@ public partial class MainWindow
         await OnMotorFieldChangedAsync();
     }
 
-    /// <summary>
-    /// Gives every nozzle number from..to inclusive the same exit; LokiRange(8, 10, null) yields
-    /// (8, null), (9, null), (10, null).
-    /// </summary>
-    private static IEnumerable<(int, double?)> LokiRange(int from, int to, double? exit)
-        => Enumerable.Range(from, to - from + 1).Select(n => (n, exit));
-
     // Loki nozzle numbers (throat = number/64") by motor; an entry with no
     // exit diameter changes only the throat.
     private Avalonia.Controls.MenuItem BuildLokiNozzleMenuItem()
@@ -458,6 +480,15 @@ public partial class MainWindow
             ? UnitConversions.ValueUnitCheck(v, PressureUnit, 5)   // display unit -> native psi
             : nativeFallback;
 
+    // Unitless fields: invariant-culture text, the fallback when it does not parse.
+    private static double ParseDouble(string? text, double fallback)
+        => double.TryParse(text, System.Globalization.NumberStyles.Any,
+               System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
+
+    private static int ParseInt(string? text, int fallback)
+        => int.TryParse(text, System.Globalization.NumberStyles.Integer,
+               System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
+
     // Altitude is shown in feet or metres and stored in feet.
     private string FmtAltitude(double nativeFeet)
         => (_metricUnits ? nativeFeet / 3.280839895 : nativeFeet)
@@ -509,7 +540,7 @@ public partial class MainWindow
     }
 
     // Label/field pairs of the motor nozzle card, with their grid indices.
-    private (TextBlock, Control, TextBlock, Control, int, int)[] MotorNozzlePairs() => new[]
+    private (TextBlock, Control, TextBlock, Control, int, int)[] MotorNozzlePairs() => new (TextBlock, Control, TextBlock, Control, int, int)[]
     {
         (ThroatDiaLabel, ThroatDiaBox, ExitDiaLabel, ExitDiaBox, 0, 1),
         (AmbientLabel, AmbientPressureBox, AmbientAltitudeLabel, AmbientAltitudeBox, 3, 4),

@@ -668,8 +668,10 @@ public partial class MainWindow : Window
     // Simulate automatically whenever the session is in a runnable state.
     // A run already in progress is cancelled and this run queued behind it
     // (_simulatePending), so rapid value-changed events never stack up.
-    // onLoad bypasses the Auto Simulate preference.
-    private async Task TriggerAutoSimulateAsync(bool onLoad = false)
+    // onLoad bypasses the Auto Simulate preference. The run shows no error dialog unless
+    // showErrorDialog is set or silent is cleared. freshThermo: false marks propellant values
+    // just written by hand; the run takes the propellant as it stands either way.
+    private async Task TriggerAutoSimulateAsync(bool onLoad = false, bool showErrorDialog = false, bool silent = true, bool freshThermo = false)
     {
         if (!_appSettings.AutoSimulate && !onLoad) return;
         if (_closing) return;
@@ -703,7 +705,7 @@ public partial class MainWindow : Window
             }
             return;
         }
-        await RunSimulationAsync(true);
+        await RunSimulationAsync(auto: silent && !showErrorDialog);
     }
     private void ApplyWindowSettings()
     {

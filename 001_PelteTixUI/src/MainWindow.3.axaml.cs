@@ -302,7 +302,7 @@ namespace PelteTix.UI
             });
             var file = picker.FirstOrDefault();
             if (file == null) return;
-            OpenPath(file.Path.LocalPath);
+            LoadMotorFileFromPathAsync(file.Path.LocalPath);
         }
 
         private async void OnImportRicClicked(object? sender, RoutedEventArgs e)
@@ -314,7 +314,7 @@ namespace PelteTix.UI
             });
             var file = picker.FirstOrDefault();
             if (file == null) return;
-            await ImportRicPath(file.Path.LocalPath);
+            await ImportRicAsync(file.Path.LocalPath);
         }
 
         /// <param name="recentFiles">Caller may pass the already-loaded instance to avoid a redundant load.</param>
@@ -349,7 +349,7 @@ namespace PelteTix.UI
             if (index < 0 || index >= recentFiles.Paths.Count) return;
             string path = recentFiles.Paths[index];
             if (!File.Exists(path)) { StatusText.Text = "File no longer exists: " + path; return; }
-            OpenPath(path);
+            LoadMotorFileFromPathAsync(path);
         }
 
         private async void OnSaveClicked(object? sender, RoutedEventArgs e)

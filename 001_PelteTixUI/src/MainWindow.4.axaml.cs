@@ -213,7 +213,7 @@ namespace PelteTix.UI
             // their motor through PELTETIX_UI_AUTOLOAD instead.
             if (!isAutomated && !string.IsNullOrEmpty(Program.StartupFilePath))
             {
-                OpenPath(Program.StartupFilePath);
+                LoadMotorFileFromPathAsync(Program.StartupFilePath);
             }
 
             string? autoLoadPath = Environment.GetEnvironmentVariable("PELTETIX_UI_AUTOLOAD");
@@ -327,7 +327,7 @@ namespace PelteTix.UI
                 if (!string.IsNullOrEmpty(ricPath) && File.Exists(ricPath))
                 {
                     // This import has no grain-row preparation, unlike the shape imports above.
-                    await ImportRicPath(ricPath);
+                    await ImportRicAsync(ricPath);
                 }
 
                 string? imageDialogShotPath = Environment.GetEnvironmentVariable("PELTETIX_UI_SHOWIMAGEDIALOG");
@@ -715,7 +715,7 @@ namespace PelteTix.UI
                 {
                     foreach (string typed in gridType.Split(';', StringSplitOptions.RemoveEmptyEntries))
                     {
-                        await TypeIntoGridCellAsync(typed);
+                        await TypeIntoGrainCellAsync(typed);
                     }
                 }
                 string? gridComboKey = Environment.GetEnvironmentVariable("PELTETIX_UI_GRIDCOMBOKEY");
@@ -723,7 +723,7 @@ namespace PelteTix.UI
                 {
                     foreach (string comboKey in gridComboKey.Split(';', StringSplitOptions.RemoveEmptyEntries))
                     {
-                        await PressKeyInComboCellAsync(comboKey, true);
+                        await DumpGridFocusChainAsync(comboKey, true);
                     }
                 }
                 string? gridCellKey = Environment.GetEnvironmentVariable("PELTETIX_UI_GRIDCELLKEY");
@@ -731,7 +731,7 @@ namespace PelteTix.UI
                 {
                     foreach (string cellKey in gridCellKey.Split(';', StringSplitOptions.RemoveEmptyEntries))
                     {
-                        await PressKeyInComboCellAsync(cellKey, false);
+                        await DumpGridFocusChainAsync(cellKey, false);
                     }
                 }
                 string? gridFocusCell = Environment.GetEnvironmentVariable("PELTETIX_UI_GRIDFOCUSCELL");

@@ -15,7 +15,6 @@ using PelteTix.Thermo;
 using PelteTix.UI.Dialogs;
 using PelteTix.UI.Diagnostics;
 using PelteTix.UI.Licensing;
-using PelteTix.UI.Prediction;
 using PelteTix.UI.Session;
 
 namespace PelteTix.UI
@@ -42,7 +41,7 @@ namespace PelteTix.UI
                 IsEnabled = false;
                 try
                 {
-                    await Task.Run(() => Motor.LoadFile(path));
+                    await Task.Run(() => Motor.ReadFromFile(path));
                 }
                 finally
                 {
@@ -100,7 +99,7 @@ namespace PelteTix.UI
                 // Put the combo (cell waiting state) - focus the open editor.
                 GrainGrid.SelectedIndex = ri;
                 GrainGrid.CurrentColumn = GrainGrid.Columns.FirstOrDefault(c =>
-                    isType ? c.Tag as string == "GrainType" : c.Tag as string == "Material");
+                    isType ? c.Tag as string == "Type" : c.Tag as string == "Propellant");
                 if (!combo.IsDropDownOpen) combo.Focus();
                 focus = combo;
             }
@@ -109,7 +108,7 @@ namespace PelteTix.UI
                 // Target the grid cell before opening the combo.
                 GrainGrid.SelectedIndex = ri;
                 GrainGrid.CurrentColumn = GrainGrid.Columns.FirstOrDefault(c =>
-                    isType ? c.Tag as string == "GrainType" : c.Tag as string == "Material");
+                    isType ? c.Tag as string == "Type" : c.Tag as string == "Propellant");
                 GrainGrid.Focus();
                 focus = GrainGrid;
             }
@@ -154,7 +153,7 @@ namespace PelteTix.UI
         /// interior ballistics solve. On failure it stops, shows the problem in the results and
         /// pops up a message box stating what is wrong and what to fix.
         /// </summary>
-        private async Task RunSimulationAsync(bool auto)
+        private async Task RunSimulationAsync(bool auto = false)
         {
             if (_simRunning)
             {
@@ -305,6 +304,26 @@ namespace PelteTix.UI
             {
                 _simulatePending = false;
                 await TriggerAutoSimulateAsync(silent: false);
+            }
+        }
+
+        /// <summary>
+        /// The background half of a run: the motor's burn (grain erosion, then the ballistics
+        /// solve), reporting 0..100 to the sink. Problems arrive in _simIssues/_criticalIssues
+        /// through OnMotorIssue; a burn that fails without naming a reason is recorded as a
+        /// critical issue, so it is never shown as a plot.
+        /// </summary>
+        private void RunDesignPass(IProgress<int> progress, CancellationToken ct, bool useTestData)
+        {
+            // An unactivated session spends one of its trial simulations on each run.
+            if (!LicenseService.IsActivated) LicenseGate.TryConsumeTrialSimulation();
+            bool ok = Motor.DoBurn(useTestData, progress, ct);
+            // A superseded run unwinds as a cancellation, not as a failure.
+            ct.ThrowIfCancellationRequested();
+            if (ok) return;
+            lock (_simIssues)
+            {
+                if (_criticalIssues.Count == 0) _criticalIssues.Add("The simulation did not complete.");
             }
         }
 

@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         _gridTypeTrace.Add($"  after ending edit: editing={_grainCellEditing} selectedIndex={GrainGrid.SelectedIndex} " + $"editorLength='{GrainLengthBox.Text}' editorCore='{CoreBox.Text}'");
     }
 
-    private class GrainViewBuilders
+    private partial class GrainViewBuilders
     {
         public static object BuildStackPanel(IServiceProvider serviceProvider)
         {
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             textBlock.Bind(TextBlock.TextProperty, new Binding("IndexText"));
             textBlock.VerticalAlignment = VerticalAlignment.Center;
 
-            var path = new Path();
+            var path = new Avalonia.Controls.Shapes.Path();
             root.Children.Add(path);
             path.Classes.Add("geometryWarning");
             // The warning icon appears only for rows with a geometry error, and its tooltip shows

@@ -54,6 +54,17 @@ public partial class MainWindow : Window
             : (_metricUnits ? "...or Pad elev. ASL (m):" : "...or Pad elev. ASL (ft):");
     }
 
+    // The altitude climb corrects the thrust through the nozzle exit area, so it applies only
+    // while thrust comes from the nozzle geometry; with a given thrust coefficient its controls
+    // are disabled.
+    void UpdateAmbientRampControls ()
+    {
+        if (ThrustMethodCombo == null || AmbientClimbCheck == null) return;
+        bool geometry = ThrustMethodCombo.SelectedIndex != 1;
+        AmbientClimbCheck.IsEnabled = geometry;
+        AmbientEndAltitudeBox.IsEnabled = geometry;
+    }
+
     async void OnSimulateClicked (object? sender, RoutedEventArgs e)
     {
         await RunSimulationAsync();
@@ -149,7 +160,7 @@ public partial class MainWindow : Window
             testData,
             _metricUnits,
             RefreshPlotFromMotor,
-            SaveCharacterizedPropellantAsync,
+            CharacterizeCurrentPropellantAsync,
             UpdateCharacterizedPropellantAsync,
             RestoreMotorAfterCharacterization,
             CurrentBurnTimeConvention(),

@@ -197,6 +197,13 @@ public partial class MainWindow
         };
     }
 
+    // The start-up sequence (licence agreement, checks, scripted steps) runs once the window
+    // is on screen, so its dialogs have an owner to sit over.
+    private async void OnWindowOpened(object? sender, EventArgs e)
+    {
+        await RunStartupSequenceAsync();
+    }
+
     /// <summary>Height left for the main content once the menu, toolbar,
     /// status bar and content margin are taken out; never negative.</summary>
     internal static double ContentHeightFor(double clientHeight, double menuHeight, double toolbarHeight,

@@ -231,7 +231,8 @@ namespace PelteTix.UI
                 PropellantIngredientsButton.IsEnabled = false;
                 PropellantBurnRateDataButton.IsEnabled = false;
                 PropellantEditSaveButton.Content = "Save";
-                PropellantSaveAsButton.IsEnabled = false;
+                // Save As copies the propellant open for editing (PropellantSaveAsSourceName).
+                PropellantSaveAsButton.IsEnabled = true;
                 PropellantCancelButton.IsVisible = true;
                 PropDensityBox.Focus();
                 return;
@@ -276,8 +277,13 @@ namespace PelteTix.UI
 
             // Metric entries are converted back to lb/in³ and ft/s, the units the propellant
             // stores.
-            propellant.Density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
-            propellant.CStar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
+            double density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
+            double cstar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
+            // Called before the fields below are assigned, while the propellant still holds its
+            // earlier values. Its result adds the hand-edited note to the log line.
+            bool handEdited = PropellantThermoRegeneration.NoteFieldsWritten(propellant, cstar, fields.SpecHeat, fields.MolarMass, density);
+            propellant.Density = density;
+            propellant.CStar = cstar;
             propellant.SetBallisticA(-1, fields.BurnRateCoefficient);
             propellant.SetBallisticN(-1, fields.PressureExponent);
             propellant.SpecificHeatRatio = fields.SpecHeat;
@@ -303,7 +309,9 @@ namespace PelteTix.UI
             UI.Diagnostics.ActivityLog.Log("Propellant",
                 $"Edited propellant '{propellant.Name}': " +
                 $"density={propellant.Density:0.#####} cstar={propellant.CStar:0.#} a={fields.BurnRateCoefficient:0.#####} n={fields.PressureExponent:0.####} specHeat={fields.SpecHeat:0.###} molarMass={fields.MolarMass:0.###} " +
-                $"(ISPStar={propellant.ISPStar:0.#}, {propellant.PVPs.Count} PVP band(s))");
+                $"(ISPStar={propellant.ISPStar:0.#}, {propellant.PVPs.Count} PVP band(s))" +
+                (handEdited ? " (hand-edited - no longer marked as computed)" : ""));
+            await TriggerAutoSimulateAsync(freshThermo: false);
         }
 
         private async void OnPropellantSaveAsClicked(object? sender, RoutedEventArgs e)
@@ -569,43 +577,6 @@ namespace PelteTix.UI
             PropellantSaveAsButton.IsEnabled = selected;
             PropellantIngredientsButton.IsEnabled = selected;
             PropellantBurnRateDataButton.IsEnabled = selected;
-        }
-
-        private async void OnPropellantDeleteClicked(object? sender, RoutedEventArgs e)
-        {
-            string? selected = PropellantManageCombo.SelectedItem as string;
-            if (selected == null) return;
-
-            // An unsaved New entry is dropped without confirmation, and nothing is removed from
-            // the database.
-            bool isNew = _propellantEditing && _propellantEditOriginalName == null;
-
-            if (!isNew)
-            {
-                var dlg = new Dialogs.ConfirmDialog(
-                    "Delete propellant?",
-                    $"Are you sure you want to delete '{selected}'?",
-                    "OK",
-                    "Cancel");
-                bool ok = await dlg.ShowDialog<bool>(this);
-                if (!ok) return;
-            }
-
-            if (!isNew)
-            {
-                var prop = AppSession.Propellants.FirstOrDefault(p => p.Name == selected);
-                if (prop != null) AppSession.Propellants.Remove(prop);
-                AppSession.SavePropellantDatabase();
-                UI.Diagnostics.ActivityLog.Log("Propellant", $"Deleted propellant '{selected}'");
-            }
-
-            ExitPropellantEditMode();
-            RefreshPropellantCombo();
-
-            // Select the first remaining propellant or clear if none left.
-            string? next = SortedPropellantNames().FirstOrDefault();
-            PropellantManageCombo.SelectedItem = next;
-            StatusText.Text = isNew ? "Entry cancelled" : $"Deleted propellant '{selected}'";
         }
 
         #region diagnostic data

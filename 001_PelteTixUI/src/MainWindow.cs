@@ -27,12 +27,6 @@ namespace PelteTix.UI;
 /// <summary>The burn simulator's main window.</summary>
 public partial class MainWindow : Window
 {
-  // One observable collection per grid — DataGrid cell editing
-  // writes straight back into these rows' settable properties.
-  private readonly ObservableCollection<GrainRow> _grainRows = [];
-  private readonly ObservableCollection<string> _propellantChoices = [];
-  private readonly ObservableCollection<TestDataRow> _testDataRows = [];
-
   private string? _currentFilePath;
   private bool _hasSimData;
   /// <summary>
@@ -48,18 +42,13 @@ public partial class MainWindow : Window
   // Set while the window rebuilds its own UI so the field TextChanged
   // handlers don't mark the document as edited spuriously.
   private bool _suppressFieldEvents;
-  private bool _suppressErosiveSync; // breaks recompute loops between linked fields.
   private bool _isDirty;
   private bool _closeConfirmed;
   private bool _closing;        // exit irrevocably in progress; never cancel Closing.
-  // Warnings the last Simulate() raised.
-  private readonly List<string> _simIssues = [];
-  // Errors the last Simulate() raised; kept apart from the warnings.
-  private readonly List<string> _criticalIssues = [];
   // Window/display behaviour settings.
   private AppSettings _appSettings = AppSettings.Default;
   /// <summary>
-  /// Starts at UpperLeft, which is one of the three LegendCorners; LowerRight is not among them.
+  /// Starts at UpperLeft, one of the LegendCorners; the constructor replaces it with the saved corner.
   /// </summary>
   private Alignment _legendAlignment = Alignment.UpperLeft;
   // True while the thrust-curve legend is minimized.
@@ -71,54 +60,6 @@ public partial class MainWindow : Window
   // only governs the displayed fields.
   private bool _metricUnits;
 
-  /// <summary>
-  /// Index is the row's slot in GrainTypeByIndex, not its position in this list. Slots 6 and 12
-  /// hold GrainType.None and are left out here, so from Schneiderman D on, Index runs ahead of
-  /// position: Schneiderman D sits at position 6 but has Index 7.
-  /// </summary>
-  private static readonly (int Index, string Name)[] AllGrainTypes =
-  [
-    (0, "Tube - End Burner"),
-    (1, "Tube - Side Burner"),
-    (2, "Rod and Tube - Side Burner"),
-    (3, "Rod and Tube - End Burns Upstream"),
-    (4, "Finocyl - Side Burner"),
-    (5, "Finocyl - End Burner"),
-    (7, "Schneiderman D - End Burner"),
-    (8, "I-Burner"),
-    (9, "Endburning Grain"),
-    (10, "Sidewall-Restricted Endburn — Conocyl"),
-    (11, "Sidewall-Restricted Endburn — Submerged Cone"),
-    (13, "Custom Grain Type"),
-  ];
-
-  // Nominal combo rows -> Core.GrainType ordinals.
-  private static readonly int[] GrainTypeByIndex =
-  [
-    (int)GrainType.Tube,            // 0 Tube - End Burner
-    (int)GrainType.SideBurningTube, // 1 Tube - Side Burner
-    (int)GrainType.RodAndTube,      // 2 Rod and Tube - Side Burner
-    (int)GrainType.RodAndTubeEnd3,  // 3 Rod and Tube - End Burns Upstream
-    (int)GrainType.Finocyl,         // 4 Finocyl - Side Burner
-    (int)GrainType.FinocylEnd5,     // 5 Finocyl - End Burner
-    (int)GrainType.None,            // 6 reserved placeholder, never offered
-    (int)GrainType.Schneiderman,    // 7 Schneiderman D - End Burner
-    (int)GrainType.IBurner,         // 8 I-Burner
-    (int)GrainType.EndBurning,      // 9 Endburning Grain
-    (int)GrainType.Conocyl,        // 10 Sidewall-Restricted Endburn - Conocyl
-    (int)GrainType.SubmergedCone,  // 11 Sidewall-Restricted Endburn - Submerged Cone
-    (int)GrainType.None,            // 12 reserved placeholder, never offered
-    (int)GrainType.Custom,          // 13 Custom Grain Type (Core GrainType 13)
-  ];
-
-  // Core GrainType ordinals -> display names.
-  private static readonly string[] GrainTypeNames =
-    ["None", .. AllGrainTypes.Select(gt => gt.Name)];
-
-  // Guards grid<->splitter height sync against re-entrancy.
-  private bool _updatingContentRowHeight;
-  private bool _suppressBurnTimeConventionSync;
-
   // Days between silent update checks.
   private const int VersionCheckIntervalDays = 7;
 
@@ -129,7 +70,6 @@ public partial class MainWindow : Window
   // Collapsible sections: each header toggles its body between visible and
   // hidden.
   private bool _grainEditorExpanded;
-  private bool _crossSectionExpanded;
   // Whether each area has been dragged off its default split.
   private bool _grainEditorOverridden;
   private bool _crossSectionOverridden;
@@ -153,25 +93,8 @@ public partial class MainWindow : Window
   // True once saved layout state was applied or seeded.
   private bool _layoutRestored;
 
-  private bool _motorSectionExpanded;
-  private bool _propellantSectionExpanded;
-  private bool _resultsSectionExpanded;
-  private bool _graphSectionExpanded;
-  // Row heights in star units.
-  private double _grainStarHeight;
-  /// <summary>
-  /// Star heights divide the space in proportion to one another, so scaling every star row by the
-  /// same factor gives the same layout.
-  /// </summary>
-  private double _graphStarHeight;
-
   // The graph row's minimum height.
   private const double GraphRowMinHeight = 120.0;
-
-  private static readonly string s_titleBase = "Galdevio Burn Physics: Northern Radical Burn Simulator";
-
-  // Latches geometry errors for the current grain.
-  private readonly GeometryErrorLatch _geometryErrors = new();
 
   // Propellant editor state:
   //   _propellantEditing        - fields currently hold a loaded propellant
@@ -205,9 +128,6 @@ public partial class MainWindow : Window
   private const double DefaultAxialBandHeight = 210;
   private const double DefaultView3DBandHeight = 380;
 
-  private double _axialBandHeight;
-  private double _view3DBandHeight;
-
   // Guards band <-> slider feedback.
   private bool _bandSliderSyncing;
 
@@ -238,9 +158,6 @@ public partial class MainWindow : Window
 
   private bool _erodeResetting;
 
-  // Burn time of the current simulation, in seconds.
-  private double _burnSweepSeconds;
-
   // Wall-clock floor between playback steps (about 30 Hz).
   private const double ErodePlayMinIntervalMs = 33.0;
 
@@ -248,9 +165,6 @@ public partial class MainWindow : Window
   private bool _grainCellEditing;
   private bool _grainCellEditSeeded;
   private bool _suppressGrainRowEvents;
-
-  // Grain type writes held during a grid cell edit.
-  private readonly List<string> _gridTypeTrace = [];
 
   // Name of the propellant being saved; null for Save As.
   private string? _propSaveAsDialogName;
@@ -260,11 +174,6 @@ public partial class MainWindow : Window
   private string? _thermoPromptAnsweredWith;
 
   private string? _thermoTargetName;
-
-  /// <summary>
-  /// Plain text of the results shown last.
-  /// </summary>
-  private string? _resultsPlainText;
 
   private const string PhantomRowViewMessage =
     "No grain selected - click a grain row to show the motor";
@@ -285,8 +194,8 @@ public partial class MainWindow : Window
     "displayed.";
 
   /// <summary>
-  /// Exit dia is filled from LokiNozzleCatalog. Entries whose exit diameter is null, such as 54mm
-  /// #64 and 76mm #92 and #96, have none to fill.
+  /// Exit dia is filled from LokiNozzleCatalog. Entries whose exit diameter is null, such as the
+  /// 29mm, 98mm and 114mm sizes, have none to fill.
   /// </summary>
   private const string ExitDiaTip =
     "Nozzle exit diameter. Used with the throat above to compute the expansion ratio, " +
@@ -295,67 +204,6 @@ public partial class MainWindow : Window
     "for the motor sizes Loki publishes an exit diameter for. " +
     "Action > Find Best Nozzle Exit Diameter... will solve for it against your " +
     "ambient pressure.";
-
-  // One catalog row: nozzle number = throat in 64ths of an inch; exit dia is
-  // null where Loki doesn't publish one for that motor size.
-  private static readonly (string Label, (int Number, double? ExitDiaInches)[] Rows)[] LokiNozzleCatalog =
-  [
-    (
-      "38mm",
-      [
-        (6, 0.0781250),
-        (8, 0.1093750),
-        (10, 0.1406250),
-        (12, 0.1718750),
-        (14, 0.2031250),
-        (16, 0.2343750),
-        (20, 0.2968750),
-        (24, 0.3437500),
-        (28, 0.3750000),
-        (32, 0.4375000),
-      ]
-    ),
-    (
-      "54mm",
-      [
-        (20, 0.3125000),
-        (24, 0.3667000),
-        (28, 0.4115000),
-        (30, 0.4570000),
-        (32, 0.4863000),
-        (36, 0.5512000),
-        (40, 0.6087000),
-        (44, 0.6642000),
-        (48, 0.7171000),
-        (52, 0.7702000),
-        (56, 0.8227000),
-        (60, 0.8750000),
-        (64, null),
-      ]
-    ),
-    (
-      "76mm",
-      [
-        (24, 0.4780100),
-        (28, 0.5390000),
-        (32, 0.6001000),
-        (36, 0.6621000),
-        (40, 0.7200000),
-        (44, 0.7802000),
-        (46, 0.8170000),
-        (48, 0.8414000),
-        (52, 0.9075000),
-        (56, 0.9645000),
-        (60, 1.0263000),
-        (64, 1.0900000),
-        (72, 1.1679000),
-        (80, 1.2806000),
-        (88, 1.3993000),
-        (92, null),
-        (96, null),
-      ]
-    ),
-  ];
 
   // Motor-level nozzle convention.
   private bool? _motorNozzleStacked;
@@ -366,11 +214,6 @@ public partial class MainWindow : Window
   private PelteTix.UI.Dialogs.NozzleOptimizerWindow? _nozzleOptimizerWindow;
 
   // ===== Thrust-plot legend =====
-
-  private static readonly Alignment[] LegendCorners =
-  [
-    Alignment.LowerLeft, Alignment.UpperLeft, Alignment.UpperRight,
-  ];
 
   // Size of the legend's per-series chip and the series stroke width.
   private const float LegendChipSize = 14f;

@@ -134,82 +134,7 @@ public partial class MainWindow : Window
         await TriggerAutoSimulateAsync(true);
     }
 
-    private async void GrainGrid_KeyDown(object? sender, KeyEventArgs e)
-    {
-        // While a cell is being edited, a plain Enter commits it and every other key is left to
-        // the editor.
-        if (_grainCellEditing && e.Key == Key.Return && e.KeyModifiers == KeyModifiers.None)
-        {
-            e.Handled = true;
-            GrainGrid.CommitEdit();
-            return;
-        }
-        if (_grainCellEditing)
-        {
-            return;
-        }
-        // Keys typed into text boxes or open drop-down lists belong to those controls.
-        if (e.Source is TextBox)
-        {
-            return;
-        }
-        if (e.Source is ComboBoxItem)
-        {
-            return;
-        }
-        if (e.Source is ComboBox comboBox)
-        {
-            // Focus moves back to the grid for arrows taken from the combo box. Left and Right
-            // stay unhandled, and Up or Down moves the row selection by one.
-            if (!ArrowsBelongToGrid(comboBox, e))
-            {
-                return;
-            }
-            GrainGrid.Focus();
-            if (e.Key == Key.Left || e.Key == Key.Right)
-            {
-                return;
-            }
-            MoveGrainRowSelection((e.Key == Key.Down) ? 1 : (-1));
-            e.Handled = true;
-            return;
-        }
-        switch (e.Key)
-        {
-        case Key.Insert:
-            e.Handled = true;
-            await AddGrainAsync(SelectedGrainIndex());
-            break;
-        case Key.Delete:
-            e.Handled = true;
-            await DeleteSelectedGrainsAsync();
-            break;
-        case Key.Up:
-        case Key.Down:
-            // Alt+Up/Down and F4 are marked handled only when a drop-down actually opened.
-            if (e.KeyModifiers.HasFlag(KeyModifiers.Alt) && TryOpenCurrentCellDropDown())
-            {
-                e.Handled = true;
-            }
-            break;
-        case Key.F4:
-            if (TryOpenCurrentCellDropDown())
-            {
-                e.Handled = true;
-            }
-            break;
-        case Key.Return:
-        case Key.Space:
-            if (PhantomRowSelected)
-            {
-                e.Handled = true;
-                await AddGrainAsync(0);
-            }
-            break;
-        }
-    }
-
-    private async void PropellantDeleteButton_Click(object? sender, RoutedEventArgs e)
+    private async void OnPropellantDeleteClicked(object? sender, RoutedEventArgs e)
     {
         var request = new PropellantDeleteRequest();
         request.name = PropellantManageCombo.SelectedItem as string;
@@ -217,15 +142,22 @@ public partial class MainWindow : Window
         {
             return;
         }
-        if (!await new ConfirmDialog("Delete Propellant", "Are you sure you want to delete the propellant '" + request.name + "'?").ShowDialog<bool>(this))
+        // An unsaved New entry is dropped without confirmation, and nothing is removed from the
+        // database.
+        bool isNew = _propellantEditing && _propellantEditOriginalName == null;
+        if (!isNew && !await new ConfirmDialog("Delete Propellant", "Are you sure you want to delete the propellant '" + request.name + "'?").ShowDialog<bool>(this))
         {
             return;
         }
         // The position is taken before removal so the selection can fall back to a neighbour.
         int index = SortedPropellantNames().IndexOf(request.name);
-        // Removes every record that MatchesName accepts, not just the first.
-        AppSession.Propellants.RemoveAll(request.MatchesName);
-        AppSession.SavePropellantDatabase();
+        if (!isNew)
+        {
+            // Removes every record that MatchesName accepts, not just the first.
+            AppSession.Propellants.RemoveAll(request.MatchesName);
+            AppSession.SavePropellantDatabase();
+        }
+        ExitPropellantEditMode();
         RefreshPropellantCombo();
         List<string> list = SortedPropellantNames();
         // Selects the entry before the deleted one, clamped to the list. For example, deleting B
@@ -240,80 +172,10 @@ public partial class MainWindow : Window
         PropellantSaveAsButton.IsEnabled = p != null;
         PropellantIngredientsButton.IsEnabled = p != null;
         PropellantBurnRateDataButton.IsEnabled = p != null;
-        StatusText.Text = "Propellant deleted";
-        ActivityLog.Log("Propellant", "Deleted '" + request.name + "'");
-    }
-
-    private async void PropellantEditSaveButton_Click(object? sender, RoutedEventArgs e)
-    {
-        // The first click only enters edit mode; the next click saves. A null original name marks
-        // a new propellant.
-        if (!_propellantEditing)
+        StatusText.Text = isNew ? "Entry cancelled" : "Propellant deleted";
+        if (!isNew)
         {
-            _propellantEditing = true;
-            _propellantEditOriginalName = PropellantManageCombo.SelectedItem as string;
-            SetPropellantFieldsEnabled(true, false);
-            PropellantManageCombo.IsEnabled = false;
-            PropellantNewButton.IsEnabled = false;
-            PropellantDeleteButton.IsEnabled = false;
-            PropellantIngredientsButton.IsEnabled = false;
-            PropellantBurnRateDataButton.IsEnabled = false;
-            PropellantEditSaveButton.Content = "Save";
-            PropellantSaveAsButton.IsEnabled = true;
-            PropellantCancelButton.IsVisible = true;
-            return;
+            ActivityLog.Log("Propellant", "Deleted '" + request.name + "'");
         }
-        if (!TryReadPropellantFields(out var values, out var error))
-        {
-            StatusText.Text = error;
-            return;
-        }
-        string text = PropNameBox.Text?.Trim() ?? "";
-        if (text.Length == 0)
-        {
-            StatusText.Text = "Name cannot be blank. Please enter a name for the propellant.";
-            return;
-        }
-        bool flag = _propellantEditOriginalName == null;
-        // The duplicate-name check applies only when adding.
-        if (flag && AppSession.Propellants.Any((Propellant p) => p.Name == text))
-        {
-            StatusText.Text = "A propellant with that name already exists. Please choose a different name.";
-            return;
-        }
-        Propellant propellant = (flag ? new Propellant() : AppSession.Propellants.First((Propellant p) => p.Name == _propellantEditOriginalName));
-        propellant.Name = text;
-        // Metric entries are converted so the record always holds lb/in³ and ft/s.
-        double density = (_metricUnits ? UnitConversions.ConvertGCC_LBcuIN(values.Density) : values.Density);
-        double num2 = (_metricUnits ? UnitConversions.ConvertMSEC_FTSEC(values.CStar) : values.CStar);
-        // Called before the fields below are assigned, while the propellant still holds its
-        // earlier values. Its result adds the hand-edited note to the log line.
-        bool num3 = PropellantThermoRegeneration.NoteFieldsWritten(propellant, num2, values.SpecHeat, values.MolarMass, density);
-        propellant.Density = density;
-        propellant.CStar = num2;
-        propellant.SetBallisticA(-1.0, values.BurnRateCoefficient);
-        propellant.SetBallisticN(-1.0, values.PressureExponent);
-        propellant.SpecificHeatRatio = values.SpecHeat;
-        propellant.MolarMass = values.MolarMass;
-        propellant.ErosiveBetaOverride = values.ErosiveBetaOverride;
-        propellant.ErosiveViscosityOverride = values.ErosiveViscosityOverride;
-        propellant.ErosivePrandtlOverride = values.ErosivePrandtlOverride;
-        propellant.ErosiveSurfaceTempOverride = values.ErosiveSurfaceTempOverride;
-        propellant.ErosiveSolidSpecificHeatOverride = values.ErosiveSolidSpecificHeatOverride;
-        propellant.ErosiveCombustionTempOverride = values.ErosiveCombustionTempOverride;
-        propellant.ErosiveRoughnessOverride = values.ErosiveRoughnessOverride;
-        propellant.Notes = values.Notes;
-        if (flag)
-        {
-            // A new propellant is added to the list only after all its fields are filled.
-            AppSession.Propellants.Add(propellant);
-        }
-        AppSession.SavePropellantDatabase();
-        ExitPropellantEditMode();
-        RefreshPropellantCombo();
-        PropellantManageCombo.SelectedItem = text;
-        StatusText.Text = (flag ? "Propellant added" : "Propellant updated");
-        ActivityLog.Log("Propellant", $"{(flag ? "Added" : "Updated")} '{text}': density={propellant.Density:0.#####} " + $"cstar={propellant.CStar:0.#} a={values.BurnRateCoefficient:0.#####} n={values.PressureExponent:0.####} specHeat={values.SpecHeat:0.###} molarMass={values.MolarMass:0.###}" + (num3 ? " (hand-edited - no longer marked as computed)" : ""));
-        await TriggerAutoSimulateAsync(freshThermo: false);
     }
 }

@@ -110,6 +110,9 @@ public sealed class AppSettings
     /// <summary>Whether total impulse is always shown in newton-seconds.</summary>
     public bool LockTotalImpulseToNewtonSeconds { get; set; } = true;
 
+    /// <summary>A fresh object with every setting at its default; nothing is read from disk.</summary>
+    public static AppSettings Default => new();
+
     /// <summary>
     /// Recomputed on every access: PelteTix\appsettings.json under the user's ApplicationData
     /// folder.
