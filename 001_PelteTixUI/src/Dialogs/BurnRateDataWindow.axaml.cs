@@ -7,7 +7,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using PelteTix.Core;
-using PelteTix.Core.Characterization;
+using static PelteTix.Core.Characterization;
 using System.Runtime.CompilerServices;
 using Avalonia.Styling;
 

@@ -14,7 +14,7 @@ public partial class CStarValuePromptWindow : Window
 
     public CStarValuePromptWindow(string propellantName) : this()
     {
-        FindControl<TextBlock>("MessageText")!.Text =
+        this.FindControl<TextBlock>("MessageText")!.Text =
             $"Propellant '{propellantName}' has no C* (characteristic velocity) value, and no legacy ISPStar " +
             "value to compute one from. It cannot be used for simulations until a value is set.";
     }
@@ -22,13 +22,13 @@ public partial class CStarValuePromptWindow : Window
     protected override void OnOpened(System.EventArgs e)
     {
         base.OnOpened(e);
-        FindControl<TextBox>("ValueBox")?.Focus();
+        this.FindControl<TextBox>("ValueBox")?.Focus();
     }
 
     private void OnOkClicked(object? sender, RoutedEventArgs e)
     {
-        var box = FindControl<TextBox>("ValueBox")!;
-        var errorText = FindControl<TextBlock>("ErrorText")!;
+        var box = this.FindControl<TextBox>("ValueBox")!;
+        var errorText = this.FindControl<TextBlock>("ErrorText")!;
         // Whitespace-only input counts as blank and returns null, the same result as Skip.
         var text = box.Text?.Trim() ?? "";
         if (text.Length == 0)

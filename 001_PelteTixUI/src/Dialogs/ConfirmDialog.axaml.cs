@@ -21,21 +21,21 @@ public partial class ConfirmDialog : Window
     public ConfirmDialog(string title, string message, string? yesLabel, string? noLabel) : this()
     {
         Title = title;
-        FindControl<TextBlock>("MessageText")!.Text = message;
+        this.FindControl<TextBlock>("MessageText")!.Text = message;
         if (!string.IsNullOrWhiteSpace(yesLabel))
         {
-            FindControl<Button>("YesButton")!.Content = yesLabel;
+            this.FindControl<Button>("YesButton")!.Content = yesLabel;
         }
         if (!string.IsNullOrWhiteSpace(noLabel))
         {
-            FindControl<Button>("NoButton")!.Content = noLabel;
+            this.FindControl<Button>("NoButton")!.Content = noLabel;
         }
     }
 
     protected override void OnOpened(System.EventArgs e)
     {
         base.OnOpened(e);
-        FindControl<Button>("YesButton")?.Focus();
+        this.FindControl<Button>("YesButton")?.Focus();
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public partial class PepcodedImportWindow : Window
             var row = new ImportRow(
                 ingredient,
                 alreadyPresent: existing != null,
-                hasConflict: conflicted.Contains(ingredient.Name));
+                conflicted: conflicted.Contains(ingredient.Name));
             row.PropertyChanged += (_, __) => UpdateCount();
             _rows.Add(row);
         }

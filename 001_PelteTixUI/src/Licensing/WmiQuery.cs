@@ -62,7 +62,7 @@ internal static partial class WmiQuery
     private static partial int CoInitializeEx(nint reserved, uint coInit);
 
     [LibraryImport("ole32.dll")]
-    static partial void CoUninitialize();
+    private static partial void CoUninitialize();
 
     [LibraryImport("ole32.dll")]
     private static partial int CoSetProxyBlanket(nint proxy, uint authnSvc, uint authzSvc,
