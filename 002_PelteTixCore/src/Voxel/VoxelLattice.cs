@@ -16,6 +16,13 @@ namespace PelteTix.Core.Voxel
 
         private const int SectorPad = 2;
 
+        /// <summary>Cell classes of a classified plane: outside the grain, or inert.</summary>
+        public const byte Out = 0;
+        /// <summary>Propellant: burnt as the front passes.</summary>
+        public const byte Burnt = 1;
+        /// <summary>Open to the gas from the start (port, burning face): the front starts here.</summary>
+        public const byte Unburnt = 2;
+
         /// <summary>
         /// A single float array holds the whole field, so the voxel count may not pass the largest
         /// array length.
