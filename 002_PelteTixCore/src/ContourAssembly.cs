@@ -229,7 +229,7 @@ namespace PelteTix.Core
             {
                 // For example, an outer face at depth 0 is Solid, a bore inside it at depth 1 is a
                 // Hole, and an island inside that bore at depth 2 is Solid again.
-                var role = depths[i] % 2 == 0 ? ContourRole.Solid : ContourRole.Hole;
+                var role = depths[i] % 2 == 0 ? ContourRole.Propellant : ContourRole.Void;
                 result.Add(new ShapeContour(role, loops[i]));
             }
 

@@ -121,7 +121,52 @@ public static class Constants
     /// <summary>Data index: effective Kn.</summary>
     public const int DATA_KN_EFF = 18;
     /// <summary>Snapshot data field count.</summary>
-    public const int DATA_FIELD_COUNT = 18;
+    public const int DATA_FIELD_COUNT = 19;
+}
+
+/// <summary>Burn-data rows by name, for <see cref="Motor.GetBurnDataPoint"/>; the same indices as
+/// <see cref="Constants"/>' DATA_* fields.</summary>
+public static class BurnDataField
+{
+    /// <summary>Chamber pressure (model).</summary>
+    public const int Pressure = Constants.DATA_PRESSURE;
+}
+
+/// <summary>
+/// Grain type codes under the names the UI uses. Each is a <see cref="Constants"/> GRAIN_* code,
+/// matched by the fields the editor shows for it.
+/// </summary>
+public static class GrainType
+{
+    /// <summary>No grain type.</summary>
+    public const int None = 0;
+    /// <summary>BATES: core diameter only; no core makes an end burner.</summary>
+    public const int BATES = Constants.GRAIN_BATES;
+    /// <summary>D grain: the flat's edge offset.</summary>
+    public const int Finocyl = Constants.GRAIN_D;
+    /// <summary>Moon burner: core diameter and offset.</summary>
+    public const int Moonburner = Constants.GRAIN_MOON;
+    /// <summary>Star: major and minor widths and the point count.</summary>
+    public const int FinStar = Constants.GRAIN_STAR;
+    /// <summary>C slot: slot width and depth.</summary>
+    public const int RodAndTube = Constants.GRAIN_C;
+    /// <summary>X core: core diameter and slot width.</summary>
+    public const int RodAndTubeCenter = Constants.GRAIN_X;
+    /// <summary>Finocyl: core diameter, fin width, fin length and fin count.</summary>
+    public const int FinMoonburner = Constants.GRAIN_FINOCYL;
+    /// <summary>Tablet: core diameter.</summary>
+    public const int Tablet = Constants.GRAIN_TABLET;
+    /// <summary>Tapered core: mouth diameter, core length and tip diameter.</summary>
+    public const int ConicalMoon = Constants.GRAIN_CORED_END_BURNER;
+    public const int TaperedCore = Constants.GRAIN_CORED_END_BURNER;
+    /// <summary>Custom cross-section.</summary>
+    public const int CustomShape = Constants.GRAIN_CUSTOM;
+    public const int Custom = Constants.GRAIN_CUSTOM;
+    /// <summary>Tapered finocyl.</summary>
+    public const int MoonFinStar = Constants.GRAIN_TAPERED_FINOCYL;
+    /// <summary>Revolved profile.</summary>
+    public const int Revolved = Constants.GRAIN_REVOLVED;
+    public const int RevolvedCoil = Constants.GRAIN_REVOLVED;
 }
 
 // ============================================================================
@@ -161,17 +206,6 @@ public enum DuplicateKind
     NearIdenticalValues,
     /// <summary>Replicate with the same throat.</summary>
     SameThroatReplicate
-}
-
-/// <summary>Erosive burn-rate model.</summary>
-public enum ErosiveRateModel
-{
-    /// <summary>Lenoir-Robillard.</summary>
-    LenoirRobillard,
-    /// <summary>Mukunda-Paul.</summary>
-    MukundaPaul,
-    /// <summary>Ma.</summary>
-    Ma
 }
 
 /// <summary>Fidelity of meridional sampling.</summary>

@@ -49,6 +49,26 @@ public static class LicenseGate
 
     private static string _tier;
 
+    /// <summary>Simulations an unactivated session may run; a restart gives a fresh
+    /// allowance.</summary>
+    public const int TrialSimulationsPerSession = 10;
+
+    private static int _trialSimulationsUsed;
+
+    /// <summary>Trial simulations left in this session. Never negative.</summary>
+    public static int TrialSimulationsRemaining =>
+        Math.Max(0, TrialSimulationsPerSession - Volatile.Read(ref _trialSimulationsUsed));
+
+    /// <summary>Counts one trial simulation against this session's allowance. False when
+    /// none is left. It only counts: the licensed state is untouched.</summary>
+    public static bool TryConsumeTrialSimulation()
+    {
+        if (Interlocked.Increment(ref _trialSimulationsUsed) <= TrialSimulationsPerSession) return true;
+        // Held at the ceiling so repeated refusals can't overflow the counter.
+        Interlocked.Exchange(ref _trialSimulationsUsed, TrialSimulationsPerSession);
+        return false;
+    }
+
     /// <summary>True if an installed license verifies. Once one has, the install stays
     /// licensed for the rest of the session.</summary>
     public static bool IsLicensed()

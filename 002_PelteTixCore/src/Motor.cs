@@ -1837,8 +1837,8 @@ namespace PelteTix.Core
                     string oLine = Inv(GetBurnDataPoint(0, i))
                         + "," + Inv(GetBurnDataPoint(1, i))
                         + "," + Inv(GetBurnDataPoint(18, i))
-                        + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(2, i), (int)UnitConversions.PRESSUREPSI.psi, unitsPressure))
-                        + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(3, i), (int)UnitConversions.FORCELBF.lb, unitsForce))
+                        + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(2, i), Constants.UNITS_PSI, unitsPressure))
+                        + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(3, i), Constants.UNITS_LBF, unitsForce))
                         + "," + Inv(GetBurnDataPoint(4, i))
                         + "," + Inv(GetBurnDataPoint(5, i))
                         + "," + Inv(GetBurnDataPoint(6, i))
@@ -1856,9 +1856,9 @@ namespace PelteTix.Core
                     if (bGraphTestData)
                     {
                         oLine = oLine
-                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(10, i), (int)UnitConversions.PRESSUREPSI.psi, unitsPressure))
-                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(16, i), (int)UnitConversions.FORCELBF.lb, unitsForce))
-                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(17, i), (int)UnitConversions.FORCELBF.lb, unitsForce))
+                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(10, i), Constants.UNITS_PSI, unitsPressure))
+                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(16, i), Constants.UNITS_LBF, unitsForce))
+                            + "," + Inv(UnitConversions.ValueUnitCheck(GetBurnDataPoint(17, i), Constants.UNITS_LBF, unitsForce))
                             + "," + Inv(GetBurnDataPoint(12, i))
                             + "," + Inv(GetBurnDataPoint(13, i))
                             + "," + Inv(GetBurnDataPoint(14, i));

@@ -70,7 +70,7 @@ public partial class CharacterizeWindow : Window
         Func<double, double, double, Task<string?>>? saveNewPropellantAsync,
         Func<double, double, double, Task<bool>>? updatePropellantAsync,
         Action? restoreMotor,
-        BurnTimeConvention burnTimeConvention = BurnTimeConvention.VacuumIspFractionOfPeak,
+        BurnTimeConvention burnTimeConvention = BurnTimeConvention.Custom,
         double burnTimeCustomFraction = 0.05,
         Action? savePropellantDatabase = null,
         string? motorFileName = null) : this()

@@ -85,7 +85,7 @@ public partial class GrainShapeEditorWindow : Window
 		var design = new GrainShapeDesign { OuterDiameter = outer };
 		design.Features.Add(new ShapeFeature
 		{
-			Kind = ShapeFeatureKind.Hole,
+			Kind = ShapeFeatureKind.Holes,
 			Count = 1,
 			Width = outer / 3.0,
 			InnerRadius = 0
@@ -147,7 +147,7 @@ public partial class GrainShapeEditorWindow : Window
 	private string Describe(ShapeFeature f)
 	{
 		string count = f.Count == 1 ? "hole " : "holes ";
-		if (f.Kind == ShapeFeatureKind.Hole)
+		if (f.Kind == ShapeFeatureKind.Holes)
 		{
 			string at = f.InnerRadius > 0 ? " on a " + _fmtLinear(f.InnerRadius) + " radius" : " centred";
 			return f.Count + " " + count + _fmtLinear(f.Width) + " across" + at;
@@ -177,7 +177,7 @@ public partial class GrainShapeEditorWindow : Window
 		_loading = true;
 		try
 		{
-			bool isSlot = f.Kind == ShapeFeatureKind.Slot;
+			bool isSlot = f.Kind == ShapeFeatureKind.Slots;
 			WidthLabel.Text = (isSlot ? "Width (" : "Diameter (") + _unitLabel + "):";
 			InnerLabel.Text = (isSlot ? "Slot start (" : "Centre radius (") + _unitLabel + "):";
 			OuterLabel.Text = "Slot end (" + _unitLabel + "):";
@@ -227,7 +227,7 @@ public partial class GrainShapeEditorWindow : Window
 		if (_loading)
 			return;
 		ShapeFeature f = Selected;
-		if (f == null || f.Kind != ShapeFeatureKind.Slot)
+		if (f == null || f.Kind != ShapeFeatureKind.Slots)
 			return;
 		f.TiltDegrees = TiltSlider.Value;
 		TiltValueText.Text = Deg(f.TiltDegrees) + "°";
@@ -249,7 +249,7 @@ public partial class GrainShapeEditorWindow : Window
 		f.Count = ParseInt(CountBox.Text, f.Count);
 		f.Width = _parseLinear(WidthBox.Text, f.Width);
 		f.InnerRadius = _parseLinear(InnerBox.Text, f.InnerRadius);
-		if (f.Kind == ShapeFeatureKind.Slot)
+		if (f.Kind == ShapeFeatureKind.Slots)
 		{
 			f.OuterRadius = _parseLinear(OuterBox.Text, f.OuterRadius);
 			f.RoundEnds = RoundEndsCheck.IsChecked == true;
@@ -266,7 +266,7 @@ public partial class GrainShapeEditorWindow : Window
 	{
 		_design.Features.Add(new ShapeFeature
 		{
-			Kind = ShapeFeatureKind.Hole,
+			Kind = ShapeFeatureKind.Holes,
 			Count = 1,
 			Width = _design.OuterDiameter / 5.0,
 			InnerRadius = 0
@@ -282,7 +282,7 @@ public partial class GrainShapeEditorWindow : Window
 		double outer = _design.OuterDiameter / 2.0;
 		_design.Features.Add(new ShapeFeature
 		{
-			Kind = ShapeFeatureKind.Slot,
+			Kind = ShapeFeatureKind.Slots,
 			Count = 4,
 			Width = outer / 8.0,
 			InnerRadius = outer / 4.0,
@@ -420,7 +420,7 @@ public partial class GrainShapeEditorWindow : Window
 
 		int voidCount = 0;
 		foreach (ShapeContour c in shape.Contours)
-			if (c.Role == ContourRole.Subtracted)
+			if (c.Role == ContourRole.Void)
 				voidCount++;
 		PreviewCaption.Text = string.Format(CultureInfo.InvariantCulture,
 			"{0} contours ({1} void{2}) · fits {3} {4} · drawn at the same scale the simulation rasterizes",
@@ -593,7 +593,7 @@ public partial class GrainShapeEditorWindow : Window
 				double ex;
 				double ey;
 				bool inside;
-				if (f.Kind == ShapeFeatureKind.Hole)
+				if (f.Kind == ShapeFeatureKind.Holes)
 				{
 					double cx = f.InnerRadius * Math.Cos(copyRotationRadians);
 					double cy = f.InnerRadius * Math.Sin(copyRotationRadians);
@@ -726,7 +726,7 @@ public partial class GrainShapeEditorWindow : Window
 
 		double radius = Math.Sqrt(dx * dx + dy * dy);
 		double outer = _design.OuterDiameter / 2.0;
-		if (f.Kind == ShapeFeatureKind.Hole)
+		if (f.Kind == ShapeFeatureKind.Holes)
 		{
 			// Clamped so the hole stays inside the outer wall.
 			double maxRadial = Math.Max(0, outer - f.Width / 2.0);

@@ -81,15 +81,15 @@ public static class AppSession
         // === UI hooks ===
         Motor.AskPropellantCompareChoice = compareText =>
         {
-            if (IsHeadless()) return Motor.PropellantCompareChoice.UseImported;
+            if (IsHeadless()) return Motor.PropellantCompareChoice.UseFile;
             var r = ShowDialogBlocking(() => new PropellantCompareWindow(compareText).ShowDialog<PropellantCompareResult>(GetMainWindow()));
             // Any result other than the two choices, including the enum's default value, maps to
-            // None.
+            // UseDatabase.
             return r switch
             {
-                PropellantCompareResult.UseFile => Motor.PropellantCompareChoice.UseImported,
+                PropellantCompareResult.UseFile => Motor.PropellantCompareChoice.UseFile,
                 PropellantCompareResult.SaveAsNew => Motor.PropellantCompareChoice.SaveAsNew,
-                _ => Motor.PropellantCompareChoice.None,
+                _ => Motor.PropellantCompareChoice.UseDatabase,
             };
         };
         Motor.AskNewPropellantName = suggestedConflictingName =>

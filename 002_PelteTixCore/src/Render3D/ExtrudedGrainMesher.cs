@@ -49,7 +49,7 @@ public static class ExtrudedGrainMesher
                 continue;
             var loop = new List<ShapePoint>(c.Points.Length);
             loop.AddRange(c.Points);
-            if (c.Role == ContourRole.Outer)
+            if (c.Role == ContourRole.Propellant)
                 outers.Add(loop);
             else
                 holes.Add(loop);
@@ -348,7 +348,7 @@ public static class ExtrudedGrainMesher
             // The absolute value makes the area independent of winding, so loops in either
             // direction count the same.
             double a = Math.Abs(GrainCrossSection.SignedArea(c.Points));
-            if (c.Role == ContourRole.Outer)
+            if (c.Role == ContourRole.Propellant)
                 area += a;
             else
                 holes.Add(c.Points);

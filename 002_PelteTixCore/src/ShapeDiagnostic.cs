@@ -1,0 +1,16 @@
+namespace PelteTix.Core;
+
+/// <summary>One problem found in a grain's cross-section, worded for the user.</summary>
+public sealed class ShapeDiagnostic
+{
+    public ShapeDiagnostic()
+    {
+    }
+
+    public ShapeDiagnostic(string message)
+    {
+        Message = message ?? "";
+    }
+
+    public string Message { get; set; } = "";
+}
