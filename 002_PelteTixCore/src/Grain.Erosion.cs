@@ -319,8 +319,17 @@ public sealed partial class Grain
             });
         }
 
-        // Slivers: what is still unburnt when the flame first reaches the wall burns out with a falling thrust.
-        if (!double.IsInfinity(wallDepth))
+        // Slivers: what is still unburnt when the flame first reaches the wall burns out with a
+        // falling thrust. A port already open to the wall (a D or slot) runs along it from the start.
+        bool portAtWall = false;
+        for (int i = 0; i < count && !portAtWall; i++)
+        {
+            if (cls[i] != ClassVoid) continue;
+            int x = i % n, y = i / n;
+            portAtWall = (x > 0 && cls[i - 1] == ClassInert) || (x < n - 1 && cls[i + 1] == ClassInert)
+                || (y > 0 && cls[i - n] == ClassInert) || (y < n - 1 && cls[i + n] == ClassInert);
+        }
+        if (!portAtWall && !double.IsInfinity(wallDepth))
         {
             int left = 0;
             for (int i = 0; i < count; i++)
@@ -358,7 +367,8 @@ public sealed partial class Grain
     /// <summary>
     /// Rasterizes this grain's cross-section (its aft face when the section varies) onto a
     /// <paramref name="width"/> by <paramref name="height"/> grid centred on the axis, the diameter
-    /// across the shorter side, row 0 at the top.
+    /// across the shorter side, row 0 at the top. With <paramref name="outsideBurns"/> what lies
+    /// outside the wall is void rather than inert.
     /// </summary>
     private SectionRaster RasterSection(int width, int height, bool outsideBurns, bool withDistances, CancellationToken ct)
     {
@@ -366,7 +376,9 @@ public sealed partial class Grain
         if (error != null) throw new InvalidOperationException(error);
         if (width < 1 || height < 1) throw new ArgumentOutOfRangeException(nameof(width));
         List<ShapeContour> contours = SectionContours(out double radius, out byte insideClass);
-        double pixel = 2.0 * radius / Math.Min(width, height);
+        // A burning wall needs void beyond it, so such a grain is drawn two pixels in from the edges.
+        int margin = outsideBurns ? 2 : 0;
+        double pixel = 2.0 * radius / Math.Max(1, Math.Min(width, height) - 2 * margin);
         byte[] cls = Classify(contours, radius, insideClass, outsideBurns ? ClassVoid : ClassInert, width, height, pixel);
         ct.ThrowIfCancellationRequested();
         var raster = new SectionRaster { Class = cls, Pixel = pixel };

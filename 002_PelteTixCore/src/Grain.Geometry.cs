@@ -176,12 +176,12 @@ public sealed partial class Grain
     }
 
     /// <summary>False while the grain still needs its erosion pre-pass before the simulation's
-    /// surface areas are final.</summary>
+    /// surface areas are final, and for a grain whose geometry is in error.</summary>
     public bool SurfaceAreaReady
     {
         get
         {
-            if (!BuildModel()) return true;
+            if (!BuildModel()) return false;
             if (moSection != null) return moSection.Tables != null || moSection.Kind != SectionKind.Raster;
             return mbVolumeEroded;
         }
@@ -197,9 +197,11 @@ public sealed partial class Grain
         double d = Math.Max(0, depth);
         if (moSection != null)
         {
-            bool head = slice == 0 && HeadBurns;
-            bool aft = slice == sliceCount - 1 && AftBurns;
-            double length = mdblLength / sliceCount - (head ? d : 0) - (aft ? d : 0);
+            // The burning ends have moved in by the depth: the grain now spans [head, aft], and
+            // each end face lies in whichever slice holds it.
+            double start = mdblLength * slice / sliceCount, end = mdblLength * (slice + 1) / sliceCount;
+            double head = HeadBurns ? d : 0, aft = mdblLength - (AftBurns ? d : 0);
+            double length = Math.Min(end, aft) - Math.Max(start, head);
             double disc = Math.PI * moSection.R * moSection.R;
             if (d >= moSection.Web || length <= 0)
             {
@@ -209,7 +211,8 @@ public sealed partial class Grain
             double face = moSection.Face(d);
             double perimeter = moSection.Perimeter(d);
             double port = disc - face;
-            return new SliceSection(port <= 0, port, perimeter, perimeter * length, ((head ? 1 : 0) + (aft ? 1 : 0)) * face);
+            int faces = (HeadBurns && head >= start && head < end ? 1 : 0) + (AftBurns && aft > start && aft <= end ? 1 : 0);
+            return new SliceSection(port <= 0, port, perimeter, perimeter * length, faces * face);
         }
 
         // The station tables need the simulation-fidelity erosion.

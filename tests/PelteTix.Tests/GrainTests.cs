@@ -10,6 +10,14 @@ using Xunit;
 
 namespace PelteTix.Tests;
 
+/// <summary>These tests set process-wide statics (Grain.ResolvePropellant, Grain.UseEroderForSA,
+/// Motor.IsActivated, the licence gate), so they run on their own, never beside another class.</summary>
+[CollectionDefinition("Grain", DisableParallelization = true)]
+public class GrainCollection
+{
+}
+
+[Collection("Grain")]
 public class GrainTests : IDisposable
 {
     private readonly List<Propellant> _propellants = new();
