@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using PelteTix.Core.Render3D;
 using PelteTix.Core.Voxel;
 
@@ -197,13 +196,20 @@ public sealed partial class Grain
         double d = Math.Max(0, depth);
         if (moSection != null)
         {
-            // The burning ends have moved in by the depth: the grain now spans [head, aft], and
-            // each end face lies in whichever slice holds it.
-            double start = mdblLength * slice / sliceCount, end = mdblLength * (slice + 1) / sliceCount;
-            double head = HeadBurns ? d : 0, aft = mdblLength - (AftBurns ? d : 0);
-            double length = Math.Min(end, aft) - Math.Max(start, head);
+            // The burning ends move in by each slice's depth. The head face sits in the first slice
+            // it has not burnt through and the aft face in the last (the other slices' depths come
+            // from Slices; without them every slice is taken at this depth).
+            double[] depths = Slices != null && Slices.Depths.Length == sliceCount ? Slices.Depths : null;
+            double DepthOf(int k) => k == slice || depths == null ? d : Math.Max(0, depths[k]);
+            double pitch = mdblLength / sliceCount;
+            int headSlice = 0, aftSlice = sliceCount - 1;
+            if (HeadBurns) while (headSlice < sliceCount && DepthOf(headSlice) >= (headSlice + 1) * pitch) headSlice++;
+            if (AftBurns) while (aftSlice >= 0 && mdblLength - DepthOf(aftSlice) <= aftSlice * pitch) aftSlice--;
+            bool head = HeadBurns && slice == headSlice, aft = AftBurns && slice == aftSlice;
+            double length = Math.Min((slice + 1) * pitch, aft ? mdblLength - d : double.MaxValue)
+                - Math.Max(slice * pitch, head ? d : 0);
             double disc = Math.PI * moSection.R * moSection.R;
-            if (d >= moSection.Web || length <= 0)
+            if (slice < headSlice || slice > aftSlice || d >= moSection.Web || length <= 0)
             {
                 // Burnt out: the slice is open case.
                 return new SliceSection(false, disc, 2.0 * Math.PI * moSection.R, 0, 0);
@@ -211,15 +217,15 @@ public sealed partial class Grain
             double face = moSection.Face(d);
             double perimeter = moSection.Perimeter(d);
             double port = disc - face;
-            int faces = (HeadBurns && head >= start && head < end ? 1 : 0) + (AftBurns && aft > start && aft <= end ? 1 : 0);
-            return new SliceSection(port <= 0, port, perimeter, perimeter * length, faces * face);
+            return new SliceSection(port <= 0, port, perimeter, perimeter * length, ((head ? 1 : 0) + (aft ? 1 : 0)) * face);
         }
 
         // The station tables need the simulation-fidelity erosion.
         EnsureVolumeEroded(null, default);
-        int stations = miGrainType == Constants.GRAIN_TAPERED_FINOCYL ? VoxelStationTables.StationCount : Core.MeridionalRaster.StationCount;
+        int stations = miGrainType == Constants.GRAIN_TAPERED_FINOCYL ? VoxelStationTables.StationCount : MeridionalRaster.StationCount;
         double from = (double)slice * stations / sliceCount, to = (double)(slice + 1) * stations / sliceCount;
-        double radial = 0, axial = 0;
+        double radial = 0, axial = 0, portArea = double.PositiveInfinity, portPerimeter = 0;
+        bool blocked = false;
         for (int station = (int)Math.Floor(from); station < stations && station < to; station++)
         {
             // Each station counts by the share of it that lies inside the slice.
@@ -227,10 +233,13 @@ public sealed partial class Grain
             if (share <= 0) continue;
             radial += share * StationRadialArea(station, d);
             axial += share * StationAxialArea(station, d);
+            // The narrowest open port carries the slice's flow; a closed station blocks it.
+            double port = StationPortArea(station, d);
+            if (port <= 0) blocked = true;
+            else if (port < portArea) { portArea = port; portPerimeter = StationPortPerimeter(station, d); }
         }
-        int mid = Math.Min(stations - 1, (int)((from + to) / 2));
-        double portArea = StationPortArea(mid, d);
-        return new SliceSection(portArea <= 0, portArea, StationPortPerimeter(mid, d), radial, axial);
+        if (double.IsInfinity(portArea)) portArea = 0;
+        return new SliceSection(blocked, portArea, portPerimeter, radial, axial);
     }
 
     private double StationRadialArea(int station, double d) => moVoxel != null ? moVoxel.StationRadialArea(station, d) : moMeridional.StationRadialArea(station, d);

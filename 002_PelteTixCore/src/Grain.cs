@@ -80,12 +80,12 @@ public sealed partial class Grain
         get { return mdblLength; }
         set
         {
+            mdblLength = value;
             if (miGrainType == Constants.GRAIN_REVOLVED && moRevolvedProfile != null
                 && value > 0 && moRevolvedProfile.Length > 0 && !Same(value, moRevolvedProfile.Length))
             {
-                moRevolvedProfile = ScaledProfile(moRevolvedProfile, value / moRevolvedProfile.Length, 1.0);
+                RevolvedProfile = ScaledProfile(moRevolvedProfile, value / moRevolvedProfile.Length, 1.0);
             }
-            mdblLength = value;
             Invalidate();
         }
     }
@@ -96,12 +96,12 @@ public sealed partial class Grain
         get { return mdblDiameter; }
         set
         {
+            mdblDiameter = value;
             if (miGrainType == Constants.GRAIN_REVOLVED && moRevolvedProfile != null
                 && value > 0 && moRevolvedProfile.Radius > 0 && !Same(value, 2.0 * moRevolvedProfile.Radius))
             {
-                moRevolvedProfile = ScaledProfile(moRevolvedProfile, 1.0, value / (2.0 * moRevolvedProfile.Radius));
+                RevolvedProfile = ScaledProfile(moRevolvedProfile, 1.0, value / (2.0 * moRevolvedProfile.Radius));
             }
-            mdblDiameter = value;
             Invalidate();
         }
     }
@@ -117,16 +117,16 @@ public sealed partial class Grain
         set { miEndsInhibited = value; Invalidate(); }
     }
 
-    /// <summary>Types 10 and 12 with a bore that does not run the whole length (0 is a full-length bore).</summary>
+    /// <summary>
+    /// A type 10 grain without a bore the whole length (no mouth diameter or core length is no
+    /// bore at all), or a type 12 whose bore is shorter than the grain (0 is a full-length bore).
+    /// </summary>
     private bool HasBlindBore
     {
         get
         {
             if (miGrainType == Constants.GRAIN_CORED_END_BURNER)
-            {
-                bool cored = mdblCoreDiameter > 0 || mdblCoreTipDiameter > 0;
-                return !cored || (mdblCoreLength > 0 && mdblCoreLength < mdblLength);
-            }
+                return !(mdblCoreDiameter > 0 && mdblCoreLength >= mdblLength);
             return miGrainType == Constants.GRAIN_TAPERED_FINOCYL && mdblCoreLength > 0 && mdblCoreLength < mdblLength;
         }
     }
@@ -146,12 +146,12 @@ public sealed partial class Grain
         get { return mdblOffset; }
         set
         {
+            mdblOffset = value;
             if (miGrainType == Constants.GRAIN_REVOLVED && moRevolvedProfile != null
                 && value >= 0 && !Same(value, moRevolvedProfile.MinRadius))
             {
-                moRevolvedProfile = moRevolvedProfile.WithMinRadius(value);
+                RevolvedProfile = moRevolvedProfile.WithMinRadius(value);
             }
-            mdblOffset = value;
             Invalidate();
         }
     }
@@ -237,8 +237,8 @@ public sealed partial class Grain
         set { moShapeDesign = value; }
     }
 
-    /// <summary>The revolved grain's half-section. Setting it takes the grain's length, diameter
-    /// and axis offset from the profile.</summary>
+    /// <summary>The revolved grain's half-section. Setting it (or resizing it through Length,
+    /// Diameter or Offset) takes the grain's length, diameter and axis offset from the profile.</summary>
     public MeridionalOutline RevolvedProfile
     {
         get { return moRevolvedProfile; }
@@ -430,7 +430,6 @@ public sealed partial class Grain
                 case Constants.GRAIN_CORED_END_BURNER:
                     if (mdblCoreDiameter < 0 || mdblCoreTipDiameter < 0 || mdblCoreLength < 0) return "The core dimensions cannot be negative.";
                     if (mdblCoreDiameter >= mdblDiameter || mdblCoreTipDiameter >= mdblDiameter) return "The core diameter must be smaller than the grain diameter.";
-                    if (mdblCoreLength > mdblLength) return "The core is longer than the grain.";
                     return null;
                 case Constants.GRAIN_TAPERED_FINOCYL:
                     if (Math.Max(mdblCoreDiameter, mdblCoreDiameterAft) >= mdblDiameter) return "The core diameter must be smaller than the grain diameter.";

@@ -101,6 +101,24 @@ public class GrainTests : IDisposable
     }
 
     [Fact]
+    public void Bates_SlicesAtOneDepthAddUpToTheGrainsSurface()
+    {
+        // 0.45 in is past the first and last slices (0.4 in each), so the end faces have moved on a slice.
+        var g = Bates(4.0, 3.25, 1.25, 0);
+        g.InitializeSlices(10, 0.45);
+        double total = 0;
+        for (int i = 0; i < 10; i++)
+        {
+            Grain.SliceSection s = g.EvaluateSlice(0.45, i, 10);
+            total += s.RadialArea + s.AxialArea;
+        }
+        g.BurnDepth = 0.45;
+        Assert.Equal(g.SurfaceArea, total, 9);
+        Assert.False(g.EvaluateSlice(0.45, 0, 10).Blocked);
+        Assert.Equal(0, g.EvaluateSlice(0.45, 0, 10).RadialArea);
+    }
+
+    [Fact]
     public void Star_AreaAndPortMatchTheContourItIsBuiltFrom()
     {
         var g = new Grain
