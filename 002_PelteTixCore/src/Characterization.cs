@@ -434,7 +434,7 @@ namespace PelteTix.Core
                         // search ends, the grains therefore hold whichever candidate ran last,
                         // unless the best fit is reapplied or the overrides are cleared below.
                         ApplyCandidate(motor, a, n, cstar, density);
-                        if (!motor.DoBurn(forTests: true, onRuntimeChanged: null, ct: ct))
+                        if (!motor.DoBurn(bTestData: true, oProgress: null, ct: ct))
                         {
                             // The engine gave up on this candidate. Unless that is a license
                             // refusal, the candidate is skipped and the search jumps ahead in a:

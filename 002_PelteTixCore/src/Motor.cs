@@ -3020,6 +3020,696 @@ namespace PelteTix.Core
         }
 
         /// <summary>
+        /// The time-stepped burn behind DoBurn. Every Step the grains regress by r = a·P^n of their own propellant
+        /// (per axial slice with the erosive model when UseSlicedBurn), the chamber pressure is the equilibrium
+        /// pressure of the burning surface over the throat, and thrust is Cf·Pc·At. After burn-out the free volume
+        /// blows down through the throat. Fills the burn-data table (rows as Constants.DATA_*, one column per
+        /// Step from index 1), the per-grain mass flux, the Kn statistics, MEOP, burn time and impulse, and with
+        /// bTestData the rows of the selected test data. False, with the reason reported through ReportIssue, when
+        /// the motor cannot be simulated or burns past MaxBurnTimeSeconds; cancellation throws.
+        /// </summary>
+        private bool DoPelteTix(bool bTestData, IProgress<int> oProgress, CancellationToken ct)
+        {
+            // Cleared first, so an edit made while this run is under way asks DoBurn for another run.
+            DataDirty = false;
+            mbBurnDone = false;
+            ClearBurnResults();
+            if (!CheckSimulationInputs())
+            {
+                return false;
+            }
+
+            try
+            {
+                foreach (Grain oGrain in mcolGrains)
+                {
+                    oGrain.BurnDepth = 0;
+                }
+
+                // Grains whose surface comes from the eroder are not ready until the pre-pass has run.
+                if (mcolGrains.Exists(g => !g.SurfaceAreaReady))
+                {
+                    oProgress?.Report(5);
+                    RunErosionPrecompute(oProgress, ct);
+                    for (int iGrain = 1; iGrain <= mcolGrains.Count; iGrain++)
+                    {
+                        Grain oGrain = mcolGrains[iGrain - 1];
+                        if (!oGrain.SurfaceAreaReady)
+                        {
+                            ReportIssue(("Grain " + iGrain + ": its burning surface could not be computed, so the motor cannot be simulated. " + oGrain.GeometryError).TrimEnd(), Motor.IssueSeverity.Critical);
+                            return false;
+                        }
+                    }
+                }
+
+                if (UseSlicedBurn)
+                {
+                    for (int iGrain = 1; iGrain <= mcolGrains.Count; iGrain++)
+                    {
+                        Grain oGrain = mcolGrains[iGrain - 1];
+                        if (!oGrain.PropellantObj.SupportsErosiveModel(ErosiveModel))
+                        {
+                            ReportIssue("The propellant '" + oGrain.PropellantObj.Name + "' of grain " + iGrain + " lacks the properties the " + ErosiveRateModelExtensions.DisplayName(ErosiveModel) + " erosive model needs. Add them on the Propellant tab, choose another model, or turn the erosive (sliced) burn off.", Motor.IssueSeverity.Critical);
+                            return false;
+                        }
+
+                        // Every run starts from unburnt slices.
+                        oGrain.InitializeSlices(BurnSlicesPerGrain);
+                    }
+                }
+
+                oProgress?.Report(90);
+                mbBurnDone = RunBurnSteps(bTestData, oProgress, ct);
+                oProgress?.Report(100);
+                return mbBurnDone;
+            }
+            finally
+            {
+                // The grains and the throat go back to their unburnt state, so what is read after a run (Kn, web,
+                // port/throat, expansion ratio) describes the motor as designed.
+                foreach (Grain oGrain in mcolGrains)
+                {
+                    oGrain.BurnDepth = 0;
+                }
+
+                mdblNozzleErosion = 0;
+                NozzleDia = mdblNozzleDia;
+                if (mdblGamma > 1)
+                {
+                    SetVacCoef(NozzleExpansionRatio);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Empties the burn-data table and every result of the previous run.
+        /// </summary>
+        private void ClearBurnResults()
+        {
+            mvaData = new double[1, 1];
+            mvaMassFlux = new double[1, 1];
+            mlLastDataIndex = 0;
+            msglBurnTime = 0;
+            msglMEOP = 0;
+            msglThrustMax = 0;
+            msglImpulse = 0;
+            msglImpulse_Test = 0;
+            mdblKNMax = 0;
+            mdblKNMin = double.MaxValue;
+            mdblKNSum = 0;
+            mlKNSamples = 0;
+            mdblPeakErosiveAugmentation = 0;
+            msglMassFluxPeak = 0;
+            miMassFluxPeakGrain = 0;
+            mdblNozzleErosion = 0;
+            mdblCf = 0;
+            KnEff = 0;
+        }
+
+        /// <summary>
+        /// Reports (as critical) what keeps this motor from being simulated: no grains, no throat, no time step, a grain
+        /// with a geometry error, or a propellant without C*, density or a specific heat ratio above 1.
+        /// </summary>
+        private bool CheckSimulationInputs()
+        {
+            if (mcolGrains.Count == 0)
+            {
+                ReportIssue("This motor has no grains, so there is nothing to simulate. Add a grain first.", Motor.IssueSeverity.Critical);
+                return false;
+            }
+
+            if (!(mdblNozzleDia > 0))
+            {
+                ReportIssue("Nozzle throat diameter is required. Set it on the Nozzle tab before simulating.", Motor.IssueSeverity.Critical);
+                return false;
+            }
+
+            if (!(Step > 0))
+            {
+                ReportIssue("The simulation time step must be greater than zero. Set it in the simulation settings.", Motor.IssueSeverity.Critical);
+                return false;
+            }
+
+            bool bOk = true;
+            for (int iGrain = 1; iGrain <= mcolGrains.Count; iGrain++)
+            {
+                Grain oGrain = mcolGrains[iGrain - 1];
+                string sGeometryError = oGrain.GeometryError;
+                Propellant oPropellant = oGrain.PropellantObj;
+                string sProblem = null;
+                if (!string.IsNullOrEmpty(sGeometryError))
+                {
+                    sProblem = "Grain " + iGrain + ": " + sGeometryError;
+                }
+                else if (oPropellant == null)
+                {
+                    sProblem = "Grain " + iGrain + " has no propellant. Choose one for it on the Grains tab.";
+                }
+                else if (!(oGrain.CStar > 0))
+                {
+                    sProblem = "The propellant '" + oPropellant.Name + "' of grain " + iGrain + " has no C*, so it cannot be used in a simulation. Set its C* on the Propellant tab.";
+                }
+                else if (!(oGrain.Density > 0))
+                {
+                    sProblem = "The propellant '" + oPropellant.Name + "' of grain " + iGrain + " has no density, so it cannot be used in a simulation. Set its density on the Propellant tab.";
+                }
+                else if (!(oPropellant.SpecificHeatRatio > 1))
+                {
+                    sProblem = "The propellant '" + oPropellant.Name + "' of grain " + iGrain + " needs a specific heat ratio above 1 for the nozzle and tail-off calculations. Set it on the Propellant tab.";
+                }
+
+                if (sProblem != null)
+                {
+                    ReportIssue(sProblem, Motor.IssueSeverity.Critical);
+                    bOk = false;
+                }
+            }
+
+            return bOk;
+        }
+
+        /// <summary>
+        /// The steps of one run: the burn while any propellant surface is left, the blow-down of the chamber after
+        /// burn-out, and, when the test data runs on past that, rows holding only the test data.
+        /// </summary>
+        private bool RunBurnSteps(bool bTestData, IProgress<int> oProgress, CancellationToken ct)
+        {
+            int iGrains = mcolGrains.Count;
+            mvaData = new double[Constants.DATA_FIELD_COUNT, 1024];
+            mvaMassFlux = new double[iGrains + 1, 1024];
+            // Per row, for ApplyAmbientAltitudeRamp: the thrust before clamping at zero, and the exit area.
+            var colUnclampedThrust = new List<double> { 0 };
+            var colExitArea = new List<double> { 0 };
+            TestTrace oTest = bTestData ? TestTrace.From(colTestDataCollection.Find(dt => dt.TableName == msTestDataName)) : null;
+            double[] dblGrainFlux = new double[iGrains];
+            double[] dblGrainRate = new double[iGrains];
+            double[] dblNoFlux = new double[iGrains];
+            double[] dblSavedDepth = new double[iGrains];
+
+            double dblMaxWeb = 0;
+            foreach (Grain oGrain in mcolGrains)
+            {
+                dblMaxWeb = Math.Max(dblMaxWeb, oGrain.InitialWebThickness);
+            }
+
+            double dblVacGamma = 0;
+            double dblVacExpansion = -1;
+            double dblPressure = 0;
+            double dblTestDepth = 0;
+            double dblCfAtMeop = 0;
+            int iLastPercent = 90;
+            long lIndex = 0;
+
+            void UpdateVacCoef()
+            {
+                // The vacuum coefficient depends only on gamma and the expansion ratio (which changes with throat
+                // erosion), so it is solved again only when one of them changed.
+                mdblGamma = SpecHeatRatio;
+                double dblExpansion = NozzleExpansionRatio;
+                if (mdblGamma != dblVacGamma || dblExpansion != dblVacExpansion)
+                {
+                    SetVacCoef(dblExpansion);
+                    dblVacGamma = mdblGamma;
+                    dblVacExpansion = dblExpansion;
+                }
+            }
+
+            // ThrustMethod 2 uses the given Cf; otherwise Cf comes from the nozzle at this chamber pressure.
+            double ThrustCoefAt(double dblPc)
+            {
+                return miThrustMethod == 2 ? mdblThrustCoefGiven : DeliveredCfAtPressure(NozzleExpansionRatio, dblPc);
+            }
+
+            void EnsureCapacity(long lRow)
+            {
+                if (lRow < mvaData.GetLength(1))
+                {
+                    return;
+                }
+
+                int iUpperBound = mvaData.GetLength(1) * 2 - 1;
+                mvaData = GrowDim2(mvaData, iUpperBound);
+                mvaMassFlux = GrowDim2(mvaMassFlux, iUpperBound);
+            }
+
+            // Propellant surface times density, and the last grain's port, with every grain at one depth; the
+            // grains' own depths are put back afterwards.
+            double DensityAreaAtDepth(double dblDepth, out double dblAftPort)
+            {
+                double dblDensityArea = 0;
+                for (int iGrain = 0; iGrain < iGrains; iGrain++)
+                {
+                    Grain oGrain = mcolGrains[iGrain];
+                    dblSavedDepth[iGrain] = oGrain.BurnDepth;
+                    oGrain.BurnDepth = dblDepth;
+                    dblDensityArea = dblDensityArea + oGrain.Density * oGrain.SurfaceArea;
+                }
+
+                dblAftPort = mcolGrains[iGrains - 1].PortCrossSectionArea;
+                for (int iGrain = 0; iGrain < iGrains; iGrain++)
+                {
+                    mcolGrains[iGrain].BurnDepth = dblSavedDepth[iGrain];
+                }
+
+                return dblDensityArea;
+            }
+
+            // The test-data rows at one time. The test burn's own regression depth follows from the measured
+            // pressure: mass flow Pc·At·g/c* over density times the surface at that depth gives its burn rate.
+            void FillTestRow(long lRow, double dblTime)
+            {
+                oTest.Sample(dblTime, out double dblTestPressure, out double dblTestThrust);
+                double dblFromPressure = TestThrustFromPressure(dblTestPressure);
+                double dblThrust = oTest.HasThrust ? dblTestThrust : dblFromPressure;
+                double dblFlow = CStar > 0 ? dblTestPressure * mdblNozzleThroatArea * Constants.G_C / CStar : 0;
+                double dblDensityArea = DensityAreaAtDepth(dblTestDepth, out double dblAftPort);
+                double dblRate = dblDensityArea > 0 ? dblFlow / dblDensityArea : 0;
+                mvaData[Constants.DATA_PRESSURE_TEST, lRow] = dblTestPressure;
+                mvaData[Constants.DATA_THRUST_TEST, lRow] = dblThrust;
+                mvaData[Constants.DATA_CF_TEST, lRow] = dblTestPressure > 0 && mdblNozzleThroatArea > 0 ? dblThrust / (dblTestPressure * mdblNozzleThroatArea) : 0;
+                mvaData[Constants.DATA_MFLUX_TEST, lRow] = dblAftPort > 0 ? dblFlow / dblAftPort : 0;
+                mvaData[Constants.DATA_MFLOW_TEST, lRow] = dblFlow;
+                mvaData[Constants.DATA_BURNRATE_TEST, lRow] = dblRate;
+                mvaData[Constants.DATA_THRUST_TEST_RAW, lRow] = dblTestThrust;
+                mvaData[Constants.DATA_THRUST_TEST_FROM_PC, lRow] = dblFromPressure;
+                dblTestDepth = dblTestDepth + dblRate * Step;
+            }
+
+            void Record(double dblKn, double dblKnEffective, double dblPc, double dblUnclampedThrust, double dblCf, double dblMassFlow, double dblArea, double[] dblFlux)
+            {
+                EnsureCapacity(lIndex);
+                double dblTime = lIndex * Step;
+                double dblThrust = Math.Max(0, dblUnclampedThrust);
+                double dblDepth = 0;
+                foreach (Grain oGrain in mcolGrains)
+                {
+                    dblDepth = Math.Max(dblDepth, oGrain.BurnDepth);
+                }
+
+                double dblPeakFlux = 0;
+                for (int iGrain = 0; iGrain < iGrains; iGrain++)
+                {
+                    mvaMassFlux[iGrain + 1, lIndex] = dblFlux[iGrain];
+                    dblPeakFlux = Math.Max(dblPeakFlux, dblFlux[iGrain]);
+                    if (dblFlux[iGrain] > msglMassFluxPeak)
+                    {
+                        msglMassFluxPeak = (float)dblFlux[iGrain];
+                        miMassFluxPeakGrain = iGrain + 1;
+                    }
+                }
+
+                mvaData[Constants.DATA_TIME, lIndex] = dblTime;
+                mvaData[Constants.DATA_KN, lIndex] = dblKn;
+                mvaData[Constants.DATA_PRESSURE, lIndex] = dblPc;
+                mvaData[Constants.DATA_THRUST, lIndex] = dblThrust;
+                mvaData[Constants.DATA_MFLUX, lIndex] = dblPeakFlux;
+                mvaData[Constants.DATA_MFLOW, lIndex] = dblMassFlow;
+                mvaData[Constants.DATA_CF, lIndex] = dblCf;
+                mvaData[Constants.DATA_BURNDEPTH, lIndex] = dblDepth;
+                mvaData[Constants.DATA_SURFACEAREA, lIndex] = dblArea;
+                mvaData[Constants.DATA_NOZZLEEROSION, lIndex] = mdblNozzleErosion;
+                mvaData[Constants.DATA_KN_EFF, lIndex] = dblKnEffective;
+                colUnclampedThrust.Add(dblUnclampedThrust);
+                colExitArea.Add(Math.Max(mdblNozzleExitArea, mdblNozzleThroatArea));
+
+                if (dblKn > 0)
+                {
+                    mdblKNMax = Math.Max(mdblKNMax, dblKn);
+                    mdblKNMin = Math.Min(mdblKNMin, dblKn);
+                    mdblKNSum = mdblKNSum + dblKn;
+                    mlKNSamples++;
+                }
+
+                if (dblPc > msglMEOP)
+                {
+                    msglMEOP = (float)dblPc;
+                    dblCfAtMeop = dblCf;
+                }
+
+                if (dblThrust > msglThrustMax)
+                {
+                    msglThrustMax = (float)dblThrust;
+                }
+
+                // Rectangle rule at the fixed Step, as ApplyAmbientAltitudeRamp sums it.
+                msglImpulse = msglImpulse + dblThrust * Step;
+                if (oTest != null)
+                {
+                    FillTestRow(lIndex, dblTime);
+                }
+            }
+
+            // Burn: one row per Step while any propellant surface is left.
+            bool bCutOff = false;
+            while (true)
+            {
+                ct.ThrowIfCancellationRequested();
+                double dblNewPressure = 0;
+                double dblArea;
+                double dblMassFlow = 0;
+                if (UseSlicedBurn)
+                {
+                    dblNewPressure = GetSlicedChamberPressure(dblPressure);
+                    dblArea = EvaluateSlices(dblNewPressure, dblGrainFlux, out dblMassFlow);
+                }
+                else
+                {
+                    dblArea = PropellantSurfaceArea;
+                    if (dblArea > 0)
+                    {
+                        // a and n may depend on the pressure band, so the first step solves twice.
+                        dblNewPressure = GetChamberPressure(dblPressure > 0 ? dblPressure : GetChamberPressure(0));
+                        double dblFlow = 0;
+                        for (int iGrain = 0; iGrain < iGrains; iGrain++)
+                        {
+                            // Gas flows from the head-end grain towards the nozzle, so a grain's port carries the
+                            // mass of every grain ahead of it and of itself.
+                            Grain oGrain = mcolGrains[iGrain];
+                            double dblGrainArea = oGrain.SurfaceArea;
+                            dblGrainRate[iGrain] = dblGrainArea > 0 ? oGrain.GetBallisticA(dblNewPressure) * Math.Pow(dblNewPressure, oGrain.GetBallisticN(dblNewPressure)) : 0;
+                            dblFlow = dblFlow + oGrain.Density * dblGrainArea * dblGrainRate[iGrain];
+                            double dblPort = oGrain.PortCrossSectionArea;
+                            dblGrainFlux[iGrain] = dblPort > 0 ? dblFlow / dblPort : 0;
+                        }
+
+                        dblMassFlow = dblFlow;
+                    }
+                }
+
+                if (!(dblArea > 0))
+                {
+                    if (lIndex == 0)
+                    {
+                        ReportIssue("The grains have no burning surface, so there is nothing to simulate. Check the grain dimensions.", Motor.IssueSeverity.Critical);
+                        return false;
+                    }
+
+                    break;
+                }
+
+                if (double.IsNaN(dblNewPressure) || double.IsInfinity(dblNewPressure))
+                {
+                    ReportIssue("The chamber pressure could not be solved at " + Math.Round(lIndex * Step, 3).ToString(CultureInfo.InvariantCulture) + " s. Check the propellant's burn rate coefficient a and exponent n (n must be below 1).", Motor.IssueSeverity.Critical);
+                    return false;
+                }
+
+                if ((lIndex + 1) * Step > MaxBurnTimeSeconds)
+                {
+                    ReportIssue("The burn ran past the maximum burn time of " + MaxBurnTimeSeconds + " s with propellant still left, so the simulation was stopped. Check the burn rate (a and n) and the nozzle throat, or raise the maximum burn time.", Motor.IssueSeverity.Critical);
+                    return false;
+                }
+
+                dblPressure = dblNewPressure;
+                double dblThroat = GetEffectiveThroatArea();
+                double dblKn = dblArea / dblThroat;
+                UpdateVacCoef();
+                double dblCf = ThrustCoefAt(dblPressure);
+                double dblUnclampedThrust = dblCf * dblPressure * mdblNozzleThroatArea;
+                if (ThrustEndFraction > 0 && Math.Max(0, dblUnclampedThrust) < ThrustEndFraction * msglThrustMax)
+                {
+                    bCutOff = true;
+                    break;
+                }
+
+                lIndex++;
+                Record(dblKn, UseSlicedBurn ? KnEff : dblKn, dblPressure, dblUnclampedThrust, dblCf, dblMassFlow, dblArea, dblGrainFlux);
+
+                // Regression over this step.
+                double dblDeepest = 0;
+                for (int iGrain = 0; iGrain < iGrains; iGrain++)
+                {
+                    Grain oGrain = mcolGrains[iGrain];
+                    if (UseSlicedBurn)
+                    {
+                        double[] dblDepths = oGrain.Slices.Depths;
+                        double[] dblRates = oGrain.Slices.Rates;
+                        double dblWeb = oGrain.InitialWebThickness;
+                        double dblSum = 0;
+                        for (int iSlice = 0; iSlice < dblDepths.Length; iSlice++)
+                        {
+                            // A slice burnt through stays at the web.
+                            dblDepths[iSlice] = Math.Min(dblDepths[iSlice] + dblRates[iSlice] * Step, Math.Max(dblWeb, dblDepths[iSlice]));
+                            dblSum = dblSum + dblDepths[iSlice];
+                        }
+
+                        // The grain's own depth is its mean slice depth; its port and surface follow that.
+                        oGrain.BurnDepth = dblSum / dblDepths.Length;
+                    }
+                    else
+                    {
+                        oGrain.BurnDepth = oGrain.BurnDepth + dblGrainRate[iGrain] * Step;
+                    }
+
+                    dblDeepest = Math.Max(dblDeepest, oGrain.BurnDepth);
+                }
+
+                // Throat diameter change: a fixed erosion rate, plus erosion in proportion to Pc (in/s/psi) and slag
+                // deposit in inverse proportion to it (in·psi/s); those two are rates of the throat wall, so the
+                // diameter changes by twice them. The throat never closes past zero.
+                double dblDiameterRate = mdblNozzleErosionRate + 2.0 * (mdblNozzleErosionCoeff * dblPressure - (dblPressure > 0 ? mdblNozzleSlagCoeff / dblPressure : 0));
+                if (dblDiameterRate != 0)
+                {
+                    mdblNozzleErosion = Math.Max(mdblNozzleErosion + dblDiameterRate * Step, -mdblNozzleDia);
+                }
+
+                if (oProgress != null && dblMaxWeb > 0)
+                {
+                    int iPercent = 90 + (int)(9 * Math.Min(1.0, dblDeepest / dblMaxWeb));
+                    if (iPercent != iLastPercent)
+                    {
+                        iLastPercent = iPercent;
+                        oProgress.Report(iPercent);
+                    }
+                }
+            }
+
+            // Tail-off: with no propellant left the chamber gas blows down through the throat. For gas at the flame
+            // temperature, dP/dt = -P·At·c*·Γ²/V (c* in in/s), so the pressure decays with τ = V / (At·12·c*·Γ²).
+            if (!bCutOff)
+            {
+                double dblVolume = CoreVolume;
+                double dblThroat = GetEffectiveThroatArea();
+                double dblBigGammaSquared = mdblGamma * Math.Pow(2.0 / (mdblGamma + 1.0), (mdblGamma + 1.0) / (mdblGamma - 1.0));
+                double dblTau = dblVolume / (dblThroat * InchesPerFoot * CStar * dblBigGammaSquared);
+                if (dblTau > 0 && !double.IsInfinity(dblTau))
+                {
+                    double dblDecay = Math.Exp(-Step / dblTau);
+                    while ((lIndex + 1) * Step <= MaxBurnTimeSeconds)
+                    {
+                        ct.ThrowIfCancellationRequested();
+                        double dblNewPressure = dblPressure * dblDecay;
+                        // Ends once the nozzle no longer runs choked, or thrust is gone or below the cut-off.
+                        if (dblNewPressure <= AmbientPressure)
+                        {
+                            break;
+                        }
+
+                        double dblCf = ThrustCoefAt(dblNewPressure);
+                        double dblUnclampedThrust = dblCf * dblNewPressure * mdblNozzleThroatArea;
+                        if (dblUnclampedThrust <= 0 || (ThrustEndFraction > 0 && dblUnclampedThrust < ThrustEndFraction * msglThrustMax))
+                        {
+                            break;
+                        }
+
+                        dblPressure = dblNewPressure;
+                        lIndex++;
+                        Record(0, 0, dblPressure, dblUnclampedThrust, dblCf, dblPressure * dblThroat * Constants.G_C / CStar, 0, dblNoFlux);
+                    }
+                }
+            }
+
+            msglBurnTime = (float)(lIndex * Step);
+            mdblCf = dblCfAtMeop;
+
+            // Test data that runs on past the simulated burn gets rows of its own.
+            if (oTest != null)
+            {
+                while ((lIndex + 1) * Step <= oTest.EndTime && (lIndex + 1) * Step <= MaxBurnTimeSeconds)
+                {
+                    lIndex++;
+                    EnsureCapacity(lIndex);
+                    mvaData[Constants.DATA_TIME, lIndex] = lIndex * Step;
+                    FillTestRow(lIndex, lIndex * Step);
+                    colUnclampedThrust.Add(0);
+                    colExitArea.Add(0);
+                }
+            }
+
+            // The table ends three rows past the last sample, rows holding only their time, so readers looking
+            // for the end of thrust find a zero.
+            mlLastDataIndex = lIndex;
+            mvaData = GrowDim2(mvaData, (int)lIndex + 3);
+            mvaMassFlux = GrowDim2(mvaMassFlux, (int)lIndex + 3);
+            for (long lRow = lIndex + 1; lRow <= lIndex + 3; lRow++)
+            {
+                mvaData[Constants.DATA_TIME, lRow] = lRow * Step;
+            }
+
+            ApplyAmbientAltitudeRamp(colUnclampedThrust.ToArray(), colExitArea.ToArray());
+
+            if (oTest != null)
+            {
+                msglImpulse_Test = 0;
+                for (long lRow = 1; lRow <= mlLastDataIndex; lRow++)
+                {
+                    msglImpulse_Test = msglImpulse_Test + mvaData[Constants.DATA_THRUST_TEST, lRow] * Step;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Sliced burn at one step: the burning surface of every slice at its own depth, with the rates
+        /// GetSlicedChamberPressure left in the slices. Returns the total burning surface; fills each grain's peak
+        /// port mass flux and the mass flow, and raises the peak erosive augmentation.
+        /// </summary>
+        private double EvaluateSlices(double dblPressure, double[] dblGrainFlux, out double dblMassFlow)
+        {
+            double dblArea = 0;
+            double dblFlow = 0;
+            dblMassFlow = 0;
+            for (int iGrain = 0; iGrain < mcolGrains.Count; iGrain++)
+            {
+                Grain oGrain = mcolGrains[iGrain];
+                int iSlices = oGrain.Slices.Depths.Length;
+                double dblBaseRate = oGrain.GetBallisticA(dblPressure) * Math.Pow(dblPressure, oGrain.GetBallisticN(dblPressure));
+                double dblDensity = oGrain.Density;
+                double dblGrainFluxPeak = 0;
+                for (int iSlice = 0; iSlice < iSlices; iSlice++)
+                {
+                    Grain.SliceSection oSection = oGrain.EvaluateSlice(oGrain.Slices.Depths[iSlice], iSlice, iSlices);
+                    if (oSection.Blocked)
+                    {
+                        // as in GetSlicedChamberPressure, a blocked slice restarts the flow downstream of it
+                        dblFlow = 0;
+                    }
+
+                    double dblRate = oGrain.Slices.Rates[iSlice];
+                    double dblSliceFlow = (oSection.RadialArea * dblRate + oSection.AxialArea * dblBaseRate) * dblDensity;
+                    dblArea = dblArea + oSection.RadialArea + oSection.AxialArea;
+                    dblFlow = dblFlow + dblSliceFlow;
+                    dblMassFlow = dblMassFlow + dblSliceFlow;
+                    if (oSection.PortArea > 0)
+                    {
+                        dblGrainFluxPeak = Math.Max(dblGrainFluxPeak, dblFlow / oSection.PortArea);
+                    }
+
+                    if (oSection.RadialArea > 0 && dblBaseRate > 0)
+                    {
+                        mdblPeakErosiveAugmentation = Math.Max(mdblPeakErosiveAugmentation, dblRate / dblBaseRate - 1.0);
+                    }
+                }
+
+                dblGrainFlux[iGrain] = dblGrainFluxPeak;
+            }
+
+            return dblArea;
+        }
+
+        /// <summary>
+        /// A test-data table read for the burn: time-sorted rows with a readable time and pressure, sampled by
+        /// linear interpolation (zero outside the recorded span).
+        /// </summary>
+        private sealed class TestTrace
+        {
+            private readonly double[] mdblTime;
+            private readonly double[] mdblPressure;
+            private readonly double[] mdblThrust;
+
+            private TestTrace(List<(double Time, double Pressure, double Thrust)> colRows)
+            {
+                mdblTime = colRows.Select(r => r.Time).ToArray();
+                mdblPressure = colRows.Select(r => r.Pressure).ToArray();
+                mdblThrust = colRows.Select(r => r.Thrust).ToArray();
+                HasThrust = mdblThrust.Any(f => f > 0);
+            }
+
+            /// <summary>
+            /// True when the table holds measured thrust; otherwise thrust is derived from its pressure.
+            /// </summary>
+            public bool HasThrust { get; }
+
+            public double EndTime { get { return mdblTime[mdblTime.Length - 1]; } }
+
+            /// <summary>
+            /// Null when there is no table or it has fewer than two readable rows.
+            /// </summary>
+            public static TestTrace From(DataTable dtData)
+            {
+                if (dtData == null || !dtData.Columns.Contains("Time") || !dtData.Columns.Contains("Pressure"))
+                {
+                    return null;
+                }
+
+                bool bThrust = dtData.Columns.Contains("Thrust");
+                var colRows = new List<(double Time, double Pressure, double Thrust)>();
+                foreach (DataRow oRow in dtData.Rows)
+                {
+                    if (TryReadCell(oRow["Time"], out double dblTime) && TryReadCell(oRow["Pressure"], out double dblPressure))
+                    {
+                        double dblThrust = 0;
+                        if (bThrust)
+                        {
+                            TryReadCell(oRow["Thrust"], out dblThrust);
+                        }
+
+                        colRows.Add((dblTime, dblPressure, dblThrust));
+                    }
+                }
+
+                if (colRows.Count < 2)
+                {
+                    return null;
+                }
+
+                colRows.Sort((x, y) => x.Time.CompareTo(y.Time));
+                return new TestTrace(colRows);
+            }
+
+            public void Sample(double dblTime, out double dblPressure, out double dblThrust)
+            {
+                dblPressure = 0;
+                dblThrust = 0;
+                if (dblTime < mdblTime[0] || dblTime > mdblTime[mdblTime.Length - 1])
+                {
+                    return;
+                }
+
+                int iUpper = Array.BinarySearch(mdblTime, dblTime);
+                if (iUpper >= 0)
+                {
+                    dblPressure = mdblPressure[iUpper];
+                    dblThrust = mdblThrust[iUpper];
+                    return;
+                }
+
+                iUpper = ~iUpper;
+                int iLower = iUpper - 1;
+                double dblFraction = (dblTime - mdblTime[iLower]) / (mdblTime[iUpper] - mdblTime[iLower]);
+                dblPressure = mdblPressure[iLower] + (mdblPressure[iUpper] - mdblPressure[iLower]) * dblFraction;
+                dblThrust = mdblThrust[iLower] + (mdblThrust[iUpper] - mdblThrust[iLower]) * dblFraction;
+            }
+
+            private static bool TryReadCell(object oCell, out double dblValue)
+            {
+                dblValue = 0;
+                if (oCell == null || oCell == DBNull.Value)
+                {
+                    return false;
+                }
+
+                if (oCell is double dbl)
+                {
+                    dblValue = dbl;
+                    return true;
+                }
+
+                return double.TryParse(Convert.ToString(oCell, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out dblValue);
+            }
+        }
+
+        /// <summary>
         /// Runs each grain's erosion pre-pass. Grains with the same erosion signature are solved once and the others
         /// adopt that result; independent grains run in parallel where ErosionConcurrency allows.
         /// </summary>
