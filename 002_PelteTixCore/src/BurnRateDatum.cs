@@ -443,7 +443,7 @@ namespace PelteTix.Core
         /// </summary>
         private static string Fmt(double d) => d.ToString("0.###", CultureInfo.InvariantCulture);
 
-        private static bool TryReadCell(object cell, out double value)
+        internal static bool TryReadCell(object cell, out double value)
         {
             value = 0;
             if (cell == null || cell == DBNull.Value) return false;

@@ -67,7 +67,7 @@ namespace PelteTix.Core
             var trace = new List<(double Time, double Pressure)>();
             foreach (DataRow row in testData.Rows)
             {
-                if (TryReadCell(row["Time"], out double time) && TryReadCell(row["Pressure"], out double pressure))
+                if (BurnRateDatum.TryReadCell(row["Time"], out double time) && BurnRateDatum.TryReadCell(row["Pressure"], out double pressure))
                 {
                     trace.Add((time, Math.Max(0, pressure)));
                 }
@@ -306,17 +306,6 @@ namespace PelteTix.Core
             result.Succeeded = false;
             result.FailureMessage = message;
             return result;
-        }
-
-        private static bool TryReadCell(object cell, out double value)
-        {
-            value = 0;
-            if (cell == null || cell == DBNull.Value) return false;
-            if (cell is double d) { value = d; return true; }
-            if (cell is float f) { value = f; return true; }
-            if (cell is int i) { value = i; return true; }
-            return double.TryParse(Convert.ToString(cell, CultureInfo.InvariantCulture),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -3646,12 +3646,12 @@ namespace PelteTix.Core
                 var colRows = new List<(double Time, double Pressure, double Thrust)>();
                 foreach (DataRow oRow in dtData.Rows)
                 {
-                    if (TryReadCell(oRow["Time"], out double dblTime) && TryReadCell(oRow["Pressure"], out double dblPressure))
+                    if (BurnRateDatum.TryReadCell(oRow["Time"], out double dblTime) && BurnRateDatum.TryReadCell(oRow["Pressure"], out double dblPressure))
                     {
                         double dblThrust = 0;
                         if (bThrust)
                         {
-                            TryReadCell(oRow["Thrust"], out dblThrust);
+                            BurnRateDatum.TryReadCell(oRow["Thrust"], out dblThrust);
                         }
 
                         colRows.Add((dblTime, dblPressure, dblThrust));
@@ -3689,23 +3689,6 @@ namespace PelteTix.Core
                 double dblFraction = (dblTime - mdblTime[iLower]) / (mdblTime[iUpper] - mdblTime[iLower]);
                 dblPressure = mdblPressure[iLower] + (mdblPressure[iUpper] - mdblPressure[iLower]) * dblFraction;
                 dblThrust = mdblThrust[iLower] + (mdblThrust[iUpper] - mdblThrust[iLower]) * dblFraction;
-            }
-
-            private static bool TryReadCell(object oCell, out double dblValue)
-            {
-                dblValue = 0;
-                if (oCell == null || oCell == DBNull.Value)
-                {
-                    return false;
-                }
-
-                if (oCell is double dbl)
-                {
-                    dblValue = dbl;
-                    return true;
-                }
-
-                return double.TryParse(Convert.ToString(oCell, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out dblValue);
             }
         }
 
