@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using PelteTix.Core;
 using static PelteTix.Core.Characterization;
 using System.Runtime.CompilerServices;
