@@ -101,7 +101,7 @@ namespace PelteTix.UI
                 var aboutWindow = new AboutWindow();
                 aboutWindow.Show(this);
                 await Task.Delay(300);
-                using (var bitmap = new RenderTargetBitmap(new PixelSize((int)aboutWindow.Width, (int)aboutWindow.Height)))
+                using (var bitmap = new RenderTargetBitmap(new PixelSize((int)aboutWindow.ClientSize.Width, (int)aboutWindow.ClientSize.Height)))
                 {
                     bitmap.Render(aboutWindow);
                     using (var stream = File.Create(aboutShotPath))

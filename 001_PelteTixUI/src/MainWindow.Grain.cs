@@ -496,7 +496,7 @@ public partial class MainWindow
     private static void SaveWindowPng(Window window, string path)
     {
         using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(
-            new PixelSize((int)window.Width, (int)window.Height));
+            new PixelSize((int)window.ClientSize.Width, (int)window.ClientSize.Height));
         bitmap.Render(window);
         using var stream = File.Create(path);
         bitmap.Save(stream);

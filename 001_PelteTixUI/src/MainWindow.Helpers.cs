@@ -390,7 +390,7 @@ public partial class MainWindow
         if (!Enum.TryParse((sender as MenuItem)?.Tag as string, out BurnTimeConvention convention))
             return;
 
-        if (convention == BurnTimeConvention.CustomPercentPeak)
+        if (convention == BurnTimeConvention.Custom)
         {
             string? text = await new TextPromptWindow("Custom burn time threshold",
                 "End the burn when chamber pressure falls to this percentage of its peak (and start it when it first rises past the same):",
@@ -417,7 +417,7 @@ public partial class MainWindow
         SyncBurnTimeConventionMenu();
         StatusText.Text = "Measured burn time convention: " + DescribeBurnTimeConvention();
         ActivityLog.Log("Settings", $"Burn time convention set to {convention}"
-            + (convention == BurnTimeConvention.CustomPercentPeak
+            + (convention == BurnTimeConvention.Custom
                 ? $" ({_appSettings.BurnTimeCustomFraction:P2} of peak)"
                 : ""));
     }
@@ -431,10 +431,10 @@ public partial class MainWindow
         {
             BurnTimeConvention convention = CurrentBurnTimeConvention();
             BisectedTailOffMenuItem.IsChecked = convention == BurnTimeConvention.BisectedTailOff;
-            TenPercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.TenPercentPeak;
-            FivePercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.FivePercentPeak;
-            CustomPercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.CustomPercentPeak;
-            CustomPercentPeakMenuItem.Header = convention == BurnTimeConvention.CustomPercentPeak
+            TenPercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.TenPercentOfPeak;
+            FivePercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.FivePercentOfPeak;
+            CustomPercentPeakMenuItem.IsChecked = convention == BurnTimeConvention.Custom;
+            CustomPercentPeakMenuItem.Header = convention == BurnTimeConvention.Custom
                 ? $"Custom percent of peak ({_appSettings.BurnTimeCustomFraction * 100d:0.##}%)..."
                 : "Custom percent of peak...";
         }
@@ -446,9 +446,9 @@ public partial class MainWindow
 
     private string DescribeBurnTimeConvention() => CurrentBurnTimeConvention() switch
     {
-        BurnTimeConvention.TenPercentPeak => "10% of peak pressure",
-        BurnTimeConvention.FivePercentPeak => "5% of peak pressure",
-        BurnTimeConvention.CustomPercentPeak => $"{_appSettings.BurnTimeCustomFraction * 100d:0.##}% of peak pressure",
+        BurnTimeConvention.TenPercentOfPeak => "10% of peak pressure",
+        BurnTimeConvention.FivePercentOfPeak => "5% of peak pressure",
+        BurnTimeConvention.Custom => $"{_appSettings.BurnTimeCustomFraction * 100d:0.##}% of peak pressure",
         _ => "bisected tail-off",
     };
 

@@ -17,7 +17,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
-using PelteTixCore = PelteTix.Core.PelteTix;
 
 // Named controls are assigned by the generated InitializeComponent.
 #pragma warning disable CS8618 // non-nullable fields assigned in generated InitializeComponent
