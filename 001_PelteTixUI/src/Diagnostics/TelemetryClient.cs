@@ -12,7 +12,7 @@ namespace PelteTix.UI.Diagnostics;
 /// </summary>
 public static class TelemetryClient
 {
-    private const string BaseUrl = "https://licensing.product.example";
+    internal static string BaseUrl => Environment.GetEnvironmentVariable("PELTETIX_SERVER_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://licensing.product.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace PelteTix.UI.UpdateCheck;
 	/// </summary>
 public static class VersionCheckClient
 {
-    private const string VersionUrl = "https://updates.example/bs4/version.json";
+    private static string VersionUrl => Environment.GetEnvironmentVariable("PELTETIX_UPDATE_URL") is { Length: > 0 } url ? url : "https://updates.example/bs4/version.json";
     public const string DownloadPageUrl = "https://updates.example/download.asp";
 
     /// <summary>
