@@ -6,8 +6,9 @@ using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using PelteTix.Core;
-using PelteTix.Core.Characterization;
+using static PelteTix.Core.Characterization;
 using System.Runtime.CompilerServices;
 using Avalonia.Styling;
 
