@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using System.Runtime.CompilerServices;
 
 [assembly: AvaloniaTestApplication(typeof(PelteTix.Tests.HeadlessUi))]
 
@@ -9,6 +10,11 @@ namespace PelteTix.Tests;
 /// UI tests run their bodies on its dispatcher through <see cref="Run"/>.</summary>
 public static class HeadlessUi
 {
+    /// <summary>The per-user files (settings, propellant library, licence, logs) go to a folder of this run's own.</summary>
+    [ModuleInitializer]
+    internal static void KeepUserFilesApart() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("peltetix-tests-").FullName);
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
