@@ -439,7 +439,9 @@ public sealed partial class Grain
         var rings = new List<ShapeContour>();
         for (int s = 0; s < spanCount; s++)
         {
-            rings.Add(new ShapeContour(ContourRole.Propellant, ShapeGeometry.Circle(0.0, 0.0, spans[2 * s + 1])));
+            // A ring out at the wall is drawn past it, so the disc, not the polygon, sets its edge.
+            double outer = spans[2 * s + 1] >= radius ? radius + 1.0 : spans[2 * s + 1];
+            rings.Add(new ShapeContour(ContourRole.Propellant, ShapeGeometry.Circle(0.0, 0.0, outer)));
             if (spans[2 * s] > 0) rings.Add(new ShapeContour(ContourRole.Void, ShapeGeometry.Circle(0.0, 0.0, spans[2 * s])));
         }
         return rings;
