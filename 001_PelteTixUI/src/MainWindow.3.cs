@@ -605,7 +605,7 @@ public partial class MainWindow : Window
             row.Diameter = FmtGrainLinear(g.Diameter);
             // Cells a type does not use are set to empty text rather than zero.
             row.Inhibited = type == 13 ? "" : g.EndsInhibited.ToString(CultureInfo.InvariantCulture);
-            row.Core = CoreUsed(type) ? FmtGrainLinear(SafeCoreDiameter(g)) : "";
+            row.Core = CoreUsed(type) ? FmtGrainLinear(CoreCellValue(g)) : "";
             // For type 4 the Offset cell shows the star minor width, not the offset.
             row.Offset = OffsetUsed(type) ? (type == 4 ? FmtGrainLinear(g.StarMinorWidth) : FmtGrainLinear(SafeOffset(g))) : "";
             // The Fin Length cell shows the axial fin length for type 12 and the fin length for
@@ -705,6 +705,8 @@ public partial class MainWindow : Window
     private static string SafeGrainTypeText(Core.Grain g) { try { return g.GrainTypeText; } catch (InvalidOperationException) { return ""; } }
     private static double SafeCoreDiameter(Core.Grain g) { try { return g.CoreDiameter; } catch (InvalidOperationException) { return 0d; } }
     private static double SafeOffset(Core.Grain g) { try { return g.Offset; } catch (InvalidOperationException) { return 0d; } }
+    /// <summary>What the Core cell and box hold: a D grain's edge offset, a star's major point width, else the core diameter.</summary>
+    private static double CoreCellValue(Core.Grain g) => g.GrainType switch { 2 => SafeOffset(g), 4 => g.StarMajorWidth, _ => SafeCoreDiameter(g) };
 
     // Which grid cells a grain type uses.
     private static bool OffsetUsed(int type) { return type == 3 || type == 5 || type == 6 || type == 4 || type == 7 || type == 12 || type == 13; }

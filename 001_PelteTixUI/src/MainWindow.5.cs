@@ -525,7 +525,7 @@ namespace PelteTix.UI
             GrainDiameterBox.Text = FmtGrainLinear(g.Diameter);
             EndsInhibitedBox.SelectedItem = g.EndsInhibited.ToString(CultureInfo.InvariantCulture);
 
-            CoreBox.Text = FmtGrainLinear(g.CoreDiameter);
+            CoreBox.Text = FmtGrainLinear(CoreCellValue(g));
             switch (gt)
             {
                 case GrainType.Moonburner: case GrainType.RodAndTube: case GrainType.RodAndTubeCenter:

@@ -141,7 +141,7 @@ public partial class MainWindow
     {
         // Parse relative to the CURRENT values, so a blank cell keeps the
         // grain's value instead of writing 0 straight back into it.
-        double curCore = SafeCoreDiameter(g);
+        double curCore = CoreCellValue(g);
         double curOffset = SafeOffset(g);
         double curDiameter = g.Diameter;
         // An unrecognised type name keeps the grain's current type.
