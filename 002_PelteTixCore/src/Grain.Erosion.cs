@@ -456,6 +456,7 @@ public sealed partial class Grain
     /// Classes every pixel: outside the radius <paramref name="outsideClass"/>, inside it
     /// <paramref name="insideClass"/> overpainted by the contours from the largest to the smallest,
     /// so the innermost contour around a point decides it (a rod inside a void inside the grain).
+    /// Section y grows down the rows, as pixel y does in the shape editor's design frame.
     /// </summary>
     private static byte[] Classify(List<ShapeContour> contours, double radius, byte insideClass, byte outsideClass,
         int width, int height, double pixel)
@@ -464,7 +465,7 @@ public sealed partial class Grain
         var reach = new double[height];        // half-width of the grain on each row, -1 off it
         for (int j = 0; j < height; j++)
         {
-            double y = (height / 2.0 - j - 0.5) * pixel;
+            double y = (j + 0.5 - height / 2.0) * pixel;
             reach[j] = y * y <= radius * radius ? Math.Sqrt(radius * radius - y * y) : -1;
             for (int i = 0; i < width; i++)
             {
@@ -484,7 +485,7 @@ public sealed partial class Grain
             for (int j = 0; j < height; j++)
             {
                 if (reach[j] < 0) continue;
-                double y = (height / 2.0 - j - 0.5) * pixel;
+                double y = (j + 0.5 - height / 2.0) * pixel;
                 crossings.Clear();
                 for (int k = 0, m = pts.Length - 1; k < pts.Length; m = k++)
                 {
