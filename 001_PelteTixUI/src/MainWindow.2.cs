@@ -716,6 +716,8 @@ public partial class MainWindow : Window
         bool onScreen = Screens.All.Any(s => s.WorkingArea.Intersects(restoreRect));
         if (onScreen)
         {
+            // The view starts the window centred; a saved position only holds in Manual placement.
+            WindowStartupLocation = WindowStartupLocation.Manual;
             Position = new PixelPoint(ws.Left, ws.Top);
             Width = ws.Width;
             Height = ws.Height;

@@ -4,7 +4,8 @@
 //   POST /api/v1/license-check  -> {"status":"unknown"}   (it knows no install)
 //   POST /api/v1/accept-terms   -> {"status":"recorded"}  (acknowledged, nothing kept)
 //   POST /api/v1/usage          -> {"status":"not_entitled"}
-//   GET  /bs4/version.json      -> {"version":<--version>, "releases":[]}: the running build is current
+//   GET  /bs4/version.json      -> {"version":<--version>, "releases":[one note for it]}, no installer;
+//                                  the default 1.0.0.0 is the running build, so it is current
 // Start: dotnet run --project stubs/LicenseServerStub -- [--port 5080] [--version 1.0.0.0]
 // then run PelteTix with PELTETIX_SERVER_URL=http://127.0.0.1:5080 and
 // PELTETIX_UPDATE_URL=http://127.0.0.1:5080/bs4/version.json. Tests start it in-process.
@@ -92,7 +93,11 @@ public sealed class LicenseServerStub : IDisposable
             "POST /api/v1/license-check" => new { status = "unknown" },
             "POST /api/v1/accept-terms" => new { status = "recorded" },
             "POST /api/v1/usage" => new { status = "not_entitled" },
-            "GET /bs4/version.json" => new { version = _currentVersion, releases = Array.Empty<object>() },
+            "GET /bs4/version.json" => new
+            {
+                version = _currentVersion,
+                releases = new[] { new { version = _currentVersion, changes = new[] { "Served by the local stand-in: there is no installer." } } },
+            },
             _ => null,
         };
 

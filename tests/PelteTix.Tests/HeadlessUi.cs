@@ -18,6 +18,9 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
+    // Through Dispatch's Func<Task<T>> form, which awaits the body: given a Func<Task> Dispatch returns the body's task
+    // unawaited, and a failing test would pass.
     public static Task Run(Func<Task> body) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(body, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly)
+            .Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 }
