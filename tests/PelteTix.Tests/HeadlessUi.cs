@@ -18,6 +18,9 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
+    /// <remarks>The body is wrapped as a Func&lt;Task&lt;T&gt;&gt;: a bare Func&lt;Task&gt; binds to Dispatch&lt;Task&gt;, whose task
+    /// ends at the body's first await and drops the rest.</remarks>
     public static Task Run(Func<Task> body) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(body, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly)
+            .Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 }
