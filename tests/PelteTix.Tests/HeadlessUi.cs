@@ -18,8 +18,8 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
-    // Through Dispatch's Func<Task<T>> form, which awaits the body: given a Func<Task> Dispatch returns the body's task
-    // unawaited, and a failing test would pass.
+    /// <remarks>The body is wrapped as a Func&lt;Task&lt;T&gt;&gt;: a bare Func&lt;Task&gt; binds to Dispatch&lt;Task&gt;, whose task
+    /// ends at the body's first await and drops the rest.</remarks>
     public static Task Run(Func<Task> body) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly)
             .Dispatch(async () => { await body(); return true; }, CancellationToken.None);
