@@ -2342,6 +2342,7 @@ namespace PelteTix.Core
             oRetVal.SetBallisticN(-1, double.Parse(oElement.GetAttribute("BallisticN"), CultureInfo.InvariantCulture));
             oRetVal.SpecificHeatRatio = double.Parse(oElement.GetAttribute("SpecificHeatRatio"), CultureInfo.InvariantCulture);
             oRetVal.MolarMass = (oElement.GetAttribute("MolarMass") == "") ? 0 : double.Parse(oElement.GetAttribute("MolarMass"), CultureInfo.InvariantCulture);
+            oRetVal.SetCombustionTemp(-1, oElement.GetAttribute("CombustionTemp") == "" ? 0 : double.Parse(oElement.GetAttribute("CombustionTemp"), CultureInfo.InvariantCulture));
             oRetVal.ErosiveBetaOverride = ParseNullableDoubleAttribute(oElement, "ErosiveBetaOverride");
             oRetVal.ErosiveViscosityOverride = ParseNullableDoubleAttribute(oElement, "ErosiveViscosityOverride");
             oRetVal.ErosivePrandtlOverride = ParseNullableDoubleAttribute(oElement, "ErosivePrandtlOverride");

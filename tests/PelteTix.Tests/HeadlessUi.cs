@@ -18,6 +18,7 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
+    /// <remarks>Dispatched as a Func&lt;Task&lt;T&gt;&gt;, so the returned task ends with the body and carries its failures.</remarks>
     public static Task Run(Func<Task> body) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(body, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 }
