@@ -415,6 +415,8 @@ namespace PelteTix.UI
 
             var result = await win.ShowDialog<Dialogs.ThermoIngredientsWindow.Result?>(this);
             if (result == null) return;
+            // The dialog's ingredient editor may have added ingredients the recipe now uses.
+            ingredients = win.Table;
 
             // The ingredients and pressure are stored on the propellant before the replace
             // question. That way the "keep existing" and failed-analysis paths below still save
@@ -525,7 +527,7 @@ namespace PelteTix.UI
                 ErosiveRoughnessOverride = source.ErosiveRoughnessOverride
             };
             clone.PVPs = source.PVPs
-                .Select(pvp => new Pvp { PcLow = pvp.PcLow, PcHigh = pvp.PcHigh, A = pvp.A, N = pvp.N, ISPChar = pvp.ISPChar, CombustionTemp = pvp.CombustionTemp })
+                .Select(pvp => new Pvp { PcLow = pvp.PcLow, PcHigh = pvp.PcHigh, A = pvp.A, N = pvp.N, ISPChar = pvp.ISPChar, CombustionTemp = pvp.CombustionTemp, SpecificHeatRatio = pvp.SpecificHeatRatio, MolarMass = pvp.MolarMass })
                 .ToList();
             // The -1 entries are copied through their setters because the initializer above does
             // not cover them.
@@ -559,6 +561,9 @@ namespace PelteTix.UI
             {
                 PropellantManageCombo.SelectedItem = savedName;
             }
+            // An unchanged selection raises no SelectionChanged, so the discarded edits are
+            // replaced with the library's values here.
+            PopulatePropellantFields(AppSession.Propellants.FirstOrDefault(p => p.Name == PropellantManageCombo.SelectedItem as string));
         }
 
         private void ExitPropellantEditMode()

@@ -332,6 +332,9 @@ public partial class ThermoIngredientsWindow : Window
         Close(null);
     }
 
+    /// <summary>The ingredient table as it stands when the dialog closes, with any editor changes.</summary>
+    internal IngredientTable Table => _ingredients;
+
     /// <summary>What the dialog hands back when the user saves.</summary>
     public sealed class Result
     {
