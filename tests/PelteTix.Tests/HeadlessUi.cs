@@ -18,6 +18,8 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
+    /// <remarks>The body goes in as a Func&lt;Task&lt;T&gt;&gt;: as a plain Func&lt;Task&gt; it would bind to
+    /// Dispatch&lt;Task&gt;, which hands back the body's task unawaited, so its failures were never seen.</remarks>
     public static Task Run(Func<Task> body) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(body, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 }
