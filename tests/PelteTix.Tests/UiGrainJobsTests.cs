@@ -37,9 +37,8 @@ public class UiGrainJobsTests
     [InlineData("Tapered Core", "Core=1 Offset=3 FinLength=0.6", "CoreDiameter=1 CoreLength=3 CoreTipDiameter=0.6")]
     [InlineData("Tapered Finocyl", "Core=1 Offset=0.2 FinLength=2 Points=6 CoreAft=1.2 CoreLen=0 FinWFwd=1.2 FinWAft=1.3",
         "CoreDiameter=1 Offset=0.2 FinAxialLength=2 StarPoints=6 CoreDiameterAft=1.2 FinWidthFwd=1.2 FinWidthAft=1.3")]
-    public Task EachTypeTheEditorOffersReachesTheMotorShowsItsFieldsAndIsDrawn(string type, string fields, string expected) => HeadlessUi.Run(async () =>
+    public Task EachTypeTheEditorOffersReachesTheMotorShowsItsFieldsAndIsDrawn(string type, string fields, string expected) => WithWindow([], async w =>
     {
-        MainWindow w = await OpenAsync();
         Find<ComboBox>(w, "GrainTypeCombo").SelectedItem = type;
         var typed = Pairs(fields);
         string[] shapeBoxes = { "Core", "Offset", "FinLength", "Points", "CoreAft", "CoreLen", "FinWFwd", "FinWAft" };
@@ -73,13 +72,11 @@ public class UiGrainJobsTests
         Find<TabControl>(w, "SectionTabs").SelectedItem = Find<TabItem>(w, "View3DTab");
         await Task.Delay(50);
         Assert.True(Count(Decode(Viewport(w).Bitmap), p => p.Red - p.Blue > 30) > 100);
-        w.Close();
     });
 
     [Fact]
-    public Task ClickingThePlusRowAddsAGrain() => HeadlessUi.Run(async () =>
+    public Task ClickingThePlusRowAddsAGrain() => WithWindow([], async w =>
     {
-        MainWindow w = await OpenAsync();
         DataGridCell plus = Find<DataGrid>(w, "GrainGrid").GetVisualDescendants().OfType<DataGridCell>()
             .First(c => c.DataContext is MainWindow.GrainRow { IsPhantom: true });
         Point at = plus.TranslatePoint(new Point(10, 10), w)!.Value;
@@ -87,35 +84,29 @@ public class UiGrainJobsTests
         w.MouseUp(at, MouseButton.Left);
         await Task.Delay(50);
         Assert.Equal(1, AppSession.CurrentMotor.GrainCount);
-        w.Close();
     });
 
     [Fact]
-    public Task InsertPutsACopyOfTheSelectedGrainRightAfterIt() => HeadlessUi.Run(async () =>
+    public Task InsertPutsACopyOfTheSelectedGrainRightAfterIt() => WithWindow([Bates(2), Bates(3)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3));
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
         Click(GridMenu(w, "_Insert Grain"));
         await Task.Delay(50);
         Assert.Equal(new[] { 2.0, 2.0, 3.0 }, Lengths());
-        w.Close();
     });
 
     [Fact]
-    public Task RemoveDeletesTheSelectedGrain() => HeadlessUi.Run(async () =>
+    public Task RemoveDeletesTheSelectedGrain() => WithWindow([Bates(2), Bates(3), Bates(5)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3), Bates(5));
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 1;
         Click(w, "_Remove");
         await Task.Delay(50);
         Assert.Equal(new[] { 2.0, 5.0 }, Lengths());
-        w.Close();
     });
 
     [Fact]
-    public Task MoveUpAndDownReorderTheGrainsAndKeepTheMovedOneSelected() => HeadlessUi.Run(async () =>
+    public Task MoveUpAndDownReorderTheGrainsAndKeepTheMovedOneSelected() => WithWindow([Bates(2), Bates(3), Bates(5)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3), Bates(5));
         DataGrid grid = Find<DataGrid>(w, "GrainGrid");
         grid.SelectedIndex = 2;
         Click(w, "Move _Up");
@@ -127,13 +118,11 @@ public class UiGrainJobsTests
         await Task.Delay(50);
         Assert.Equal(new[] { 5.0, 2.0, 3.0 }, Lengths());
         Assert.Equal(1, grid.SelectedIndex);
-        w.Close();
     });
 
     [Fact]
-    public Task SelectAllThenDeleteRemovesEveryGrainOnceConfirmed() => HeadlessUi.Run(async () =>
+    public Task SelectAllThenDeleteRemovesEveryGrainOnceConfirmed() => WithWindow([Bates(2), Bates(3), Bates(5)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3), Bates(5));
         Click(GridMenu(w, "Select _All Grains"));
         Assert.Equal(3, Find<DataGrid>(w, "GrainGrid").SelectedItems.Count);
         Click(GridMenu(w, "_Delete Selected Grains"));
@@ -142,13 +131,11 @@ public class UiGrainJobsTests
         Click(confirm.FindControl<Button>("YesButton")!);
         await Task.Delay(50);
         Assert.Equal(0, AppSession.CurrentMotor.GrainCount);
-        w.Close();
     });
 
     [Fact]
-    public Task GridKeysInsertDeleteAndEnterOnThePlusRow() => HeadlessUi.Run(async () =>
+    public Task GridKeysInsertDeleteAndEnterOnThePlusRow() => WithWindow([Bates(2), Bates(3)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3));
         DataGrid grid = Find<DataGrid>(w, "GrainGrid");
         w.Activate();
         grid.SelectedIndex = 1;
@@ -164,25 +151,21 @@ public class UiGrainJobsTests
         w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         await Task.Delay(50);
         Assert.Equal(3, AppSession.CurrentMotor.GrainCount);
-        w.Close();
     });
 
     [Fact]
-    public Task ACellEditedInTheGridReachesTheMotor() => HeadlessUi.Run(async () =>
+    public Task ACellEditedInTheGridReachesTheMotor() => WithWindow([new Grain { GrainType = 4, Length = 4, Diameter = 3, StarMajorWidth = 1.2, StarMinorWidth = 0.5, StarPoints = 5 }], async w =>
     {
-        MainWindow w = await OpenAsync(new Grain { GrainType = 4, Length = 4, Diameter = 3, StarMajorWidth = 1.2, StarMinorWidth = 0.5, StarPoints = 5 });
         await EditCellAsync(w, "Length", "5");
         await EditCellAsync(w, "Core", "1.1");
         Grain g = AppSession.CurrentMotor.GetGrain(1);
         Assert.Equal((5.0, 1.1, 0.5), (g.Length, g.StarMajorWidth, g.StarMinorWidth));
         Assert.Equal("1.100", ((MainWindow.GrainRow)Find<DataGrid>(w, "GrainGrid").SelectedItem!).Core);
-        w.Close();
     });
 
     [Fact]
-    public Task ApplyWritesTheEditorOntoEverySelectedGrain() => HeadlessUi.Run(async () =>
+    public Task ApplyWritesTheEditorOntoEverySelectedGrain() => WithWindow([Bates(2), Bates(3), Bates(5)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3), Bates(5));
         Click(GridMenu(w, "Select _All Grains"));
         await Task.Delay(20);
         Find<ComboBox>(w, "GrainTypeCombo").SelectedItem = "Moon";
@@ -192,25 +175,21 @@ public class UiGrainJobsTests
         await Task.Delay(50);
         Assert.All(Enumerable.Range(1, 3).Select(AppSession.CurrentMotor.GetGrain),
             g => Assert.Equal(("Moon", 6.0, 1.0, 0.4), (g.GrainTypeText, g.Length, g.CoreDiameter, g.Offset)));
-        w.Close();
     });
 
     [Fact]
-    public Task ViewMotorIn3DShowsTheGrainsOnThe3DTab() => HeadlessUi.Run(async () =>
+    public Task ViewMotorIn3DShowsTheGrainsOnThe3DTab() => WithWindow([Bates(2), Bates(3)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(2), Bates(3));
         Find<TabControl>(w, "SectionTabs").SelectedItem = Find<TabItem>(w, "AxialTab");
         Click(w.GetLogicalDescendants().OfType<MenuItem>().First(m => m.Header as string == "View Motor in _3-D"));
         await Task.Delay(50);
         Assert.Same(Find<TabItem>(w, "View3DTab"), Find<TabControl>(w, "SectionTabs").SelectedItem);
         Assert.True(Count(Decode(Viewport(w).Bitmap), p => p.Red - p.Blue > 30) > 100);
-        w.Close();
     });
 
     [Fact]
-    public Task TheBurnBackScrubsAndPlaysAndStopsAgain() => HeadlessUi.Run(async () =>
+    public Task TheBurnBackScrubsAndPlaysAndStopsAgain() => WithWindow([Bates(4)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(4));
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
         Image section = Find<Image>(w, "CrossSectionImage");
         int unburntPort = Count(Decode(section.Source), p => p == SKColors.White);
@@ -228,13 +207,11 @@ public class UiGrainJobsTests
         Assert.True(stoppedAt > 40);
         await Task.Delay(150);
         Assert.Equal(stoppedAt, slider.Value);
-        w.Close();
     });
 
     [Fact]
-    public Task TheShapeEditorWritesItsShapeOntoTheSelectedCustomGrain() => HeadlessUi.Run(async () =>
+    public Task TheShapeEditorWritesItsShapeOntoTheSelectedCustomGrain() => WithWindow([new Grain { GrainType = 11, Length = 4, Diameter = 3 }], async w =>
     {
-        MainWindow w = await OpenAsync(new Grain { GrainType = 11, Length = 4, Diameter = 3 });
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
         Click(w, "Edit Shape...");
         GrainShapeEditorWindow editor = await WaitForAsync(() => w.OwnedWindows.OfType<GrainShapeEditorWindow>().FirstOrDefault());
@@ -246,7 +223,6 @@ public class UiGrainJobsTests
         Assert.Equal(2, g.ShapeDesign.Features.Count);
         Assert.Null(g.GeometryError);
         Assert.Contains(Decode(Find<Image>(w, "CrossSectionImage").Source).Pixels, p => p == SKColors.White);
-        w.Close();
     });
 
     [Fact]
@@ -272,7 +248,7 @@ public class UiGrainJobsTests
     });
 
     [Fact]
-    public Task DxfSvgAndImageImportsGiveTheSelectedCustomGrainTheirShape() => HeadlessUi.Run(async () =>
+    public Task DxfSvgAndImageImportsGiveTheSelectedCustomGrainTheirShape() => WithWindow([new Grain { GrainType = 11, Length = 4, Diameter = 3 }], async w =>
     {
         string dir = Directory.CreateTempSubdirectory("grain-imports-").FullName;
         string dxf = Path.Combine(dir, "square.dxf"), svg = Path.Combine(dir, "triangle.svg"), png = Path.Combine(dir, "cross.png");
@@ -290,7 +266,6 @@ public class UiGrainJobsTests
             bmp.Encode(file, SKEncodedImageFormat.Png, 100);
         }
 
-        MainWindow w = await OpenAsync(new Grain { GrainType = 11, Length = 4, Diameter = 3 });
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
         await Invoke(w, "ImportDxfShape", dxf);
         Assert.Equal(2, AppSession.CurrentMotor.GetGrain(1).CustomShape.Contours.Length);
@@ -308,17 +283,15 @@ public class UiGrainJobsTests
         Assert.Equal(2, g.CustomShape.Contours.Length);
         Assert.Null(g.GeometryError);
         Assert.Contains(Decode(Find<Image>(w, "CrossSectionImage").Source).Pixels, p => p == SKColors.White);
-        w.Close();
     });
 
     [Fact]
-    public Task ARevolvedProfileReviewedInItsWindowIsWrittenToTheSelectedRevolvedGrain() => HeadlessUi.Run(async () =>
+    public Task ARevolvedProfileReviewedInItsWindowIsWrittenToTheSelectedRevolvedGrain() => WithWindow([new Grain { GrainType = 13 }], async w =>
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory("grain-profile-").FullName, "profile.dxf");
         File.WriteAllText(path, "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
             "10\n0\n20\n0.5\n10\n4\n20\n0.5\n10\n4\n20\n1.5\n10\n0\n20\n1.5\n" +
             "0\nLINE\n8\nAXIS\n10\n-0.5\n20\n0\n11\n4.5\n21\n0\n0\nENDSEC\n0\nEOF\n");
-        MainWindow w = await OpenAsync(new Grain { GrainType = 13 });
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
 
         var review = new RevolvedProfileImportWindow(DxfImport.LoadProfile(path));
@@ -331,7 +304,6 @@ public class UiGrainJobsTests
         Assert.Equal((4.0, 3.0, 0.5), (g.Length, g.Diameter, g.Offset));
         Assert.Null(g.GeometryError);
         Assert.Contains(Decode(Find<Image>(w, "CrossSectionImage").Source).Pixels, p => p == SKColors.White);
-        w.Close();
     });
 
     [Fact]
@@ -349,9 +321,8 @@ public class UiGrainJobsTests
     }
 
     [Fact]
-    public Task The3DViewRedrawsAtItsNewSizeWhenResized() => HeadlessUi.Run(async () =>
+    public Task The3DViewRedrawsAtItsNewSizeWhenResized() => WithWindow([Bates(4)], async w =>
     {
-        MainWindow w = await OpenAsync(Bates(4));
         Find<TabControl>(w, "SectionTabs").SelectedItem = Find<TabItem>(w, "View3DTab");
         Border frame = Find<Border>(w, "View3DFrame");
         frame.Height = 200;
@@ -360,7 +331,6 @@ public class UiGrainJobsTests
         await Task.Delay(50);
         BitmapViewport viewport = Viewport(w);
         Assert.Equal((int)viewport.Bounds.Height, viewport.Bitmap!.PixelSize.Height);
-        w.Close();
     });
 
     // ---- helpers ----
@@ -370,11 +340,13 @@ public class UiGrainJobsTests
     private static double[] Lengths() =>
         Enumerable.Range(1, AppSession.CurrentMotor.GrainCount).Select(i => AppSession.CurrentMotor.GetGrain(i).Length).ToArray();
 
-    /// <summary>The main window on a new motor holding these grains, with the agreement accepted and
-    /// no auto-simulation.</summary>
-    private static async Task<MainWindow> OpenAsync(params Grain[] grains)
+    /// <summary>Runs the body on the main window opened on a new motor holding these grains, with the
+    /// agreement accepted and auto-simulation off (it would spend the session's trial runs); the
+    /// setting is put back afterwards for the tests that simulate.</summary>
+    private static Task WithWindow(Grain[] grains, Func<MainWindow, Task> body) => HeadlessUi.Run(async () =>
     {
         var settings = AppSettings.Load();
+        bool autoSimulate = settings.AutoSimulate;
         LicenseAcceptanceGate.RecordAcceptance(settings, LicenseTerms.Version, LicenseTerms.Sha256,
             LicenseAcceptanceGate.CurrentAppVersion, DateTime.UtcNow);
         settings.LicenseAgreementReportPending = false;
@@ -384,10 +356,20 @@ public class UiGrainJobsTests
         AppSession.NewMotor();
         foreach (Grain g in grains) AppSession.CurrentMotor.AddGrain(g);
         var window = new MainWindow { Width = 1400, Height = 1000 };
-        window.Show();
-        await Task.Delay(50);
-        return window;
-    }
+        try
+        {
+            window.Show();
+            await Task.Delay(50);
+            await body(window);
+        }
+        finally
+        {
+            window.Close();
+            settings = AppSettings.Load();
+            settings.AutoSimulate = autoSimulate;
+            settings.Save();
+        }
+    });
 
     private static T Find<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
 
