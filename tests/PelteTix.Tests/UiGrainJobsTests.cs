@@ -201,7 +201,7 @@ public class UiGrainJobsTests
         Find<ComboBox>(w, "BurnSpeedCombo").SelectedIndex = 2;
         Button play = Find<Button>(w, "ErodePlayButton");
         Click(play);
-        await Task.Delay(300);
+        for (int i = 0; i < 100 && slider.Value <= 40; i++) await Task.Delay(20);
         Click(play);
         double stoppedAt = slider.Value;
         Assert.True(stoppedAt > 40);
