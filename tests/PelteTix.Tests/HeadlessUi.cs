@@ -18,6 +18,8 @@ public static class HeadlessUi
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PelteTix.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).UseSkia();
 
+    // Through the Func<Task<T>> overload, so the dispatcher keeps running until the whole body has
+    // finished (a Func<Task> alone binds to Func<TResult> and stops at the body's first await).
     public static Task Run(Func<Task> body) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(body, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly).Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 }
