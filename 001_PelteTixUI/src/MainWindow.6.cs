@@ -229,7 +229,7 @@ public partial class MainWindow : Window
                 _window.PlotProgress.Value = value;
                 _window.PlotProgressText.Text = $"{phase}...";
                 _window.PlotProgressDetail.Text = $"{value}%";
-            });
+            }, DispatcherPriority.Normal);   // as the run's own continuation, so no report lands after it
         }
     }
 }
