@@ -89,6 +89,7 @@ public partial class MainWindow
         // The name is re-read after the refresh, so it follows whatever the combo now shows. It
         // becomes "" when no sets remain.
         Motor.TestDataName = TestDataCombo.SelectedItem as string ?? "";
+        if (_hasSimData) PlotResults();   // the deleted set leaves the graph
         StatusText.Text = "Test data deleted";
         ActivityLog.Log("TestData", "Deleted '" + name + "'");
     }

@@ -1,10 +1,18 @@
 using Avalonia;
 using Avalonia.Headless;
 using System.Runtime.CompilerServices;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(PelteTix.Tests.HeadlessUi))]
 
 namespace PelteTix.Tests;
+
+/// <summary>UI tests share one dispatcher and the process-wide state the main window sets (the licence gate,
+/// the settings it applies to Core's statics), so they run on their own, never beside another collection.</summary>
+[CollectionDefinition("LicenseGate", DisableParallelization = true)]
+public class LicenseGateCollection
+{
+}
 
 /// <summary>The program's own App on Avalonia's headless platform, one session for the test assembly;
 /// UI tests run their bodies on its dispatcher through <see cref="Run"/>.</summary>
