@@ -220,6 +220,8 @@ public partial class MainWindow : Window
             // with.
             Dispatcher.UIThread.Post(() =>
             {
+                // A report that lands after the run has ended would overwrite its outcome.
+                if (!_window.SimProgress.IsVisible) return;
                 // Exactly 90 already counts as the motor phase and shows "Simulating".
                 string phase = value < ErosionPhaseUpperBound
                     ? "Calculating grain erosion"
@@ -229,7 +231,7 @@ public partial class MainWindow : Window
                 _window.PlotProgress.Value = value;
                 _window.PlotProgressText.Text = $"{phase}...";
                 _window.PlotProgressDetail.Text = $"{value}%";
-            }, DispatcherPriority.Normal);   // as the run's own continuation, so no report lands after it
+            });
         }
     }
 }

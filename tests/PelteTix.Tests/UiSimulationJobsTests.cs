@@ -192,8 +192,8 @@ public class UiSimulationJobsTests
     [Fact]
     public Task FinishedRunKeepsItsStatusOverLateProgressReports() => WithWindow(async (window, _) =>
     {
-        // The run's last progress reports were posted below the run's own continuation and landed
-        // after it, leaving "Simulating... 100%" over the outcome.
+        // The run's last progress reports could land after the run's own continuation, leaving
+        // "Simulating... 100%" over the outcome.
         for (int i = 0; i < 3; i++)
         {
             await Simulate(window);
