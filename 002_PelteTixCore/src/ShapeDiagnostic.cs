@@ -7,10 +7,5 @@ public sealed class ShapeDiagnostic
     {
     }
 
-    public ShapeDiagnostic(string message)
-    {
-        Message = message ?? "";
-    }
-
     public string Message { get; set; } = "";
 }
