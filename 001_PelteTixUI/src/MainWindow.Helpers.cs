@@ -575,7 +575,7 @@ public partial class MainWindow
         // GetDirectoryName returns null when there is no log path, so the default application-data
         // log folder is used instead.
         string folder = Path.GetDirectoryName(ActivityLog.CurrentLogPath)
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "logs");
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "logs");
         try
         {
             Directory.CreateDirectory(folder);

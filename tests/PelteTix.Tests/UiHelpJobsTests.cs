@@ -47,6 +47,31 @@ public class UiHelpJobsTests
     }
 
     [Fact]
+    public void SettingsLandUnderHomeWhenItHasNoConfigFolderYet()
+    {
+        string? home = Environment.GetEnvironmentVariable("HOME"), xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        string workingFolder = Environment.CurrentDirectory;
+        string freshHome = Directory.CreateTempSubdirectory("peltetix-home-").FullName;
+        string startFolder = Directory.CreateTempSubdirectory("peltetix-cwd-").FullName;
+        try
+        {
+            Environment.SetEnvironmentVariable("HOME", freshHome);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            Environment.CurrentDirectory = startFolder;
+            new AppSettings { AutoSimulate = false }.Save();
+            Assert.False(AppSettings.Load().AutoSimulate);
+            Assert.True(File.Exists(Path.Combine(freshHome, ".config", "PelteTix", "appsettings.json")));
+            Assert.False(Directory.Exists(Path.Combine(startFolder, "PelteTix")));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingFolder;
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg);
+        }
+    }
+
+    [Fact]
     public Task WindowPlacementIsRestoredAndStoredOnClose() => HeadlessUi.Run(async () =>
     {
         PrepareSettings(_ => { });

@@ -32,7 +32,7 @@ public static class ActivityLog
     public static string? CurrentLogPath { get; private set; }
 
     private static string LogFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "logs");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "logs");
 
     /// <summary>Called once at startup; the run's file is named after this moment.</summary>
     public static void Initialize(bool enabled)

@@ -234,7 +234,7 @@ public static class UsageTelemetry
     /// Spool directory for the tiny anonymous-counter files.
     /// </summary>
     public static string SpoolDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "telemetry");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "telemetry");
 
     /// <summary>
     /// Write one spool file for this session and return its path, or null if disabled,

@@ -23,7 +23,7 @@ public sealed class StoredLicenseState
 public static class LicenseStore
 {
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "license.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "license.json");
 
     /// <summary>Never null: a missing or unreadable file reads as an empty state.</summary>
     public static StoredLicenseState Load()

@@ -118,7 +118,7 @@ public sealed class AppSettings
     /// folder.
     /// </summary>
     private static string FilePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "appsettings.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "appsettings.json");
 
     /// <summary>Why the last <see cref="Load"/> fell back to defaults, or null when it read the file.</summary>
     public static string? LastLoadDiagnostic { get; private set; }

@@ -24,7 +24,7 @@ public static class PropellantDatabase
 
     /// <summary>Recomputed on every access, like the settings file's path.</summary>
     public static string DefaultPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "propellants.xml");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "propellants.xml");
 
     /// <summary>
     /// Never throws. A missing file is an empty library; an unreadable one is logged and also

@@ -15,7 +15,7 @@ public sealed class RecentFiles
     {
         get
         {
-            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             return Path.Combine(appData, "PelteTix", "recentfiles.json");
         }
     }

@@ -49,7 +49,7 @@ public sealed class WindowSettings
     /// this path, so changing it loses layouts saved earlier.
     /// </summary>
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelteTix", "window.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PelteTix", "window.json");
 
     public static WindowSettings Load()
     {
