@@ -254,6 +254,9 @@ namespace PelteTix.UI
                     if (!auto && !AppSession.IsHeadless())
                     {
                         await new AlertWindow("Simulation Problem", message).ShowDialog(this);
+                        // A field leaving its focus to the alert asked for a run; it would only
+                        // raise the same problem again.
+                        _simulatePending = false;
                         // The throat box is focused only when the message contains this exact
                         // text.
                         if (message.Contains("Nozzle throat diameter is required"))

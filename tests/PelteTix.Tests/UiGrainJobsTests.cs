@@ -188,6 +188,30 @@ public class UiGrainJobsTests
     });
 
     [Fact]
+    public Task The3DViewOpenedBurntOutFramesTheGrainsOnceTheSliderComesBack() => WithWindow([Bates(1.5), Bates(1.5)], async w =>
+    {
+        TabControl tabs = Find<TabControl>(w, "SectionTabs");
+        tabs.SelectedItem = Find<TabItem>(w, "AxialTab");
+        Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
+        Slider slider = Find<Slider>(w, "ErodeSlider");
+        slider.Value = 1; // a first scrub builds the frames and sets the slider's range to the web
+        slider.Value = slider.Maximum;
+        tabs.SelectedItem = Find<TabItem>(w, "View3DTab");
+        await Task.Delay(50);
+        Assert.False(Viewport(w).IsVisible);
+
+        slider.Value = 0;
+        await Task.Delay(50);
+        int shown = Count(Decode(Viewport(w).Bitmap), p => p.Red - p.Blue > 30);
+        // Opened afresh, the view frames the grains.
+        tabs.SelectedItem = Find<TabItem>(w, "AxialTab");
+        tabs.SelectedItem = Find<TabItem>(w, "View3DTab");
+        await Task.Delay(50);
+        int framed = Count(Decode(Viewport(w).Bitmap), p => p.Red - p.Blue > 30);
+        Assert.InRange(shown, framed * 0.8, framed * 1.2);
+    });
+
+    [Fact]
     public Task TheBurnBackScrubsAndPlaysAndStopsAgain() => WithWindow([Bates(4)], async w =>
     {
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;

@@ -1,6 +1,7 @@
 using System.Data;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -216,6 +217,22 @@ public class UiSimulationJobsTests
         await Settled(window);
         Assert.Equal(0.45, motor.NozzleDia, 9);
         Assert.StartsWith("Port/throat:     2.25", ResultLine(window, "Port/throat"));
+    });
+
+    [Fact]
+    public Task ProblemRaisedFromAFocusedBoxIsShownOnceAndTheThroatBoxGetsTheFocus() => WithWindow(async (window, _) =>
+    {
+        // The box loses its focus to the alert, and that focus change asked for another run.
+        TextBox throat = Get<TextBox>(window, "ThroatDiaBox");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        throat.Focus();
+        throat.Text = "0";
+        window.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
+        AlertWindow alert = await Dialog<AlertWindow>(window);
+        Assert.Contains("Nozzle throat diameter is required", alert.FindControl<TextBlock>("MessageText")!.Text);
+        alert.Close();
+        Assert.Empty(await Settled(window));
+        Assert.True(throat.IsFocused);
     });
 
     [Fact]
