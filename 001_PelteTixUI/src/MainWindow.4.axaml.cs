@@ -236,6 +236,9 @@ namespace PelteTix.UI
                 Motor.ReadFromFile(autoLoadPath);
                 _currentFilePath = autoLoadPath;
                 RefreshFromMotor();
+                // The grid reports its first row as selected only later; the steps below work on
+                // the grain editor, so it shows that grain now, as a selection by hand does.
+                if (SelectedGrainOrNull() is Grain first) WriteGrainIntoEditor(first);
                 ClearPlot();
                 StatusText.Text = "Loaded " + Path.GetFileName(autoLoadPath);
 

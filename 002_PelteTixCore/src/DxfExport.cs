@@ -62,12 +62,13 @@ namespace PelteTix.Core
             Pair(writer, 70, "1"); // 1 = inches
             Pair(writer, 9, "$EXTMIN");
             // The extents are shifted by the same offset as the entities, so the header still
-            // bounds the geometry as written.
+            // bounds the geometry as written. The shape's y points down and DXF's up, so y is
+            // negated and the y extents swap.
             Pair(writer, 10, Num(exMinX - shiftX));
-            Pair(writer, 20, Num(exMinY - shiftY));
+            Pair(writer, 20, Num(shiftY - exMaxY));
             Pair(writer, 9, "$EXTMAX");
             Pair(writer, 10, Num(exMaxX - shiftX));
-            Pair(writer, 20, Num(exMaxY - shiftY));
+            Pair(writer, 20, Num(shiftY - exMinY));
             Pair(writer, 0, "ENDSEC");
 
             Pair(writer, 0, "SECTION");
@@ -93,7 +94,7 @@ namespace PelteTix.Core
                 foreach (ShapePoint p in c.Points)
                 {
                     Pair(writer, 10, Num(p.X - shiftX));
-                    Pair(writer, 20, Num(p.Y - shiftY));
+                    Pair(writer, 20, Num(shiftY - p.Y));
                 }
             }
             Pair(writer, 0, "ENDSEC");

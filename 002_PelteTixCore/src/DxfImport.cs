@@ -51,6 +51,9 @@ public static class DxfImport
         var closedPaths = new List<List<ShapePoint>>();
         var openPaths = new List<List<ShapePoint>>();
         ReadEntities(pairs, scaleToInches, closedPaths, openPaths, warnings);
+        // DXF's y points up; the cross-section's points down.
+        foreach (List<ShapePoint> path in closedPaths.Concat(openPaths))
+            for (int i = 0; i < path.Count; i++) path[i] = new ShapePoint(path[i].X, -path[i].Y);
 
         if (closedPaths.Count == 0 && openPaths.Count == 0)
         {

@@ -136,7 +136,8 @@ public class CoreDataTests
     public void DxfExport_ReadsBackThroughDxfImport()
     {
         var outer = new[] { new ShapePoint(-1, -1), new ShapePoint(1, -1), new ShapePoint(1, 1), new ShapePoint(-1, 1) };
-        var slot = new[] { new ShapePoint(-0.5, -0.1), new ShapePoint(0.5, -0.1), new ShapePoint(0.5, 0.1), new ShapePoint(-0.5, 0.1) };
+        // Above the centre: the shape's y points down.
+        var slot = new[] { new ShapePoint(-0.5, -0.6), new ShapePoint(0.5, -0.6), new ShapePoint(0.5, -0.4), new ShapePoint(-0.5, -0.4) };
         var shape = new CustomGrainShape("square", new[]
         {
             new ShapeContour(ContourRole.Propellant, outer),
@@ -152,7 +153,26 @@ public class CoreDataTests
         Assert.Equal(ContourRole.Void, result.Shape.Contours[1].Role);
         Assert.Equal(4.0, Math.Abs(result.Shape.Contours[0].SignedArea()), 1e-9);
         Assert.Equal(0.2, Math.Abs(result.Shape.Contours[1].SignedArea()), 1e-9);
+        Assert.Equal(-0.5, result.Shape.Contours[1].Points.Average(p => p.Y), 1e-9);
         Assert.Equal(2 * Math.Sqrt(2), result.SuggestedDiameter, 1e-9);
+        // A CAD program reads the slot above the centre too.
+        Assert.Contains("20\n0.6", text.ToString().ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void DxfImport_HoleDrawnUpAndRightLandsWhereTheSvgOfTheSameDrawingPutsIt()
+    {
+        const string dxf = "0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n1\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n" +
+            "0\nCIRCLE\n8\n0\n10\n0\n20\n0\n40\n1.25\n0\nCIRCLE\n8\n0\n10\n0.5\n20\n0.5\n40\n0.3\n0\nENDSEC\n0\nEOF\n";
+        // The same drawing in SVG, whose y points down: the hole sits up and right of the centre.
+        const string svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"3in\" height=\"3in\" viewBox=\"0 0 3 3\">" +
+            "<circle cx=\"1.5\" cy=\"1.5\" r=\"1.25\"/><circle cx=\"2\" cy=\"1\" r=\"0.3\"/></svg>";
+
+        ShapeContour fromDxf = DxfImport.Parse(new StringReader(dxf)).Shape.Contours.Single(c => c.Role == ContourRole.Void);
+        ShapeContour fromSvg = SvgImport.Parse(svg).Shape.Contours.Single(c => c.Role == ContourRole.Void);
+
+        Assert.Equal(fromSvg.Points.Average(p => p.X), fromDxf.Points.Average(p => p.X), 0.02);
+        Assert.Equal(fromSvg.Points.Average(p => p.Y), fromDxf.Points.Average(p => p.Y), 0.02);
     }
 
     [Fact]

@@ -272,6 +272,38 @@ public class UiGrainJobsTests
     });
 
     [Fact]
+    public Task ScriptedSvgImportGivesTheLoadedGrainItsShapeAndKeepsItsLengthAndDiameter() => HeadlessUi.Run(async () =>
+    {
+        string dir = Directory.CreateTempSubdirectory("grain-imports-").FullName;
+        string bsx = Path.Combine(dir, "one.bsx"), svg = Path.Combine(dir, "hole.svg");
+        File.WriteAllText(bsx, """
+            <Motor Name="One" DiameterMM="54" Length="3" Delays="0" HardwareWeight="0.5" MFGCode="EX" ThrustMethod="1" ThrustCoefGiven="1.2" UseTestData="0" TestDataName="">
+              <Nozzle ThroatDia="0.3" ExitDia="0.8" AmbientPressure="14.7" NozzleEfficiency="85" NozzleErosionRate="0" NozzleErosionCoeff="0" NozzleSlagCoeff="0" ThroatLength="0.1" ConvergenceAngle="30" DivergenceAngle="12" />
+              <Grain Type="1" Length="3" Diameter="2" EndsInhibited="0" Propellant="ScriptProp" CoreDiameter="0.75"><Propellant Name="ScriptProp" Density="0.0639" CStar="2900" BallisticA="0.0665" BallisticN="0.319" SpecificHeatRatio="1.1361" MolarMass="39.9" CombustionTemp="1600"><Notes /></Propellant></Grain>
+              <MotorNotes />
+            </Motor>
+            """);
+        File.WriteAllText(svg, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"2in\" height=\"2in\" viewBox=\"-1 -1 2 2\">" +
+            "<circle r=\"0.9\"/><circle cx=\"0.3\" cy=\"-0.3\" r=\"0.2\"/></svg>");
+        Environment.SetEnvironmentVariable("PELTETIX_UI_AUTOLOAD", bsx);
+        Environment.SetEnvironmentVariable("PELTETIX_UI_IMPORTSVG", svg);
+        var window = new MainWindow();
+        try
+        {
+            window.Show();
+            for (int i = 0; i < 250 && AppSession.CurrentMotor.GetGrain(1)?.CustomShape == null; i++) await Task.Delay(20);
+            Grain g = AppSession.CurrentMotor.GetGrain(1);
+            Assert.Equal((11, 3.0, 2.0, 2), (g.GrainType, g.Length, g.Diameter, g.CustomShape.Contours.Length));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PELTETIX_UI_AUTOLOAD", null);
+            Environment.SetEnvironmentVariable("PELTETIX_UI_IMPORTSVG", null);
+            window.Close();
+        }
+    });
+
+    [Fact]
     public Task DxfSvgAndImageImportsGiveTheSelectedCustomGrainTheirShape() => WithWindow([new Grain { GrainType = 11, Length = 4, Diameter = 3 }], async w =>
     {
         string dir = Directory.CreateTempSubdirectory("grain-imports-").FullName;
