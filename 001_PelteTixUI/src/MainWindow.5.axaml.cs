@@ -253,10 +253,11 @@ namespace PelteTix.UI
                     UsageTelemetry.Count("sim.failed");
                     if (!auto && !AppSession.IsHeadless())
                     {
+                        bool pendingBeforeAlert = _simulatePending;
                         await new AlertWindow("Simulation Problem", message).ShowDialog(this);
-                        // A field leaving its focus to the alert asked for a run; it would only
-                        // raise the same problem again.
-                        _simulatePending = false;
+                        // A request queued while the alert was up came from a field leaving its
+                        // focus to the alert; it would only raise the same problem again.
+                        _simulatePending = pendingBeforeAlert;
                         // The throat box is focused only when the message contains this exact
                         // text.
                         if (message.Contains("Nozzle throat diameter is required"))
