@@ -307,7 +307,14 @@ public partial class BurnRateDataWindow : Window
         var path = file?.TryGetLocalPath();
         if (string.IsNullOrEmpty(path)) return;
 
-        ExportCsv(path);
+        try
+        {
+            ExportCsv(path);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+        {
+            HeaderText.Text = $"Propellant: {_propellant.Name}  -  export failed: {ex.Message}";
+        }
     }
 
     internal void ExportCsv(string path)
@@ -524,7 +531,7 @@ public partial class BurnRateDataWindow : Window
         {
             if (string.IsNullOrWhiteSpace(s)) { v = 0; return true; }
             // The user's culture is tried first, and invariant parsing only if that fails.
-            return double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v) ||
+            return double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out v) ||
                    double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v);
         }
     }
