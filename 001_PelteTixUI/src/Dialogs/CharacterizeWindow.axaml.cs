@@ -332,8 +332,20 @@ public partial class CharacterizeWindow : Window
         if (!string.IsNullOrEmpty(result.Warning) && !AppSession.IsHeadless())
             await new AlertWindow("Characterize Propellant", result.Warning!).ShowDialog(this);
 
+        // The alert can outlive the window; OnClosed has then already put the motor back.
+        if (_closed) return;
+
         // The result is graphed straight away, using the same density that was fitted against.
-        await ApplyFitToGraphAsync(density);
+        try
+        {
+            await ApplyFitToGraphAsync(density);
+        }
+        catch (Exception ex)
+        {
+            if (!_closed)
+                StatusLabel.Text = "Graphing the fit failed: " + ex.Message;
+            ActivityLog.LogException("Characterize graphing the fit threw", ex);
+        }
     }
 
     static string DescribeBurnWindow(TestDataFeatures? features)
@@ -524,7 +536,17 @@ public partial class CharacterizeWindow : Window
         if (!TryReadDensity(out double density))
             return;
 
-        await ApplyFitToGraphAsync(density);
+        try
+        {
+            await ApplyFitToGraphAsync(density);
+        }
+        catch (Exception ex)
+        {
+            if (!_closed)
+                StatusLabel.Text = "Graphing the fit failed: " + ex.Message;
+            ActivityLog.LogException("Characterize graphing the fit threw", ex);
+            return;
+        }
 
         if (_closed)
             return;
