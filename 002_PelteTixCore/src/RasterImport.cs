@@ -34,7 +34,7 @@ public static class RasterImport
         using (SKCodec codec = SKCodec.Create(path))
         {
             if (codec == null) throw new InvalidDataException("This file is not an image format that can be read.");
-            // Premultiplied BGRA: colour already composited over black, as the options preview shows it.
+            // Premultiplied BGRA: colour composited over black; ReadInk adds the white backdrop.
             var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             using SKBitmap bitmap = SKBitmap.Decode(codec, info);
             if (bitmap == null) throw new InvalidDataException("This image could not be decoded.");
@@ -76,8 +76,8 @@ public static class RasterImport
             for (int x = 0; x < width; x++)
             {
                 int i = y * rowBytes + x * 4;
-                // The options preview's luminance, so what it shows is what is traced.
-                byte luminance = (byte)Math.Round(0.299 * pixels[i + 2] + 0.587 * pixels[i + 1] + 0.114 * pixels[i]);
+                // The options preview's luminance over white, so what it shows is what is traced.
+                byte luminance = (byte)Math.Round(0.299 * pixels[i + 2] + 0.587 * pixels[i + 1] + 0.114 * pixels[i] + 255 - pixels[i + 3]);
                 ink[y * width + x] = (luminance < threshold) != invert;
             }
         }

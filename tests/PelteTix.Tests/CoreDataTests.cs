@@ -41,13 +41,15 @@ public class CoreDataTests
         Assert.Equal(0, Atmosphere.PressurePsiAtAltitudeFt(topFt + 1));
     }
 
-    [Fact]
-    public void RasterImport_TracesARingWithItsBore()
+    [Theory]
+    [InlineData(0xFFFFFFFFu)]
+    [InlineData(0x00000000u)] // a transparent background reads as white paper, not ink
+    public void RasterImport_TracesARingWithItsBore(uint background)
     {
         // 100 px across 2 in: ink ring of radius 40 px (0.8 in) around a 15 px (0.3 in) bore.
         string path = WritePng(100, 100, canvas =>
         {
-            canvas.Clear(SKColors.White);
+            canvas.Clear(new SKColor(background));
             using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = false };
             canvas.DrawCircle(50, 50, 40, paint);
             paint.Color = SKColors.White;

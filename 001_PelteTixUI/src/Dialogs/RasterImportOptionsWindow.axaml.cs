@@ -110,6 +110,7 @@ namespace PelteTix.UI.Dialogs
             {
                 using (var canvas = new SKCanvas(normalized))
                 {
+                    canvas.Clear(SKColors.White);
                     canvas.DrawBitmap(bmp, new SKRect(0, 0, width, height));
                 }
 
