@@ -33,6 +33,7 @@ namespace PelteTix.UI
             // If the user declines to discard unsaved changes, nothing is loaded and the current
             // motor is left as it is.
             if (!await ConfirmDiscardUnsavedChangesAsync()) return;
+            bool loaded = false;
             try
             {
                 AppSession.NewMotor();
@@ -47,6 +48,7 @@ namespace PelteTix.UI
                 {
                     IsEnabled = true;
                 }
+                loaded = true;
                 _currentFilePath = path;
                 // A file whose propellant values differ from the loaded ones starts out dirty, so
                 // the user is prompted to save.
@@ -63,6 +65,16 @@ namespace PelteTix.UI
             }
             catch (Exception ex)
             {
+                if (!loaded)
+                {
+                    // The previous motor was already replaced, so the editor must no longer point
+                    // at the previous file.
+                    AppSession.NewMotor();
+                    _currentFilePath = null;
+                    _isDirty = false;
+                    RefreshFromMotor();
+                    ClearPlot();
+                }
                 StatusText.Text = "Open failed";
                 await new AlertWindow("Open Failed", $"Error opening file: {ex.Message}").ShowDialog(this);
             }

@@ -137,6 +137,14 @@ public sealed class UiFileJobsTests : IDisposable
         Assert.EndsWith("- two.bsx", window.Title);
         Assert.True(window.RecentFile0.IsVisible);
         Assert.Equal(bsx, ToolTip.GetTip(window.RecentFile0));
+
+        // A file that fails to load leaves nothing of the motor before it, so a save cannot write over that file.
+        string bad = Path.Combine(Path.GetDirectoryName(bsx)!, "bad.bsx");
+        File.WriteAllText(bad, "not a motor");
+        window.LoadMotorFileFromPathAsync(bad);
+        Click(await Dialog<AlertWindow>(window), "OkButton");
+        Assert.Empty(GrainRows(window));
+        Assert.DoesNotContain("two.bsx", window.Title);
         window.Close();
     });
 
