@@ -394,9 +394,9 @@ public partial class MainWindow
         {
             string? text = await new TextPromptWindow("Custom burn time threshold",
                 "End the burn when chamber pressure falls to this percentage of its peak (and start it when it first rises past the same):",
-                (_appSettings.BurnTimeCustomFraction * 100d).ToString("0.##", CultureInfo.InvariantCulture))
+                (_appSettings.BurnTimeCustomFraction * 100d).ToString("0.##", CultureInfo.CurrentCulture))
                 .ShowDialog<string>(this);
-            if (!double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out double percent)
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double percent)
                 || percent <= 0d || percent >= 100d)
             {
                 // Resyncing puts the check mark back on the stored convention after a cancel or
@@ -566,7 +566,7 @@ public partial class MainWindow
         // OnThrustCutoffChanged, while an outer suppression stays in force.
         bool wasSuppressed = _suppressFieldEvents;
         _suppressFieldEvents = true;
-        ThrustCutoffBox.Text = percent.ToString("0.###", CultureInfo.InvariantCulture);
+        ThrustCutoffBox.Text = percent.ToString("0.###", CultureInfo.CurrentCulture);
         _suppressFieldEvents = wasSuppressed;
     }
 
