@@ -436,7 +436,8 @@ public sealed class MotorAxialView : Control
                     segBands[k] = segment;
                 }
                 DrawTaperedBands(context, segBands);
-                DrawInhibitors(context, slice.EndsInhibited, sx, sw, segBands[0], segBands[slice.Section.Length - 1]);
+                if (slice.Section.Length > 0)
+                    DrawInhibitors(context, slice.EndsInhibited, sx, sw, segBands[0], segBands[slice.Section.Length - 1]);
                 x += len;
             }
             else if (burntLen <= 0)
