@@ -764,9 +764,14 @@ namespace PelteTix.Core
             // For example, a 1000 psi peak puts the end of burn at the first later point below 50
             // psi. If no point drops below that, the trace's last time is used.
             double threshold = peak * 0.05;
+            bool pastPeak = false;
             for (int i = 1; i < trace.Count; i++)
             {
-                if (trace[i].Pressure < threshold)
+                if (trace[i - 1].Pressure >= peak)
+                {
+                    pastPeak = true;
+                }
+                if (pastPeak && trace[i].Pressure < threshold)
                 {
                     burnEnd = trace[i].Time;
                     break;
@@ -1121,7 +1126,7 @@ namespace PelteTix.Core
             // Any other cell type, such as a string or decimal, is parsed with the invariant
             // culture. This means a comma decimal separator does not parse as a decimal point.
             return double.TryParse(Convert.ToString(cell, CultureInfo.InvariantCulture),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+                NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }
