@@ -103,26 +103,53 @@ public sealed class GrainShapeDesign
                 if (f.OuterRadius <= f.InnerRadius)
                     return $"{tag} has an outer radius ({f.OuterRadius:0.###}) that isn't beyond its inner radius ({f.InnerRadius:0.###}).";
 
-                // The slot's farthest point from the axis, taken from BuildSlot's own outline
-                // so the check can never disagree with what actually gets compiled.
-                double maxR = 0;
-                foreach (var pt in BuildSlot(f, 0))
-                    maxR = Math.Max(maxR, Math.Sqrt(pt.X * pt.X + pt.Y * pt.Y));
-                if (maxR > rOuter)
+                // The slot's farthest reach past the outer boundary over every instance, taken
+                // from BuildSlot's own outline so the check can never disagree with what actually
+                // gets compiled.
+                double excess = double.NegativeInfinity;
+                for (int k = 0; k < f.Count; k++)
+                    foreach (var pt in BuildSlot(f, f.RotationDegrees * Math.PI / 180.0 + 2 * Math.PI * k / f.Count))
+                        excess = Math.Max(excess, WallExcess(pt, 0));
+                if (excess > 0)
                     return $"{tag} reaches past the grain's outer wall - it would open the side of the grain. " +
-                           $"Move it in by at least {maxR - rOuter:0.###}.";
+                           $"Move it in by at least {excess:0.###}.";
             }
             else
             {
-                // A hole's circle reaches its farthest point at InnerRadius + W/2 (the bolt
-                // circle radius is the hole's own center distance, independent of rotation).
+                // Each hole is a circle of radius W/2 about its center on the bolt circle;
+                // every instance is checked against the outer boundary.
                 if (f.InnerRadius < 0) return $"{tag} cannot have a negative bolt-circle radius.";
-                if (f.InnerRadius + f.Width / 2.0 > rOuter)
+                double excess = double.NegativeInfinity;
+                for (int k = 0; k < f.Count; k++)
+                {
+                    double a = f.RotationDegrees * Math.PI / 180.0 + 2 * Math.PI * k / f.Count;
+                    var c = new ShapePoint(f.InnerRadius * Math.Cos(a), f.InnerRadius * Math.Sin(a));
+                    excess = Math.Max(excess, WallExcess(c, f.Width / 2.0));
+                }
+                if (excess > 0)
                     return $"{tag} reaches past the grain's outer wall - it would open the side of the grain. " +
-                           $"Keep the bolt-circle radius under {rOuter - f.Width / 2.0:0.###}.";
+                           $"Keep the bolt-circle radius under {f.InnerRadius - excess:0.###}.";
             }
         }
         return null;
+    }
+
+    // How far a disc of the given radius about p reaches past the outer boundary (<= 0 when inside).
+    private double WallExcess(ShapePoint p, double radius)
+    {
+        double rOuter = OuterDiameter / 2.0;
+        if (OuterKind != ShapeOuterKind.Polygon)
+            return Math.Sqrt(p.X * p.X + p.Y * p.Y) + radius - rOuter;
+        int n = OuterSides;
+        double apothem = rOuter * Math.Cos(Math.PI / n);
+        double rotation = OuterRotationDegrees * Math.PI / 180.0;
+        double worst = double.NegativeInfinity;
+        for (int k = 0; k < n; k++)
+        {
+            double a = rotation + 2 * Math.PI * (k + 0.5) / n;
+            worst = Math.Max(worst, p.X * Math.Cos(a) + p.Y * Math.Sin(a) + radius - apothem);
+        }
+        return worst;
     }
 
     // ------------------------------------------------------------ compile

@@ -11,6 +11,17 @@ public class CoreGeometryTests
     private const int Black = unchecked((int)0xFF000000);
 
     [Fact]
+    public void AHoleThroughAPolygonsFlatSideIsRefusedAndOneTowardsItsCornerIsNot()
+    {
+        // A hexagon 3 across its corners has its flats 1.299 from the centre, square to 30°, 90°...
+        var design = new GrainShapeDesign { OuterDiameter = 3, OuterKind = ShapeOuterKind.Polygon, OuterSides = 6 };
+        design.Features.Add(new ShapeFeature { Kind = ShapeFeatureKind.Holes, Count = 6, Width = 0.4, InnerRadius = 1.2, RotationDegrees = 30 });
+        Assert.Contains("outer wall", design.Validate());
+        design.Features[0].RotationDegrees = 0;
+        Assert.Null(design.Validate());
+    }
+
+    [Fact]
     public void MeridionalOutlineRoundTripsThroughItsText()
     {
         var outline = MeridionalOutline.For(4.0, 2.0, 0.8, 3.0, 0.4);
