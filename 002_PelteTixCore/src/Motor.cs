@@ -1940,6 +1940,7 @@ namespace PelteTix.Core
         public void LoadFromXml(XmlDocument oXML, bool resolveAgainstDatabase, bool loadSnapshots = true)
         {
             mcolGrains.Clear();
+            colTestDataCollection.Clear();
             // The resolution cache is per load, so answers from a previous file never apply to
             // this one.
             _resolvedPropellantsThisLoad.Clear();
@@ -2189,8 +2190,8 @@ namespace PelteTix.Core
                             oDataTable.Rows.Add(drow);
                         }
 
-                        // Test data tables are appended without clearing the collection first, so
-                        // tables already held before this load remain.
+                        // Test data tables are appended to the collection, which was cleared at
+                        // the start of this load.
                         oDataTable.TableName = oNode1.GetAttribute("Name");
                         colTestDataCollection.Add(oDataTable);
                         break;

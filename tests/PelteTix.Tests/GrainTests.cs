@@ -181,6 +181,10 @@ public class GrainTests : IDisposable
         finocyl.Propellant = "KNSB";
         motor.AddGrain(bates);
         motor.AddGrain(finocyl);
+        var firing = new System.Data.DataTable("Firing");
+        Motor.InitTestData(firing);
+        firing.Rows.Add(0.0, 100.0, 10.0);
+        motor.AddTestData(firing);
         string path = Path.Combine(_dir, "two.bsx");
 
         LicenseGate.GrantLicenseForTesting();
@@ -195,6 +199,10 @@ public class GrainTests : IDisposable
         Assert.Equal(((int)Constants.GRAIN_FINOCYL, 6.0, 3.25, 0, "KNSB"), (b.GrainType, b.Length, b.Diameter, b.EndsInhibited, b.Propellant));
         Assert.Equal((1.0, 0.25, 0.6, (short)6), (b.CoreDiameter, b.Offset, b.FinLength, b.StarPoints));
         Assert.Equal(motor.PropellantVolume, read.PropellantVolume);
+
+        // Reading the file again replaces the test data instead of adding a second copy.
+        read.ReadFromFile(path);
+        Assert.Equal("Firing", Assert.Single(read.TestDataCollection).TableName);
     }
 
     [Fact]
