@@ -288,9 +288,10 @@ namespace PelteTix.Core.Render3D
             if (!(coreRadius > 0.0)) return null;
             // With no fins or no width, only the round core remains.
             if (count < 1 || !(halfWidth > 0.0)) return ShapeGeometry.Circle(0.0, 0.0, coreRadius);
-            // Fins at least as wide as the core have no core arc between their roots, so a union
-            // of shapes is needed instead.
-            if (halfWidth >= coreRadius) return FinocylUnion(coreRadius, tipRadius, count, halfWidth);
+            // Fins at least as wide as the core, or whose roots overlap, have no core arc between
+            // their roots, so a union of shapes is needed instead.
+            if (halfWidth >= coreRadius || 2.0 * Math.Asin(halfWidth / coreRadius) > 2.0 * Math.PI / count)
+                return FinocylUnion(coreRadius, tipRadius, count, halfWidth);
             // Fins that don't reach past the core add nothing.
             if (tipRadius <= coreRadius) return ShapeGeometry.Circle(0.0, 0.0, coreRadius);
 
