@@ -65,9 +65,8 @@ namespace PelteTix.Core.Render3D
         /// </summary>
         public GrainMesh Assemble()
         {
-            // A single instance is returned as-is with its transform unapplied, and so is a mesh
-            // with no instances.
-            if (Instances == null || Instances.Length == 1) return this;
+            // A mesh with no instances is returned as-is.
+            if (Instances == null) return this;
             int n = VertexCount, t = TriangleCount, count = Instances.Length;
             float[] p = new float[n * 3 * count], nrm = new float[n * 3 * count];
             int[] idx = new int[t * 3 * count];
