@@ -281,12 +281,12 @@ namespace PelteTix.Core.Render3D
             // the target must lie between both edges.
             if (Cross(previous, reflex, next) >= 0d)
             {
-                return Cross(reflex, target, next) >= 0d && Cross(reflex, previous, target) >= 0d;
+                return Cross(reflex, next, target) >= 0d && Cross(reflex, target, previous) >= 0d;
             }
 
             // At a reflex corner the interior spans more than 180°, so lying on the inner side of
             // either edge is enough.
-            return Cross(reflex, target, previous) < 0d || Cross(reflex, next, target) < 0d;
+            return Cross(reflex, target, previous) > 0d || Cross(reflex, next, target) > 0d;
         }
 
         // Inclusive of the boundary, for either triangle winding.
