@@ -248,17 +248,18 @@ public sealed class ExtrudedSectionShape : IVoxelShape, IVoxelSurface
     /// <summary>Whether this point lies on an edge of the same layer, within the tolerance.</summary>
     private bool OnBoundary(double x, double y, bool burns)
     {
+        double tol = SymmetryTolerance * mDiameter;
         for (int s = 0; s < mAx.Length; s++)
         {
             // Boxes are widened by the tolerance, so a point just outside an axis-aligned edge is
             // still tested.
             if (mBurns[s] != burns ||
-                x < mMinX[s] - SymmetryTolerance || x > mMaxX[s] + SymmetryTolerance ||
-                y < mMinY[s] - SymmetryTolerance || y > mMaxY[s] + SymmetryTolerance)
+                x < mMinX[s] - tol || x > mMaxX[s] + tol ||
+                y < mMinY[s] - tol || y > mMaxY[s] + tol)
             {
                 continue;
             }
-            if (SegmentDistance(x, y, s) <= SymmetryTolerance)
+            if (SegmentDistance(x, y, s) <= tol)
             {
                 return true;
             }
