@@ -22,6 +22,15 @@ public class CoreGeometryTests
     }
 
     [Fact]
+    public void AHalfTurnSectorCountsEveryCellOnceWhenPutBack()
+    {
+        // Cell centres on a 5 x 5 grid about the axis: the row on the x axis lies on both flats of the half turn.
+        var lattice = new PelteTix.Core.Voxel.VoxelLattice(5, 5, 1, 1, 1, 1, -2, -2, 0);
+        var sector = PelteTix.Core.Voxel.VoxelSector.Of(2);
+        Assert.Equal(25, sector.CellWeights(lattice).Sum() * sector.Multiplier, 9);
+    }
+
+    [Fact]
     public void MeridionalOutlineRoundTripsThroughItsText()
     {
         var outline = MeridionalOutline.For(4.0, 2.0, 0.8, 3.0, 0.4);

@@ -56,7 +56,7 @@ namespace PelteTix.Core.Voxel
 
         /// <summary>
         /// Open fraction of each transverse cell, indexed <c>iy * Nx + ix</c>, in <c>[0, 1]</c>: 1 inside the
-        /// wedge, 0 outside it, and halved for each bounding line a cell centre lies on.
+        /// wedge, 0 outside it, halved when a cell centre lies on a bounding line, and 1/Order at the axis.
         /// </summary>
         public double[] CellWeights(VoxelLattice g)
         {
@@ -93,6 +93,13 @@ namespace PelteTix.Core.Voxel
 
                     double fraction = 1d;
 
+                    // A centre at the axis is shared by every wedge of the turn.
+                    if (Math.Abs(x) <= tolerance && Math.Abs(y) <= tolerance)
+                    {
+                        w[row + ix] = 1d / Order;
+                        continue;
+                    }
+
                     // Cells below the x axis lie outside the wedge's lower flat.
                     if (y < -tolerance)
                     {
@@ -102,8 +109,7 @@ namespace PelteTix.Core.Voxel
                     if (y <= tolerance)
                     {
                         // A centre on a bounding line is shared with the mirrored neighbour wedge,
-                        // so each side counts half. A centre on both lines, at the axis, gets a
-                        // quarter.
+                        // so each side counts half. A centre at the axis is handled above.
                         fraction *= 0.5;
                     }
 
@@ -115,7 +121,7 @@ namespace PelteTix.Core.Voxel
                         w[row + ix] = 0d;
                         continue;
                     }
-                    if (beyondFlat >= -tolerance)
+                    if (beyondFlat >= -tolerance && y > tolerance)
                     {
                         fraction *= 0.5;
                     }
