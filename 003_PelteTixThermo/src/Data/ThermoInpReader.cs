@@ -131,6 +131,9 @@ internal static class ThermoInpReader
         // Math.Max stops a negative count from throwing in the List constructor; the loop then
         // reads no intervals.
         var intervals = new List<CurveFitInterval>(Math.Max(intervalCount, 0));
+        // A species with no intervals is followed by a single assigned-temperature line.
+        if (intervalCount == 0)
+            lines.Require(name);
         for (var i = 0; i < intervalCount; i++)
         {
             var block = lines.Require(name);
