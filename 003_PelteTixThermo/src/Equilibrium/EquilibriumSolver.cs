@@ -81,6 +81,7 @@ public sealed class EquilibriumSolver
     /// </summary>
     private double _tsize;
     private bool _converged;
+    private bool _constantTemperature;
 
     // Condensed-phase bookkeeping, mirroring GRASP's jsol/jliq/jswitch.
     private int _jSol;
@@ -144,6 +145,7 @@ public sealed class EquilibriumSolver
         for (var i = 0; i < _elementCount; i++)
             _b0[i] = mixture.MolesPerKgOf(_products.Elements[i]);
 
+        _constantTemperature = problem.IsConstantTemperature;
         // A failed previous call clears _hasConvergedState, so this falls back to a cold start.
         if (continueFromPrevious && _hasConvergedState)
             ResumeGuess(problem);
@@ -765,14 +767,14 @@ public sealed class EquilibriumSolver
                 }
                 // The product just swapped away from is held together with this one rather than
                 // swapped back.
-                if (u == _jSwitch)
+                if (u == _jSwitch && !_constantTemperature)
                 {
                     HoldBothPhases(i, u, thigh, _phases.THigh(u));
                     return true;
                 }
                 // More than 50 K outside its own range swaps outright. For example, T = 2360 K
                 // with thigh = 2300 K swaps.
-                if (_t < tlow - 50d || _t > thigh + 50d)
+                if (_constantTemperature || _t < tlow - 50d || _t > thigh + 50d)
                 {
                     SwapPhase(i, u);
                     return true;
