@@ -25,10 +25,10 @@ namespace PelteTix.Thermo.Equilibrium
         /// <summary>S / R per product species, at the standard-state pressure.</summary>
         public double[] EntropyOverR { get; }
 
-        /// <summary>Internal energy per mole, divided by R*T: h/RT - 1 (ideal-gas law, PV = nRT).</summary>
+        /// <summary>Internal energy per mole, divided by R*T: h/RT - 1 for gases (ideal-gas law, PV = nRT), h/RT for condensed phases.</summary>
         public double[] EnergyOverRT { get; }
 
-        /// <summary>Cv / R = Cp / R - 1 per product species.</summary>
+        /// <summary>Cv / R per product species: Cp / R - 1 for gases, Cp / R for condensed phases.</summary>
         public double[] CvOverR { get; }
 
         public ProductThermoState(ProductSet products)
@@ -65,10 +65,10 @@ namespace PelteTix.Thermo.Equilibrium
             {
                 CurveFitInterval interval = ThermoFunctions.IntervalForExtrapolated(_products.Species[i], temperatureK);
                 CpOverR[i] = ThermoFunctions.CpOverR(interval, temperatureK);
-                CvOverR[i] = CpOverR[i] - 1.0;     // ideal gas: Cv = Cp - R, per mole
+                CvOverR[i] = _products.IsGas(i) ? CpOverR[i] - 1.0 : CpOverR[i];     // ideal gas: Cv = Cp - R, per mole
                 EnthalpyOverRT[i] = ThermoFunctions.EnthalpyOverRT(interval, temperatureK);
                 EntropyOverR[i] = ThermoFunctions.EntropyOverR(interval, temperatureK);
-                EnergyOverRT[i] = EnthalpyOverRT[i] - 1.0; // per mole
+                EnergyOverRT[i] = _products.IsGas(i) ? EnthalpyOverRT[i] - 1.0 : EnthalpyOverRT[i]; // per mole
             }
         }
 
