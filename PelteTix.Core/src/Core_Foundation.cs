@@ -143,30 +143,28 @@ public static class GrainType
     /// <summary>BATES: core diameter only; no core makes an end burner.</summary>
     public const int BATES = Constants.GRAIN_BATES;
     /// <summary>D grain: the flat's edge offset.</summary>
-    public const int Finocyl = Constants.GRAIN_D;
+    public const int DGrain = Constants.GRAIN_D;
     /// <summary>Moon burner: core diameter and offset.</summary>
-    public const int Moonburner = Constants.GRAIN_MOON;
+    public const int Moon = Constants.GRAIN_MOON;
     /// <summary>Star: major and minor widths and the point count.</summary>
-    public const int FinStar = Constants.GRAIN_STAR;
+    public const int Star = Constants.GRAIN_STAR;
     /// <summary>C slot: slot width and depth.</summary>
-    public const int RodAndTube = Constants.GRAIN_C;
+    public const int CSlot = Constants.GRAIN_C;
     /// <summary>X core: core diameter and slot width.</summary>
-    public const int RodAndTubeCenter = Constants.GRAIN_X;
+    public const int XCore = Constants.GRAIN_X;
     /// <summary>Finocyl: core diameter, fin width, fin length and fin count.</summary>
-    public const int FinMoonburner = Constants.GRAIN_FINOCYL;
+    public const int Finocyl = Constants.GRAIN_FINOCYL;
     /// <summary>Tablet: core diameter.</summary>
     public const int Tablet = Constants.GRAIN_TABLET;
     /// <summary>Tapered core: mouth diameter, core length and tip diameter.</summary>
-    public const int ConicalMoon = Constants.GRAIN_CORED_END_BURNER;
     public const int TaperedCore = Constants.GRAIN_CORED_END_BURNER;
     /// <summary>Custom cross-section.</summary>
     public const int CustomShape = Constants.GRAIN_CUSTOM;
     public const int Custom = Constants.GRAIN_CUSTOM;
     /// <summary>Tapered finocyl.</summary>
-    public const int MoonFinStar = Constants.GRAIN_TAPERED_FINOCYL;
+    public const int TaperedFinocyl = Constants.GRAIN_TAPERED_FINOCYL;
     /// <summary>Revolved profile.</summary>
     public const int Revolved = Constants.GRAIN_REVOLVED;
-    public const int RevolvedCoil = Constants.GRAIN_REVOLVED;
 }
 
 // ============================================================================

@@ -453,7 +453,7 @@ namespace PelteTix.UI
             double stepSize = ErodeInchesPerStep();
             if (IsEndBurner(g) && stepSize > 0)
                 return Math.Max(frames, (int)Math.Ceiling(g.WebThickness / stepSize));
-            if (g != null && (g.GrainType == GrainType.ConicalMoon || g.GrainType == GrainType.MoonFinStar
+            if (g != null && (g.GrainType == GrainType.TaperedCore || g.GrainType == GrainType.TaperedFinocyl
                 || g.GrainType == GrainType.Revolved) && stepSize > 0)
             {
                 double web;
@@ -528,14 +528,14 @@ namespace PelteTix.UI
             CoreBox.Text = FmtGrainLinear(CoreCellValue(g));
             switch (gt)
             {
-                case GrainType.Moonburner: case GrainType.RodAndTube: case GrainType.RodAndTubeCenter:
+                case GrainType.Moon: case GrainType.CSlot: case GrainType.XCore:
                     OffsetBox.Text = FmtGrainLinear(g.Offset);
                     break;
-                case GrainType.FinStar:
+                case GrainType.Star:
                     OffsetBox.Text = FmtGrainLinear(g.StarMinorWidth);
                     PointsBox.Text = g.StarPoints.ToString(CultureInfo.InvariantCulture);
                     break;
-                case GrainType.FinMoonburner:
+                case GrainType.Finocyl:
                     OffsetBox.Text = FmtGrainLinear(g.Offset);
                     FinLengthBox.Text = FmtGrainLinear(g.FinLength);
                     PointsBox.Text = g.StarPoints.ToString(CultureInfo.InvariantCulture);
@@ -543,11 +543,11 @@ namespace PelteTix.UI
                 case GrainType.Revolved:
                     OffsetBox.Text = FmtGrainLinear(g.Offset);
                     break;
-                case GrainType.ConicalMoon:
+                case GrainType.TaperedCore:
                     OffsetBox.Text = FmtGrainLinear(g.CoreLength);
                     FinLengthBox.Text = FmtGrainLinear(g.CoreTipDiameter);
                     break;
-                case GrainType.MoonFinStar:
+                case GrainType.TaperedFinocyl:
                     OffsetBox.Text = FmtGrainLinear(g.Offset);
                     FinLengthBox.Text = FmtGrainLinear(g.FinAxialLength);
                     PointsBox.Text = g.StarPoints.ToString(CultureInfo.InvariantCulture);
@@ -596,42 +596,42 @@ namespace PelteTix.UI
             double core = ParseLinear(CoreBox.Text, 0);
             double offset = ParseLinear(OffsetBox.Text, 0);
             // The shared boxes mean different things per type. OffsetBox carries the star minor
-            // width for FinStar and the core length for ConicalMoon. FinLengthBox carries the tip
-            // diameter for ConicalMoon. This mapping must mirror WriteGrainIntoEditor. Unparseable
+            // width for Star and the core length for TaperedCore. FinLengthBox carries the tip
+            // diameter for TaperedCore. This mapping must mirror WriteGrainIntoEditor. Unparseable
             // text becomes 0.
             switch (gt)
             {
                 case GrainType.BATES: case GrainType.Tablet:
                     g.CoreDiameter = core;
                     break;
-                case GrainType.Finocyl:
+                case GrainType.DGrain:
                     g.Offset = core;
                     break;
-                case GrainType.Moonburner:
+                case GrainType.Moon:
                     g.CoreDiameter = core;
                     g.Offset = offset;
                     break;
-                case GrainType.FinStar:
+                case GrainType.Star:
                     g.StarMajorWidth = core;
                     g.StarMinorWidth = offset;
                     g.StarPoints = (short)ParseInt(PointsBox.Text, 0);
                     break;
-                case GrainType.RodAndTube: case GrainType.RodAndTubeCenter:
+                case GrainType.CSlot: case GrainType.XCore:
                     g.CoreDiameter = core;
                     g.Offset = offset;
                     break;
-                case GrainType.FinMoonburner:
+                case GrainType.Finocyl:
                     g.CoreDiameter = core;
                     g.Offset = offset;
                     g.FinLength = ParseLinear(FinLengthBox.Text, 0);
                     g.StarPoints = (short)ParseInt(PointsBox.Text, 0);
                     break;
-                case GrainType.ConicalMoon:
+                case GrainType.TaperedCore:
                     g.CoreDiameter = core;
                     g.CoreLength = offset;
                     g.CoreTipDiameter = ParseLinear(FinLengthBox.Text, 0);
                     break;
-                case GrainType.MoonFinStar:
+                case GrainType.TaperedFinocyl:
                     g.CoreDiameter = core;
                     g.Offset = offset;
                     g.FinAxialLength = ParseLinear(FinLengthBox.Text, 0);

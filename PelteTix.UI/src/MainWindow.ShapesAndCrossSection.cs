@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         var indices = SelectedGrainIndices();
         // A missing grain counts as not Custom and is skipped, so the dereference in the loop
         // below has a grain behind it.
-        var customIdx = indices.Where(i => Motor.GetGrain(i)?.GrainType == (int)GrainType.Custom).ToList();
+        var customIdx = indices.Where(i => Motor.GetGrain(i)?.GrainType == GrainType.Custom).ToList();
         // An empty list means nothing was changed or marked dirty, and callers take Count 0 as the
         // "Apply to write it" case.
         if (customIdx.Count == 0) return customIdx;
@@ -115,26 +115,26 @@ public partial class MainWindow : Window
     }
 
     // Like CommitEditorShapeToSelectedCustomGrains, for the revolved-profile
-    // path: writes the currently imported profile onto every selected coil
+    // path: writes the currently imported profile onto every selected revolved grain
     // grain, leaving everything else about each grain alone.
     private List<int> CommitEditorProfileToSelectedRevolvedGrains()
     {
         var indices = SelectedGrainIndices();
-        var coilIdx = indices.Where(i => Motor.GetGrain(i)?.GrainType == (int)GrainType.RevolvedCoil).ToList();
-        if (coilIdx.Count == 0) return coilIdx;
+        var revolvedIdx = indices.Where(i => Motor.GetGrain(i)?.GrainType == GrainType.Revolved).ToList();
+        if (revolvedIdx.Count == 0) return revolvedIdx;
 
-        foreach (int i in coilIdx)
+        foreach (int i in revolvedIdx)
             Motor.GetGrain(i)!.RevolvedProfile = _editorRevolvedProfile;
         Motor.DataDirty = true; _isDirty = true;
         PopulateGrainGrid();
         RestoreGrainSelection(indices);
         ResetErosion();
 
-        var first = Motor.GetGrain(coilIdx[0]);
+        var first = Motor.GetGrain(revolvedIdx[0]);
         if (first != null) UpdateCrossSection(first);
         UpdateAxialView();
         Update3DView();
-        return coilIdx;
+        return revolvedIdx;
     }
 
     // Reopens the review window on the loaded profile; does nothing until a
@@ -413,11 +413,11 @@ public partial class MainWindow : Window
         // CoreAft and CoreLen are not gated by a usage check; the tooltip alone switches between
         // the Tapered Core wording and the combined one.
         SetGrainGridHeader("CoreAft", GrainFieldLabels.CoreAft(gtHeader),
-            gtHeader == (int)GrainType.TaperedCore
+            gtHeader == GrainType.TaperedCore
                 ? "Tapered Core: core diameter at the blind TIP, forward of the mouth. Equal to Core means a straight bore; smaller is the taper you can actually cast or drill, widening toward the mouth. Blank = unused by this grain's type."
                 : "Tapered Finocyl: core diameter at the aft (mouth) end; Tapered Core: core diameter at the blind tip. Blank = unused by this grain's type.");
         SetGrainGridHeader("CoreLen", GrainFieldLabels.CoreLen(gtHeader),
-            gtHeader == (int)GrainType.TaperedCore
+            gtHeader == GrainType.TaperedCore
                 ? "Tapered Core: how deep the bore runs, measured back from the aft (mouth) end. 0 is a plain end burner with no core at all; anything shorter than the grain is a blind bore, which inhibits the head end. Blank = unused by this grain's type."
                 : "Tapered Finocyl: how deep the bore runs, measured back from the aft (mouth) end. Blank or 0 = a core through the whole grain. Anything shorter is a blind bore, which inhibits the head end. Blank = unused by this grain's type.");
     }
