@@ -68,7 +68,7 @@ namespace PelteTix.UI
         // Second core-diameter slot used by aft-channel grains; its meaning flips per type.
         public static string CoreAft(int type)
         {
-            if (type == 10)
+            if (type == PelteTix.Core.GrainType.TaperedCore)
                 return "Tip core dia";
             if (type == 0)
                 return "Core aft";

@@ -244,7 +244,7 @@ public partial class MainWindow
         if (editedField == "Offset" && !OffsetUsed(type) && !string.IsNullOrEmpty(row.Offset))
             return typeName + " grains don't use the Offset column - value discarded";
         // Fin length belongs only to Star (7) and StarTaperEnds (12).
-        if (editedField == "FinLength" && type != 7 && type != 12 && !string.IsNullOrEmpty(row.FinLength))
+        if (editedField == "FinLength" && type != GrainType.Finocyl && type != GrainType.TaperedFinocyl && !string.IsNullOrEmpty(row.FinLength))
             return typeName + " grains don't use the Fin len column - value discarded";
         if (editedField == "Points" && !PointsUsed(type) && !string.IsNullOrEmpty(row.Points))
             return typeName + " grains don't use the Points column - value discarded";

@@ -359,7 +359,7 @@ public partial class MainWindow
         // affecting.
         bool hasTaperedFinocyl = false;
         for (int i = 1; i <= Motor.GrainCount; i++)
-            if (Motor.GetGrain(i)?.GrainType == 12)
+            if (Motor.GetGrain(i)?.GrainType == GrainType.TaperedFinocyl)
                 hasTaperedFinocyl = true;
         if (hasTaperedFinocyl)
             await RunSimulationAsync(false);

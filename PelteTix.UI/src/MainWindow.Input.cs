@@ -442,7 +442,7 @@ public partial class MainWindow
         CoreLabel.Text = GrainFieldLabels.Core(type) + " (" + linUnit + "):";
 
         // Type 10 shows the offset field whatever OffsetUsed returns for it.
-        bool offsetUsed = OffsetUsed(type) || type == 10;
+        bool offsetUsed = OffsetUsed(type) || type == GrainType.TaperedCore;
         OffsetLabel.IsVisible = offsetUsed;
         OffsetBox.IsVisible = offsetUsed;
         OffsetLabel.Text = GrainFieldLabels.Offset(type) + " (" + linUnit + "):";
@@ -458,7 +458,7 @@ public partial class MainWindow
         PointsLabel.Text = GrainFieldLabels.Points(type) + ":";
 
         // Per-end core geometry and tapered fins apply to type 12 only.
-        bool te = type == 12;
+        bool te = type == GrainType.TaperedFinocyl;
         // These visibility flags must all be set before the LayOutGrainFields call at the end,
         // because that layout skips any pair whose label is hidden. Setting a field visible after
         // the layout would leave it at a stale row and column.
@@ -481,16 +481,16 @@ public partial class MainWindow
             : null);
 
         // Type 13 hides the end-inhibit field.
-        bool endsUsed = type != 13;   // a revolved profile has no end-inhibit setting
+        bool endsUsed = type != GrainType.Revolved;   // a revolved profile has no end-inhibit setting
         EndsInhibitedLabel.IsVisible = endsUsed;
         EndsInhibitedBox.IsVisible = endsUsed;
-        ToolTip.SetTip(EndsInhibitedBox, type == 10
+        ToolTip.SetTip(EndsInhibitedBox, type == GrainType.TaperedCore
             ? "1 = the head (non-cored) end is inhibited - the normal case for this grain, and the aft face with the core mouth still burns. 2 = both inhibited, leaving only the core. 0 (both faces burn) applies only to a core that runs the whole length: where the core stops short, the plug of propellant forward of its tip sits against the forward closure and is always inhibited, so 0 reads back as 1."
             : null);
 
         // Custom shape / profile + import buttons
-        bool isCustomShape = type == 11;
-        bool isRevolved = type == 13;
+        bool isCustomShape = type == GrainType.Custom;
+        bool isRevolved = type == GrainType.Revolved;
         ShapeLabel.IsVisible = isCustomShape || isRevolved;
         ShapePanel.IsVisible = isCustomShape || isRevolved;
         ShapeLabel.Text = isRevolved ? "Profile:" : "Shape:";
@@ -534,10 +534,10 @@ public partial class MainWindow
         // for that type.
         var rows = type switch
         {
-            4 => new[] { new[] { length, diameter }, new[] { points, core, offset } },
-            7 => new[] { new[] { length, diameter }, new[] { core }, new[] { points, finLength, offset } },
-            10 => new[] { new[] { length, diameter }, new[] { core, finLength, offset } },
-            12 => new[] { new[] { length, diameter }, new[] { core, coreAft, coreLen }, new[] { points, offset, finLength }, new[] { finWFwd, finWAft } },
+            GrainType.Star => new[] { new[] { length, diameter }, new[] { points, core, offset } },
+            GrainType.Finocyl => new[] { new[] { length, diameter }, new[] { core }, new[] { points, finLength, offset } },
+            GrainType.TaperedCore => new[] { new[] { length, diameter }, new[] { core, finLength, offset } },
+            GrainType.TaperedFinocyl => new[] { new[] { length, diameter }, new[] { core, coreAft, coreLen }, new[] { points, offset, finLength }, new[] { finWFwd, finWAft } },
             _ => new[] { new[] { length, diameter }, new[] { core, offset } }
         };
         // Row 0 is not touched; packing starts at row 1. A row whose pairs are all hidden takes no

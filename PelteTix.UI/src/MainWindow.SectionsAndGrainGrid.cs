@@ -604,19 +604,19 @@ public partial class MainWindow : Window
             row.Length = FmtGrainLinear(g.Length);
             row.Diameter = FmtGrainLinear(g.Diameter);
             // Cells a type does not use are set to empty text rather than zero.
-            row.Inhibited = type == 13 ? "" : g.EndsInhibited.ToString(CultureInfo.InvariantCulture);
+            row.Inhibited = type == Core.GrainType.Revolved ? "" : g.EndsInhibited.ToString(CultureInfo.InvariantCulture);
             row.Core = CoreUsed(type) ? FmtGrainLinear(CoreCellValue(g)) : "";
             // For type 4 the Offset cell shows the star minor width, not the offset.
-            row.Offset = OffsetUsed(type) ? (type == 4 ? FmtGrainLinear(g.StarMinorWidth) : FmtGrainLinear(SafeOffset(g))) : "";
+            row.Offset = OffsetUsed(type) ? (type == Core.GrainType.Star ? FmtGrainLinear(g.StarMinorWidth) : FmtGrainLinear(SafeOffset(g))) : "";
             // The Fin Length cell shows the axial fin length for type 12 and the fin length for
             // type 7.
-            row.FinLength = type == 12 ? FmtGrainLinear(g.FinAxialLength) : (type == 7 ? FmtGrainLinear(g.FinLength) : "");
+            row.FinLength = type == Core.GrainType.TaperedFinocyl ? FmtGrainLinear(g.FinAxialLength) : (type == Core.GrainType.Finocyl ? FmtGrainLinear(g.FinLength) : "");
             row.Points = PointsUsed(type) ? g.StarPoints.ToString(CultureInfo.InvariantCulture) : "";
             // For type 10 the Core Aft cell shows the core tip diameter.
-            row.CoreAft = type == 12 ? FmtGrainLinear(g.CoreDiameterAft) : (type == 10 ? FmtGrainLinear(g.CoreTipDiameter) : "");
-            row.CoreLen = (type == 12 || type == 10) ? FmtGrainLinear(g.CoreLength) : "";
-            row.FinWFwd = type == 12 ? FmtGrainLinear(g.FinWidthFwd) : "";
-            row.FinWAft = type == 12 ? FmtGrainLinear(g.FinWidthAft) : "";
+            row.CoreAft = type == Core.GrainType.TaperedFinocyl ? FmtGrainLinear(g.CoreDiameterAft) : (type == Core.GrainType.TaperedCore ? FmtGrainLinear(g.CoreTipDiameter) : "");
+            row.CoreLen = (type == Core.GrainType.TaperedFinocyl || type == Core.GrainType.TaperedCore) ? FmtGrainLinear(g.CoreLength) : "";
+            row.FinWFwd = type == Core.GrainType.TaperedFinocyl ? FmtGrainLinear(g.FinWidthFwd) : "";
+            row.FinWAft = type == Core.GrainType.TaperedFinocyl ? FmtGrainLinear(g.FinWidthAft) : "";
             row.Propellant = g.Propellant;
             // On every repaint: the mark tracks the grain's present geometry.
             row.GeometryError = SafeGeometryError(g);
@@ -706,17 +706,17 @@ public partial class MainWindow : Window
     private static double SafeCoreDiameter(Core.Grain g) { try { return g.CoreDiameter; } catch (InvalidOperationException) { return 0d; } }
     private static double SafeOffset(Core.Grain g) { try { return g.Offset; } catch (InvalidOperationException) { return 0d; } }
     /// <summary>What the Core cell and box hold: a D grain's edge offset, a star's major point width, else the core diameter.</summary>
-    private static double CoreCellValue(Core.Grain g) => g.GrainType switch { 2 => SafeOffset(g), 4 => g.StarMajorWidth, _ => SafeCoreDiameter(g) };
+    private static double CoreCellValue(Core.Grain g) => g.GrainType switch { Core.GrainType.DGrain => SafeOffset(g), Core.GrainType.Star => g.StarMajorWidth, _ => SafeCoreDiameter(g) };
 
     // Which grid cells a grain type uses.
-    private static bool OffsetUsed(int type) { return type == 3 || type == 5 || type == 6 || type == 4 || type == 7 || type == 12 || type == 13; }
-    private static bool PointsUsed(int type) { return type == 4 || type == 7 || type == 12; }
-    private static bool AftTaperUsed(int type) { return type == 12; }
-    private static bool CoreTaperUsed(int type) { return type == 12 || type == 10; }
+    private static bool OffsetUsed(int type) { return type == Core.GrainType.Moon || type == Core.GrainType.CSlot || type == Core.GrainType.XCore || type == Core.GrainType.Star || type == Core.GrainType.Finocyl || type == Core.GrainType.TaperedFinocyl || type == Core.GrainType.Revolved; }
+    private static bool PointsUsed(int type) { return type == Core.GrainType.Star || type == Core.GrainType.Finocyl || type == Core.GrainType.TaperedFinocyl; }
+    private static bool AftTaperUsed(int type) { return type == Core.GrainType.TaperedFinocyl; }
+    private static bool CoreTaperUsed(int type) { return type == Core.GrainType.TaperedFinocyl || type == Core.GrainType.TaperedCore; }
     /// <summary>
     /// Every code except 11 and 13 uses the core cell, including codes not listed anywhere.
     /// </summary>
-    private static bool CoreUsed(int type) { return type != 11 && type != 13; }
+    private static bool CoreUsed(int type) { return type != Core.GrainType.Custom && type != Core.GrainType.Revolved; }
 
     /// <summary>Maps a grid Type cell to the grain type code, or the fallback when unrecognized.</summary>
     private static int GrainTypeFromName(string name, int fallback)
@@ -730,7 +730,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Whether the grid's fin length cell applies to a grain type.
     /// </summary>
-    private static bool GridFinLengthUsed(int type) { return type == 7 || type == 12; }
+    private static bool GridFinLengthUsed(int type) { return type == Core.GrainType.Finocyl || type == Core.GrainType.TaperedFinocyl; }
 
     // PROPELLANT TAB
 
