@@ -336,16 +336,7 @@ public partial class CharacterizeWindow : Window
         if (_closed) return;
 
         // The result is graphed straight away, using the same density that was fitted against.
-        try
-        {
-            await ApplyFitToGraphAsync(density);
-        }
-        catch (Exception ex)
-        {
-            if (!_closed)
-                StatusLabel.Text = "Graphing the fit failed: " + ex.Message;
-            ActivityLog.LogException("Characterize graphing the fit threw", ex);
-        }
+        await ApplyFitToGraphAsync(density);
     }
 
     static string DescribeBurnWindow(TestDataFeatures? features)
@@ -536,25 +527,14 @@ public partial class CharacterizeWindow : Window
         if (!TryReadDensity(out double density))
             return;
 
-        try
-        {
-            await ApplyFitToGraphAsync(density);
-        }
-        catch (Exception ex)
-        {
-            if (!_closed)
-                StatusLabel.Text = "Graphing the fit failed: " + ex.Message;
-            ActivityLog.LogException("Characterize graphing the fit threw", ex);
-            return;
-        }
-
-        if (_closed)
+        if (!await ApplyFitToGraphAsync(density) || _closed)
             return;
 
         StatusLabel.Text = "Graphed with the fitted a and n. Nothing has been saved - close this window to put the motor back.";
     }
 
-    async Task ApplyFitToGraphAsync(double density)
+    /// <summary>False when the re-burn threw; the failure is then shown and logged here.</summary>
+    async Task<bool> ApplyFitToGraphAsync(double density)
     {
         // This writes the fitted a and n into the live session motor and re-burns it. The change
         // stays until the window closes and _restoreMotor puts the motor back.
@@ -571,6 +551,13 @@ public partial class CharacterizeWindow : Window
             _runningTask = task;
             await task;
         }
+        catch (Exception ex)
+        {
+            if (!_closed)
+                StatusLabel.Text = "Graphing the fit failed: " + ex.Message;
+            ActivityLog.LogException("Characterize graphing the fit threw", ex);
+            return false;
+        }
         finally
         {
             _runningTask = null;
@@ -579,6 +566,7 @@ public partial class CharacterizeWindow : Window
 
         if (!_closed)
             _refreshGraph?.Invoke();
+        return true;
     }
 
     //-----------------------------------------------------------------------------------------
