@@ -241,14 +241,14 @@ namespace PelteTix.Core
             }
 
             // Total impulse is held in lbf·s; ×4.45 converts it to N·s. Each class spans double
-            // the previous one, starting from A at 0.1..2.5.
+            // the previous one, starting from A at 1.25..2.5.
             lendbl = tmpTotalImpulse * 4.45;
 
             if (lendbl <= 2.5)
             {
                 // The percentage is how far the impulse sits above the class's lower bound. For
-                // example 30 N·s in class E (20..40) gives 50% E; class A uses 0.1 as its base.
-                tmpMotorClass = Math.Round((100 * tmpTotalImpulse * 4.45 / .1) - 100, 0).ToString() + "% A";
+                // example 30 N·s in class E (20..40) gives 50% E.
+                tmpMotorClass = Math.Round((100 * tmpTotalImpulse * 4.45 / 1.25) - 100, 0).ToString() + "% A";
             }
             else if (lendbl <= 5)
             {
@@ -621,9 +621,14 @@ namespace PelteTix.Core
             // Propellants are compared by name; two grains whose propellants share a name count as
             // one and are not averaged.
             string sFirstPropellant = mcolGrains[0].PropellantObj.Name;
-            // The weights are each grain's share of total surface; a total surface of zero makes
-            // every weight NaN.
+            // The weights are each grain's share of total surface; with no surface left (burn-out)
+            // the last step's values stay.
             double dblTotalArea = PropellantSurfaceArea;
+            if (dblTotalArea == 0)
+            {
+                return;
+            }
+
             a = 0;
             n = 0;
             CStar = 0;
@@ -648,8 +653,8 @@ namespace PelteTix.Core
                 {
                     a = a + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.GetBallisticA(sglPressureLast));
                     n = n + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.GetBallisticN(sglPressureLast));
-                    CStar = CStar + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.PropellantObj.CStar);
-                    Density = Density + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.PropellantObj.Density);
+                    CStar = CStar + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.CStar);
+                    Density = Density + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.Density);
                     SpecHeatRatio = SpecHeatRatio + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.PropellantObj.SpecificHeatRatio);
                     MolarMass = MolarMass + (float)(oGrain.SurfaceArea / dblTotalArea * oGrain.PropellantObj.MolarMass);
                     CombustionTemp = CombustionTemp + oGrain.SurfaceArea / dblTotalArea * oGrain.PropellantObj.GetCombustionTemp(sglPressureLast);
@@ -661,8 +666,8 @@ namespace PelteTix.Core
             Grain oFirst = mcolGrains[0];
             a = (float)oFirst.GetBallisticA(sglPressureLast);
             n = (float)oFirst.GetBallisticN(sglPressureLast);
-            CStar = (float)oFirst.PropellantObj.CStar;
-            Density = (float)oFirst.PropellantObj.Density;
+            CStar = (float)oFirst.CStar;
+            Density = (float)oFirst.Density;
             SpecHeatRatio = (float)oFirst.PropellantObj.SpecificHeatRatio;
             // The uniform path does not set MolarMass, so it stays 0 after the reset above.
             CombustionTemp = oFirst.PropellantObj.GetCombustionTemp(sglPressureLast);
@@ -1900,14 +1905,14 @@ namespace PelteTix.Core
 
                 }
                 // If thinning stepped past burnout without writing a zero, the curve is closed
-                // with a zero at the time of the last nonzero sample.
+                // with a zero at the time of the first zero sample.
                 if (GetBurnDataPoint(force_col, zero_start) != 0)
                 {
                     for (int n_start = zero_start; n_start <= n; n_start++)
                     {
                         if (GetBurnDataPoint(force_col, n_start) == 0)
                         { 
-                        sw.WriteLine("   " + System.Math.Round(GetBurnDataPoint(0, n_start - 1), 4) + " " + "0");
+                        sw.WriteLine("   " + System.Math.Round(GetBurnDataPoint(0, n_start), 4) + " " + "0");
                             break;
                         }
 
@@ -2758,9 +2763,8 @@ namespace PelteTix.Core
                 }
                 else
                 {
-                    // An exit not wider than the throat gives ratio 0, not 1. Callers read 0 as no
-                    // expansion.
-                    mdblNozzleExpansionRatio = 0;
+                    // An exit not wider than the throat is a sonic exit, ratio 1.
+                    mdblNozzleExpansionRatio = 1;
                 }
             }
         }

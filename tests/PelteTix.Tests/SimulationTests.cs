@@ -112,6 +112,33 @@ public class SimulationTests : IDisposable
     }
 
     [Fact]
+    public void ClassAPercentageCountsFromItsLowerBound()
+    {
+        // The given Cf scaled down so the impulse comes to 2.0 N·s: 60% above class A's lower bound of 1.25 N·s.
+        Motor motor = BatesMotor();
+        Assert.True(motor.DoBurn(false));
+        motor.ThrustCoefGiven = GivenCf * 2.0 / (4.45 * motor.TotalImpulse);
+        Assert.True(motor.DoBurn(false));
+        Assert.Equal("60% A", motor.GetMotorClass());
+    }
+
+    [Fact]
+    public void ExitAsWideAsTheThroatIsASonicExit()
+    {
+        Motor sonic = BatesMotor();
+        sonic.ThrustMethod = 1;
+        sonic.NozzleExitDia = Throat;
+        Assert.True(sonic.DoBurn(false));
+        Motor wider = BatesMotor();
+        wider.ThrustMethod = 1;
+        wider.NozzleExitDia = Throat + 0.00001;
+        Assert.True(wider.DoBurn(false));
+
+        // A hair wider rounds to ratio 1; the exit at the throat must give the same thrust, pressure term and all.
+        Assert.Equal(wider.TotalImpulse, sonic.TotalImpulse, 0.001 * wider.TotalImpulse);
+    }
+
+    [Fact]
     public void SlicedBurnBurnsTheSamePropellant()
     {
         Motor plain = BatesMotor();
@@ -128,6 +155,25 @@ public class SimulationTests : IDisposable
         Assert.True(sliced.MEOP >= 0.99 * plain.MEOP);
         Assert.True(sliced.PeakErosiveAugmentationPercent >= 0);
         Assert.True(sliced.GetBurnDataPoint(Constants.DATA_KN_EFF, 1) >= 0.999999 * sliced.GetBurnDataPoint(Constants.DATA_KN, 1));
+    }
+
+    [Fact]
+    public void MixedPropellantsTailOffAfterBurnOut()
+    {
+        Motor.UseSlicedBurn = true;
+        Motor.BurnSlicesPerGrain = 20;
+        Motor single = BatesMotor();
+        Assert.True(single.DoBurn(false));
+
+        // The same motor with its second grain's propellant differing only in name, so the burn averages the two.
+        Motor mixed = BatesMotor();
+        Propellant twin = BatesMotor().GrainCollection[0].PropellantObj;
+        twin.Name = "Twin";
+        Grain.ResolvePropellant = name => twin;
+        mixed.GrainCollection[1].Propellant = twin.Name;
+        Assert.True(mixed.DoBurn(false), string.Join(" / ", Criticals()));
+        Assert.Equal(single.BurnTime, mixed.BurnTime, 3);
+        Assert.Equal(single.TotalImpulse, mixed.TotalImpulse, 0.001 * single.TotalImpulse);
     }
 
     [Fact]
@@ -179,6 +225,27 @@ public class SimulationTests : IDisposable
     }
 
     [Fact]
+    public void EngCurveClosesWithAZeroAfterItsLastSample()
+    {
+        // With a = 0.05 the thinned curve ends on the last sample with thrust.
+        Motor motor = BatesMotor(0.05, 0.35);
+        Assert.True(motor.DoBurn(false));
+        string eng = Path.GetTempFileName();
+        try
+        {
+            motor.ExportENG(eng, motor.GetDesignation());
+            List<double[]> tail = File.ReadAllLines(eng).SkipLast(1).TakeLast(2)
+                .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Parse).ToArray()).ToList();
+            Assert.Equal(0, tail[1][1]);
+            Assert.True(tail[1][0] > tail[0][0]);
+        }
+        finally
+        {
+            File.Delete(eng);
+        }
+    }
+
+    [Fact]
     public void CharacterizationRecoversTheBurnLawOfSimulatedTestData()
     {
         // Test data fired by a motor whose propellant has a = 0.03, n = 0.35.
@@ -211,6 +278,33 @@ public class SimulationTests : IDisposable
         Assert.Equal(0.03, fit.A, 3);
         Assert.Equal(0.35, fit.N, 2);
         Assert.Equal(motor.GetDesignation(false), motor.GetDesignation(true));
+    }
+
+    [Fact]
+    public void CharacterizationUsesTheDensityTypedOverTheLibrarys()
+    {
+        // Test data fired with density 0.0700, characterized with 0.0700 typed while the library holds 0.0635.
+        Motor motor = BatesMotor(0.03, 0.35);
+        Propellant propellant = motor.GrainCollection[0].PropellantObj;
+        propellant.Density = 0.07;
+        Assert.True(motor.DoBurn(false));
+        var table = new DataTable("simulated firing");
+        Motor.InitTestData(table);
+        var data = (double[,])motor.BurnData;
+        for (int i = 1; i <= data.GetUpperBound(1); i++)
+        {
+            table.Rows.Add(data[Constants.DATA_TIME, i], data[Constants.DATA_PRESSURE, i], data[Constants.DATA_THRUST, i]);
+        }
+
+        propellant.Density = Density;
+        var options = new Characterization.CharacterizeOptions
+        {
+            AStart = 0.02, AEnd = 0.05, AStep = 0.01, NStart = 0.25, NEnd = 0.45, NStep = 0.05, RefinementPasses = 0,
+        };
+        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, 0.07, options);
+        Assert.True(result.Succeeded, result.FailureMessage);
+        Assert.Equal(0.03, result.A, 6);
+        Assert.Equal(0.35, result.N, 6);
     }
 
     [Fact]
