@@ -17,15 +17,17 @@ public static class ShapeGeometry
     /// <summary>Largest gap allowed between a chord and the arc it replaces, in drawing units.</summary>
     private const double ChordTolerance = 0.0005;
 
-    /// <summary>A full circle never takes fewer than this many segments, however small.</summary>
-    private const int MinFullCircleSegments = 64;
+    /// <summary>A full circle never takes fewer than this many segments, however small: 71 keeps every
+    /// chord's midpoint, at cos(π/n) of the vertex radius, beyond 0.999 of it, where the 3-D burn field
+    /// still counts an edge as the case wall.</summary>
+    private const int MinFullCircleSegments = 71;
     private const int MaxFullCircleSegments = 1024;
     private const int MaxCurveSegments = 256;
 
     /// <summary>
     /// How many straight segments approximate an arc of <paramref name="radius"/> over
     /// <paramref name="sweep"/> radians: enough to keep every chord within the tolerance of the arc,
-    /// on a full-circle grid of 64 to 1024 steps. 0 when there is no arc to draw.
+    /// on a full-circle grid of 71 to 1024 steps. 0 when there is no arc to draw.
     /// </summary>
     public static int SegmentsFor(double radius, double sweep)
     {

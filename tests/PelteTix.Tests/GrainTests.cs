@@ -119,6 +119,14 @@ public class GrainTests : IDisposable
     }
 
     [Fact]
+    public void Bates_UnderAnInchAcrossBurnsIn3DFromItsBoreOnly()
+    {
+        // 0.75 across over a 0.25 core, ends inhibited: the web is 0.25 unless the case wall burns too.
+        BurnDepthField field = VoxelGrainMesher.BuildBurnField(Bates(1.5, 0.75, 0.25, 2), VoxelGrainMesher.DisplayBudgetBytes);
+        Assert.Equal(0.25, field.WebThickness, field.Lattice.Hx);
+    }
+
+    [Fact]
     public void Star_AreaAndPortMatchTheContourItIsBuiltFrom()
     {
         var g = new Grain
