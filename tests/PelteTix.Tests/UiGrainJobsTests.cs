@@ -363,6 +363,27 @@ public class UiGrainJobsTests
     });
 
     [Fact]
+    public Task ChoosingAnotherAxisRefillsTheDistanceFromIt() => WithWindow([], async w =>
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("grain-profile-").FullName, "profile.dxf");
+        File.WriteAllText(path, "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
+            "10\n0\n20\n0.5\n10\n4\n20\n0.5\n10\n4\n20\n1.5\n10\n0\n20\n1.5\n" +
+            "0\nLINE\n8\nAXIS\n10\n-0.5\n20\n0\n11\n4.5\n21\n0\n" +
+            "0\nLINE\n8\nAXIS\n10\n-0.2\n20\n0.25\n11\n4.2\n21\n0.25\n0\nENDSEC\n0\nEOF\n");
+
+        var review = new RevolvedProfileImportWindow(DxfImport.LoadProfile(path));
+        Task<MeridionalOutline?> reviewed = review.ShowDialog<MeridionalOutline?>(w);
+        await Task.Delay(50);
+        review.FindControl<ListBox>("AxisList")!.SelectedIndex = 1;
+        await Task.Delay(50);
+        Assert.Equal("0.25", review.FindControl<TextBox>("AxisOffsetBox")!.Text);
+        Click(review.FindControl<Button>("OkButton")!);
+
+        MeridionalOutline profile = (await reviewed)!;
+        Assert.Equal((2.5, 0.25), (profile.Radius * 2, profile.MinRadius));
+    });
+
+    [Fact]
     public void ATaperedCoresBurnBackPreviewKeepsItsRimUntilTheWebIsGone()
     {
         // The aft-face ring drawn as a polygon left stray port pixels at the rim that burnt inward.

@@ -85,7 +85,7 @@ public partial class RevolvedProfileImportWindow : Window
         if (!_loading) Recompute();
     }
 
-    private void OnAxisOffsetChanged(object sender, TextChangedEventArgs e)
+    private void OnAxisOffsetChanged(object sender, TextChangingEventArgs e)
     {
         if (_loading) return;
         _offsetEdited = true;
@@ -164,7 +164,8 @@ public partial class RevolvedProfileImportWindow : Window
         try
         {
             // Turning the drawing can change what it measures, so the field is refilled until the
-            // user types. _loading keeps this write from counting as the user's edit.
+            // user types. TextChanging is raised during the write, so _loading keeps it from counting
+            // as the user's edit.
             if (!_offsetEdited)
             {
                 _loading = true;
