@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using PelteTix.Core;
 using PelteTix.Stubs;
@@ -44,6 +45,24 @@ public class LicensingTests
         finally
         {
             Environment.SetEnvironmentVariable("PELTETIX_SERVER_URL", previous);
+        }
+    }
+
+    [Fact]
+    public void AnOfflineRequestMadeUnderAThaiCultureCarriesItsDateInTheWireFormat()
+    {
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            Assert.True(OfflineActivation.TryReadRequest(OfflineActivation.CreateRequest("buyer@example.com", ""), out var request));
+            DateTime created = DateTime.ParseExact(request!.Created, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+            Assert.InRange(created, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
         }
     }
 

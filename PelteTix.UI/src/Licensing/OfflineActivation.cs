@@ -29,7 +29,7 @@ public static class OfflineActivation
             MachineId = MachineFingerprint.GetId(),
             MachineName = MachineFingerprint.GetMachineName(),
             AppVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0.0",
-            Created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+            Created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture),
             Schema = Schema,
         };
         string json = JsonSerializer.Serialize(req, PelteTixJsonContext.Default.OfflineActivationRequest);
