@@ -142,7 +142,7 @@ public partial class MainWindow
         // Parse relative to the CURRENT values, so a blank cell keeps the
         // grain's value instead of writing 0 straight back into it.
         double curCore = CoreCellValue(g);
-        double curOffset = SafeOffset(g);
+        double curOffset = g.GrainType == GrainType.Star ? g.StarMinorWidth : SafeOffset(g);
         double curDiameter = g.Diameter;
         // An unrecognised type name keeps the grain's current type.
         int newType = GrainTypeFromName(row.Type, g.GrainType);
@@ -358,6 +358,7 @@ public partial class MainWindow
                 dst.CustomShape = src.CustomShape;
                 dst.ShapeDesign = src.ShapeDesign?.Clone();
                 break;
+            case 13: dst.RevolvedProfile = src.RevolvedProfile; break;
         }
         // A blank source propellant is not copied. If the copy is refused, the message goes to the
         // status line and dst keeps its own propellant.

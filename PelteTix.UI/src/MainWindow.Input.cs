@@ -150,10 +150,16 @@ public partial class MainWindow
         if (file is null) return;
         string text;
         // The whole file is read, and the stream closed, before parsing begins.
-        using (Stream stream = await file.OpenReadAsync())
+        try
         {
+            using Stream stream = await file.OpenReadAsync();
             using StreamReader reader = new(stream);
             text = await reader.ReadToEndAsync();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await new AlertWindow("Import Test Data", "Could not read " + file.Name + ": " + ex.Message).ShowDialog(this);
+            return;
         }
         // The file name without its extension is offered as the set name.
         await ImportTestDataText(text, Path.GetFileNameWithoutExtension(file.Name));

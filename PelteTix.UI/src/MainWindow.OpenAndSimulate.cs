@@ -315,11 +315,12 @@ namespace PelteTix.UI
                 UpdateLicenseTitleBanner();
                 AxialView?.RefreshBurnPreview();   // a fresh postBurn is now on the grains for the Relief Slice
             }
-            // A re-run requested while this solve was running is honored once, now.
+            // A re-run requested while this solve was running is honored once, now, whatever the
+            // Auto Simulate setting (onLoad bypasses it).
             if (_simulatePending)
             {
                 _simulatePending = false;
-                await TriggerAutoSimulateAsync(silent: false);
+                await TriggerAutoSimulateAsync(onLoad: true, silent: false);
             }
         }
 

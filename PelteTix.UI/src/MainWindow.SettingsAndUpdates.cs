@@ -738,6 +738,9 @@ public partial class MainWindow : Window
         double split = Math.Clamp(ws.GrainGraphSplit, 0.1, 0.9);
         // The clamp keeps both panes visible: a saved 0.95 becomes 0.9, giving star weights of 0.9
         // and 0.1. The two weights always sum to 1.
+        // The star units are kept too: ApplyGraphSectionExpanded below reapplies them.
+        _grainStarHeight = split;
+        _graphStarHeight = 1.0 - split;
         GrainGraphSplit.RowDefinitions[0].Height = new GridLength(split, GridUnitType.Star);
         GrainGraphSplit.RowDefinitions[2].Height = new GridLength(1.0 - split, GridUnitType.Star);
 

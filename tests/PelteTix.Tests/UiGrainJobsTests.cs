@@ -96,6 +96,18 @@ public class UiGrainJobsTests
     });
 
     [Fact]
+    public Task InsertCopiesARevolvedGrainWithItsProfile() => WithWindow([new Grain { GrainType = 13,
+        RevolvedProfile = MeridionalOutline.FromProfile([0, 4, 4, 0], [0.5, 0.5, 1.5, 1.5]) }], async w =>
+    {
+        Find<DataGrid>(w, "GrainGrid").SelectedIndex = 0;
+        Click(GridMenu(w, "_Insert Grain"));
+        await Task.Delay(50);
+        Grain copy = AppSession.CurrentMotor.GetGrain(2);
+        Assert.Equal((4.0, 3.0, 0.5), (copy.Length, copy.Diameter, copy.Offset));
+        Assert.Null(copy.GeometryError);
+    });
+
+    [Fact]
     public Task RemoveDeletesTheSelectedGrain() => WithWindow([Bates(2), Bates(3), Bates(5)], async w =>
     {
         Find<DataGrid>(w, "GrainGrid").SelectedIndex = 1;
@@ -161,6 +173,13 @@ public class UiGrainJobsTests
         Grain g = AppSession.CurrentMotor.GetGrain(1);
         Assert.Equal((5.0, 1.1, 0.5), (g.Length, g.StarMajorWidth, g.StarMinorWidth));
         Assert.Equal("1.100", ((MainWindow.GrainRow)Find<DataGrid>(w, "GrainGrid").SelectedItem!).Core);
+    });
+
+    [Fact]
+    public Task ABlankedOffsetCellKeepsAStarsMinorWidth() => WithWindow([new Grain { GrainType = 4, Length = 4, Diameter = 3, StarMajorWidth = 1.2, StarMinorWidth = 0.5, StarPoints = 5 }], async w =>
+    {
+        await EditCellAsync(w, "Offset", "");
+        Assert.Equal(0.5, AppSession.CurrentMotor.GetGrain(1).StarMinorWidth);
     });
 
     [Fact]

@@ -92,6 +92,16 @@ public class UiHelpJobsTests
     });
 
     [Fact]
+    public Task GrainGraphSplitIsRestoredAndStoredOnClose() => HeadlessUi.Run(async () =>
+    {
+        PrepareSettings(_ => { });
+        new WindowSettings { GrainGraphSplit = 0.3 }.Save();
+        MainWindow window = await OpenMainWindowAsync();
+        window.Close();
+        Assert.Equal(0.3, WindowSettings.Load().GrainGraphSplit, 6);
+    });
+
+    [Fact]
     public Task AboutShowsTheVersionAndThatThisCopyIsNotActivated() => HeadlessUi.Run(async () =>
     {
         PrepareSettings(_ => { });

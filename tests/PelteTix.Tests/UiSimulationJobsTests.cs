@@ -220,6 +220,15 @@ public class UiSimulationJobsTests
     });
 
     [Fact]
+    public Task SimulateClickedDuringARunRunsAgainWithAutoSimulateOff() => WithWindow(async (window, _) =>
+    {
+        Click(Get<MenuItem>(window, "AutoSimulateMenuItem"));
+        Click(Menu(window, "_Simulate"));
+        await Simulate(window);
+        Assert.Equal("Simulation complete", Status(window));
+    });
+
+    [Fact]
     public Task ProblemRaisedFromAFocusedBoxIsShownOnceAndTheThroatBoxGetsTheFocus() => WithWindow(async (window, _) =>
     {
         // The box loses its focus to the alert, and that focus change asked for another run.
