@@ -108,6 +108,14 @@ public partial class MainWindow : Window
         {
             Motor.NozzleDivergenceAngle = importResult.NozzleDivergenceAngleDeg.Value;
         }
+        if (importResult.NozzleErosionCoeffInPerSecPsi.HasValue)
+        {
+            Motor.NozzleErosionCoeff = importResult.NozzleErosionCoeffInPerSecPsi.Value;
+        }
+        if (importResult.NozzleSlagCoeffInPsiPerSec.HasValue)
+        {
+            Motor.NozzleSlagCoeff = importResult.NozzleSlagCoeffInPsiPerSec.Value;
+        }
         if (importResult.TimestepSec.HasValue)
         {
             warnings.Add("openMotor's custom simulation timestep has no PelteTix equivalent and was ignored.");

@@ -52,6 +52,7 @@ public partial class MainWindow : Window
         string? sys = (sender as MenuItem)?.Tag as string;
         if (string.IsNullOrEmpty(sys)) return;
         // Any tag other than "Metric" selects imperial units.
+        bool wasMetric = _metricUnits;
         _metricUnits = sys == "Metric";
         _appSettings.MetricUnits = _metricUnits;
         _appSettings.Save();
@@ -63,6 +64,15 @@ public partial class MainWindow : Window
         // the newly chosen units.
         UpdateErodeDepthText(ErodeSlider.Value * ErodeInchesPerStep());
         RefreshFromMotor();
+        // The refresh leaves the boxes of a propellant being edited as they are, so their density
+        // and C* are converted to the newly chosen units here.
+        if (_propellantEditing && wasMetric != _metricUnits)
+        {
+            if (TryParseNonNegative(PropDensityBox.Text, out double density))
+                PropDensityBox.Text = Fmt(_metricUnits ? Core.UnitConversions.ConvertLBcuIN_GCC(density) : Core.UnitConversions.ConvertGCC_LBcuIN(density));
+            if (TryParseNonNegative(PropCStarBox.Text, out double cStar))
+                PropCStarBox.Text = Fmt(_metricUnits ? Core.UnitConversions.ConvertFTSEC_MSEC(cStar) : Core.UnitConversions.ConvertMSEC_FTSEC(cStar));
+        }
         // Results are redrawn only once a simulation has produced data. Before that there is
         // nothing to convert.
         if (_hasSimData) { PlotResults(); UpdateResultsText(); }
@@ -92,6 +102,9 @@ public partial class MainWindow : Window
     {
         ActivityLog.Log("License", "Opened Activate dialog");
         await new ActivationWindow().ShowDialog(this);
+        // The dialog saves the typed email to the settings file itself; it is taken over here so
+        // the next save of these settings keeps it.
+        _appSettings.LastActivationEmail = AppSettings.Load().LastActivationEmail;
         UpdateLicenseTitleBanner();
         ActivityLog.Log("License", "After Activate dialog: " + LicenseService.StatusSummary);
     }

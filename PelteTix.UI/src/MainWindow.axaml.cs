@@ -338,8 +338,13 @@ namespace PelteTix.UI
             // values. Only the fields typed on screen replace the source's values.
             var clone = ClonePropellant(source);
             clone.Name = newName;
-            clone.Density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
-            clone.CStar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
+            double density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
+            double cstar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
+            // As in Save: called while the copy still holds the source's values, so typed values
+            // that differ drop the copied "computed by the thermo analysis" mark.
+            PropellantThermoRegeneration.NoteFieldsWritten(clone, cstar, fields.SpecHeat, fields.MolarMass, density);
+            clone.Density = density;
+            clone.CStar = cstar;
             clone.SetBallisticA(-1, fields.BurnRateCoefficient);
             clone.SetBallisticN(-1, fields.PressureExponent);
             clone.SpecificHeatRatio = fields.SpecHeat;

@@ -148,6 +148,26 @@ public class UiHelpJobsTests
     });
 
     [Fact]
+    public Task ActivationEmailIsKeptThroughTheMainWindowsNextSettingsSave() => HeadlessUi.Run(async () =>
+    {
+        PrepareSettings(s => s.LastActivationEmail = "");
+        MainWindow window = await OpenMainWindowAsync();
+        Click(Menu(window, "_Activate..."));
+        ActivationWindow dialog = await WaitForAsync(() => window.OwnedWindows.OfType<ActivationWindow>().FirstOrDefault());
+        dialog.FindControl<TextBox>("EmailBox")!.Text = "keeper@example.com";
+        Click(dialog, "CreateRequestButton");
+        dialog.Close();
+        await Task.Delay(100);
+
+        Click(Menu(window, "_Light"));
+        Click(Menu(window, "_Activate..."));
+        dialog = await WaitForAsync(() => window.OwnedWindows.OfType<ActivationWindow>().FirstOrDefault());
+        Assert.Equal("keeper@example.com", dialog.FindControl<TextBox>("EmailBox")!.Text);
+        dialog.Close();
+        window.Close();
+    });
+
+    [Fact]
     public Task CheckForUpdatesSaysCurrentAndOffersANewerVersionWithItsNotes() => HeadlessUi.Run(async () =>
     {
         PrepareSettings(_ => { });

@@ -152,6 +152,29 @@ public class UiPropellantJobsTests
     });
 
     [Fact]
+    public Task UnitsSwitchedWhileEditingConvertTheBoxesSoSaveKeepsTheirValues() => HeadlessUi.Run(async () =>
+    {
+        var prop = Library("Units A");
+        var window = await Open("Units A");
+        try
+        {
+            Click(window, "PropellantEditSaveButton");
+            Get<TextBox>(window, "PropDensityBox").Text = "0.0639";
+            Get<MenuItem>(window, "MetricUnitsMenuItem").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.Equal(("1.768746", "883.92"), (Get<TextBox>(window, "PropDensityBox").Text, Get<TextBox>(window, "PropCStarBox").Text));
+            Click(window, "PropellantEditSaveButton");
+
+            Assert.Equal(0.0639, prop.Density, 6);
+            Assert.Equal(2900, prop.CStar, 6);
+        }
+        finally
+        {
+            Get<MenuItem>(window, "ImperialUnitsMenuItem").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Forget(window, "Units A");
+        }
+    });
+
+    [Fact]
     public Task SaveAsCopiesThePropellantWithItsPressureBands() => HeadlessUi.Run(async () =>
     {
         var source = Library("Banded");
@@ -176,6 +199,26 @@ public class UiPropellantJobsTests
             Assert.Same(source, AppSession.Propellants.Single(p => p.Name == "Banded"));
         }
         finally { Forget(window, "Banded", "Banded 2"); }
+    });
+
+    [Fact]
+    public Task SaveAsWithATypedValueDropsTheCopiedComputedByThermoMark() => HeadlessUi.Run(async () =>
+    {
+        var source = Library("Generated");
+        source.MarkThermoGenerated(1);
+        var window = await Open("Generated");
+        try
+        {
+            Click(window, "PropellantEditSaveButton");
+            Get<TextBox>(window, "PropCStarBox").Text = "3300";
+            Click(window, "PropellantSaveAsButton");
+            Click(await Owned<PropellantNameWindow>(window), "OkButton");
+            await Until(() => Stored("Generated copy") != null);
+
+            Assert.False(Stored("Generated copy")!.HasGeneratedThermoValues);
+            Assert.True(source.HasGeneratedThermoValues);
+        }
+        finally { Forget(window, "Generated", "Generated copy"); }
     });
 
     [Fact]
