@@ -450,11 +450,10 @@ namespace PelteTix.Core
             if (cell is double d) { value = d; return true; }
             if (cell is float f) { value = f; return true; }
             if (cell is int i) { value = i; return true; }
-            // Other cell types are parsed as invariant-culture text, so a comma decimal such as
-            // "1,5" does not read as 1.5. NumberStyles.Any allows it only as a thousands
-            // separator.
+            // Other cell types are parsed as invariant-culture text without thousands separators,
+            // so a comma decimal such as "1,5" is refused rather than read as 15.
             return double.TryParse(Convert.ToString(cell, CultureInfo.InvariantCulture),
-                NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+                NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }

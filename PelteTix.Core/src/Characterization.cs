@@ -434,7 +434,18 @@ namespace PelteTix.Core
                         // search ends, the grains therefore hold whichever candidate ran last,
                         // unless the best fit is reapplied or the overrides are cleared below.
                         ApplyCandidate(motor, a, n, cstar, density);
-                        if (!motor.DoBurn(bTestData: true, oProgress: null, ct: ct))
+                        bool burned;
+                        try
+                        {
+                            burned = motor.DoBurn(bTestData: true, oProgress: null, ct: ct);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            cancelled = true;
+                            break;
+                        }
+
+                        if (!burned)
                         {
                             // The engine gave up on this candidate. Unless that is a license
                             // refusal, the candidate is skipped and the search jumps ahead in a:

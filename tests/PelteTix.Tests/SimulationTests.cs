@@ -73,6 +73,27 @@ public class SimulationTests : IDisposable
 
     private static double Parse(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
+    /// <summary>The motor's own burn as a test data table, as if it had been fired.</summary>
+    private static DataTable FiringOf(Motor motor)
+    {
+        Assert.True(motor.DoBurn(false));
+        var table = new DataTable("simulated firing");
+        Motor.InitTestData(table);
+        var data = (double[,])motor.BurnData;
+        for (int i = 1; i <= data.GetUpperBound(1); i++)
+        {
+            table.Rows.Add(data[Constants.DATA_TIME, i], data[Constants.DATA_PRESSURE, i], data[Constants.DATA_THRUST, i]);
+        }
+
+        return table;
+    }
+
+    /// <summary>Hands each report on as it is made, on the thread making it.</summary>
+    private sealed class OnReport<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+
     private IEnumerable<string> Criticals() => _issues.Where(i => i.Severity == Motor.IssueSeverity.Critical).Select(i => i.Message);
 
     [Fact]
@@ -183,15 +204,7 @@ public class SimulationTests : IDisposable
     {
         // Test data fired by a motor whose propellant has a = 0.03, n = 0.35.
         Motor motor = BatesMotor(0.03, 0.35);
-        Assert.True(motor.DoBurn(false));
-        var table = new DataTable("simulated firing");
-        Motor.InitTestData(table);
-        var data = (double[,])motor.BurnData;
-        for (int i = 1; i <= data.GetUpperBound(1); i++)
-        {
-            table.Rows.Add(data[Constants.DATA_TIME, i], data[Constants.DATA_PRESSURE, i], data[Constants.DATA_THRUST, i]);
-        }
-
+        DataTable table = FiringOf(motor);
         var options = new Characterization.CharacterizeOptions
         {
             AStart = 0.02, AEnd = 0.05, AStep = 0.01, NStart = 0.25, NEnd = 0.45, NStep = 0.05, RefinementPasses = 0,
@@ -211,6 +224,48 @@ public class SimulationTests : IDisposable
         Assert.Equal(0.03, fit.A, 3);
         Assert.Equal(0.35, fit.N, 2);
         Assert.Equal(motor.GetDesignation(false), motor.GetDesignation(true));
+    }
+
+    [Fact]
+    public void CharacterizationStoppedDuringABurnKeepsItsBestCandidate()
+    {
+        Motor motor = BatesMotor(0.03, 0.35);
+        DataTable table = FiringOf(motor);
+        var options = new Characterization.CharacterizeOptions
+        {
+            AStart = 0.03, AEnd = 0.03, AStep = 0.01, NStart = 0.35, NEnd = 0.40, NStep = 0.05, RefinementPasses = 0,
+        };
+
+        // Stop lands inside the second candidate's burn: after the first is scored the exit is narrowed below
+        // the throat, and DoBurn's warning about that, raised once the burn is under way, presses Stop.
+        using var stop = new CancellationTokenSource();
+        Motor.ReportIssue = (_, severity) => { if (severity == Motor.IssueSeverity.Warning) stop.Cancel(); };
+        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, Density, options,
+            new OnReport<Characterization.CharacterizeProgress>(_ => motor.NozzleExitDia = 0), stop.Token);
+
+        Assert.True(result.Cancelled);
+        Assert.True(result.Succeeded, result.FailureMessage);
+        Assert.Equal(1, result.SimulationsRun);
+        Assert.Equal(0.03, result.A, 6);
+        Assert.Equal(0.35, result.N, 6);
+    }
+
+    [Fact]
+    public void BurnRateDatumRefusesTextCellsWithACommaDecimal()
+    {
+        // A 500 psi plateau written as text with comma decimals, which read as thousands separators would
+        // make 5000 psi.
+        var table = new DataTable("comma decimals");
+        table.Columns.Add("Time");
+        table.Columns.Add("Pressure");
+        for (int i = 0; i <= 10; i++)
+        {
+            table.Rows.Add($"{i / 10},{i % 10}", i is 0 or 10 ? "0,0" : "500,0");
+        }
+
+        BurnRateDatumResult datum = BurnRateDatum.Extract(BatesMotor(), table);
+        Assert.False(datum.Succeeded);
+        Assert.Equal("The selected test data set has fewer than two rows with a readable time and pressure.", datum.FailureMessage);
     }
 
     [Fact]

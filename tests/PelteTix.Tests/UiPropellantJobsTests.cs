@@ -390,14 +390,13 @@ public class UiPropellantJobsTests
         finally { Forget(window, "Erosive A"); }
     });
 
-    [Fact]
-    public Task CharacterizeNeedsALicenceThenWritesTheFittedAIntoThePropellant() => HeadlessUi.Run(async () =>
+    /// <summary>The current motor: two BATES grains of <paramref name="propellant"/>, with a test firing of
+    /// itself selected as its test data.</summary>
+    private static void FiredMotor(string propellant)
     {
-        // A test firing of the motor itself, burning a = 0.03, n = 0.35.
-        var prop = Library("Characterize A", a: 0.03, n: 0.35);
         var motor = new Motor { NozzleDia = 0.4, NozzleExitDia = 1.0, NozzleEfficiency = 100, ThrustMethod = 2, ThrustCoefGiven = 1.5, AmbientPressure = 14.7 };
         for (int i = 0; i < 2; i++)
-            motor.AddGrain(new Grain { GrainType = Constants.GRAIN_BATES, Length = 3.5, Diameter = 2, CoreDiameter = 0.75, Propellant = "Characterize A" });
+            motor.AddGrain(new Grain { GrainType = Constants.GRAIN_BATES, Length = 3.5, Diameter = 2, CoreDiameter = 0.75, Propellant = propellant });
         LicenseGate.GrantLicenseForTesting();
         try { Assert.True(motor.DoBurn(false)); }
         finally { LicenseGate.RevokeLicenseForTesting(); }
@@ -409,6 +408,14 @@ public class UiPropellantJobsTests
         motor.AddTestData(firing);
         motor.TestDataName = "firing";
         AppSession.CurrentMotor = motor;
+    }
+
+    [Fact]
+    public Task CharacterizeNeedsALicenceThenWritesTheFittedAIntoThePropellant() => HeadlessUi.Run(async () =>
+    {
+        // A test firing of the motor itself, burning a = 0.03, n = 0.35.
+        var prop = Library("Characterize A", a: 0.03, n: 0.35);
+        FiredMotor("Characterize A");
         prop.SetBallisticA(-1, 0.02);
         var window = await Open("Characterize A");
         try
@@ -438,6 +445,37 @@ public class UiPropellantJobsTests
         {
             LicenseGate.RevokeLicenseForTesting();
             Forget(window, "Characterize A");
+        }
+    });
+
+    [Fact]
+    public Task CharacterizeStoppedBeforeAnyCandidateShowsNoFit() => HeadlessUi.Run(async () =>
+    {
+        Library("Characterize Stop", a: 0.03, n: 0.35);
+        FiredMotor("Characterize Stop");
+        LicenseGate.GrantLicenseForTesting();
+        var window = await Open("Characterize Stop");
+        try
+        {
+            ClickTool(window, "Characterize the propellant against test data");
+            var characterize = await Owned<CharacterizeWindow>(window);
+            Click(characterize, "CharacterizeButton");
+            Click(characterize, "StopButton");
+            var alert = await Owned<AlertWindow>(characterize);
+            Assert.Equal("No candidate could be simulated, so there is no fit to report.", alert.FindControl<TextBlock>("MessageText")!.Text);
+            Click(alert, "OkButton");
+
+            Assert.Equal("No candidate could be simulated, so there is no fit to report.", Get<TextBlock>(characterize, "StatusLabel").Text);
+            Assert.Equal("0.03", Get<TextBox>(characterize, "FittedABox").Text);
+            Assert.Equal("0.35", Get<TextBox>(characterize, "FittedNBox").Text);
+            Assert.All(new[] { "ApplyButton", "UpdatePropellantButton", "NewPropellantButton" },
+                b => Assert.False(Get<Button>(characterize, b).IsEnabled));
+            characterize.Close();
+        }
+        finally
+        {
+            LicenseGate.RevokeLicenseForTesting();
+            Forget(window, "Characterize Stop");
         }
     });
 

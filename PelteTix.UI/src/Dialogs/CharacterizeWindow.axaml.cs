@@ -288,9 +288,9 @@ public partial class CharacterizeWindow : Window
         // nothing is recorded or graphed.
         if (_closed) return;
 
-        // A cancelled search still carries the best candidate found so far, so it is kept as a fit
-        // just like a completed one.
-        if (!result.Succeeded && !result.Cancelled)
+        // A stopped search that found a candidate comes back Succeeded with the best one so far, so
+        // any result that did not succeed has no fit to show.
+        if (!result.Succeeded)
         {
             StatusLabel.Text = result.FailureMessage!;
             ActivityLog.Log("Characterize", "Search failed: " + result.FailureMessage);
