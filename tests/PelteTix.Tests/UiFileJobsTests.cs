@@ -241,7 +241,7 @@ public sealed class UiFileJobsTests : IDisposable
                 type: BATES
               - properties: {coreDiameter: 0.0127, diameter: 0.0318, inhibitedEnds: Both, length: 0.0635}
                 type: BATES
-              nozzle: {convAngle: 35.0, divAngle: 12.0, efficiency: 0.85, exit: 0.018, throat: 0.008, throatLength: 0.002}
+              nozzle: {convAngle: 35.0, divAngle: 12.0, efficiency: 0.85, erosionCoeff: 1.0e-10, exit: 0.018, slagCoeff: 10000.0, throat: 0.008, throatLength: 0.002}
               propellant:
                 density: 1750.0
                 name: FilesRicProp
@@ -260,6 +260,8 @@ public sealed class UiFileJobsTests : IDisposable
         Assert.Equal(new[] { "0", "2" }, GrainRows(window).Select(r => r.Inhibited));
         Assert.All(GrainRows(window), r => Assert.Equal("FilesRicProp", r.Propellant));
         Assert.Equal("0.31496", window.ThroatDiaBox.Text);
+        Assert.Equal(2.714e-5, AppSession.CurrentMotor.NozzleErosionCoeff, 8);
+        Assert.Equal(57.10, AppSession.CurrentMotor.NozzleSlagCoeff, 2);
         Assert.Contains(AppSession.Propellants, p => p.Name == "FilesRicProp");
 
         // The same file again: the unsaved import is offered for saving, then the taken name is replaced.
@@ -271,35 +273,6 @@ public sealed class UiFileJobsTests : IDisposable
         Click(await Dialog<AlertWindow>(window), "OkButton");
         await import;
         Assert.All(GrainRows(window), r => Assert.Equal("FilesRicProp (openMotor)", r.Propellant));
-        await CloseDiscarding(window);
-    });
-
-    [Fact]
-    public Task ImportRicKeepsTheNozzleErosionAndSlagCoefficients() => HeadlessUi.Run(async () =>
-    {
-        string ric = TempFile("coeff.ric");
-        File.WriteAllText(ric, """
-            data:
-              config: {ambPressure: 101325.0, timestep: 0.03}
-              grains:
-              - properties: {coreDiameter: 0.0127, diameter: 0.0318, inhibitedEnds: Neither, length: 0.0635}
-                type: BATES
-              nozzle: {convAngle: 35.0, divAngle: 12.0, efficiency: 0.85, erosionCoeff: 1.0e-10, exit: 0.018, slagCoeff: 10000.0, throat: 0.008, throatLength: 0.002}
-              propellant:
-                density: 1750.0
-                name: FilesRicCoeffProp
-                tabs:
-                - {a: 8.2e-05, k: 1.137, m: 39.9, maxPressure: 10300000.0, minPressure: 0.0, n: 0.319, t: 1600.0}
-            version: [0, 5, 0]
-            """);
-        var window = new MainWindow();
-        window.Show();
-
-        var import = (Task)Call(window, "ImportRicAsync", ric)!;
-        Click(await Dialog<AlertWindow>(window), "OkButton");
-        await import;
-        Assert.Equal(2.714e-5, AppSession.CurrentMotor.NozzleErosionCoeff, 8);
-        Assert.Equal(57.10, AppSession.CurrentMotor.NozzleSlagCoeff, 2);
         await CloseDiscarding(window);
     });
 
