@@ -88,6 +88,12 @@ public class SimulationTests : IDisposable
         return table;
     }
 
+    /// <summary>A search grid around a = 0.03, n = 0.35, with no refinement.</summary>
+    private static Characterization.CharacterizeOptions CoarseSearch => new()
+    {
+        AStart = 0.02, AEnd = 0.05, AStep = 0.01, NStart = 0.25, NEnd = 0.45, NStep = 0.05, RefinementPasses = 0,
+    };
+
     /// <summary>Hands each report on as it is made, on the thread making it.</summary>
     private sealed class OnReport<T>(Action<T> report) : IProgress<T>
     {
@@ -272,11 +278,7 @@ public class SimulationTests : IDisposable
         // Test data fired by a motor whose propellant has a = 0.03, n = 0.35.
         Motor motor = BatesMotor(0.03, 0.35);
         DataTable table = FiringOf(motor);
-        var options = new Characterization.CharacterizeOptions
-        {
-            AStart = 0.02, AEnd = 0.05, AStep = 0.01, NStart = 0.25, NEnd = 0.45, NStep = 0.05, RefinementPasses = 0,
-        };
-        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, Density, options);
+        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, Density, CoarseSearch);
         Assert.True(result.Succeeded, result.FailureMessage);
         Assert.Equal(0.03, result.A, 6);
         Assert.Equal(0.35, result.N, 6);
@@ -302,11 +304,7 @@ public class SimulationTests : IDisposable
         propellant.Density = 0.07;
         DataTable table = FiringOf(motor);
         propellant.Density = Density;
-        var options = new Characterization.CharacterizeOptions
-        {
-            AStart = 0.02, AEnd = 0.05, AStep = 0.01, NStart = 0.25, NEnd = 0.45, NStep = 0.05, RefinementPasses = 0,
-        };
-        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, 0.07, options);
+        Characterization.CharacterizeResult result = Characterization.Run(motor, table, CStar, 0.07, CoarseSearch);
         Assert.True(result.Succeeded, result.FailureMessage);
         Assert.Equal(0.03, result.A, 6);
         Assert.Equal(0.35, result.N, 6);
