@@ -260,6 +260,9 @@ namespace PelteTix.UI
                     _hasSimData = false;
                     string message = string.Join("\n\n", criticals);
                     SetResultsText("Simulation did not run:\n\n" + message);
+                    // The run has ended: a late progress report landing while the alert is up
+                    // must not overwrite this outcome.
+                    SimProgress.IsVisible = false;
                     StatusText.Text = "Simulation failed - see message";
                     ActivityLog.Log("Simulate", $"(from #{runRef}) FAILED: {message.Replace("\n", " / ")}");
                     UsageTelemetry.Count("sim.failed");
