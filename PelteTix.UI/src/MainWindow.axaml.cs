@@ -275,27 +275,7 @@ namespace PelteTix.UI
                 propellant = existing;
             }
 
-            // Metric entries are converted back to lb/in³ and ft/s, the units the propellant
-            // stores.
-            double density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
-            double cstar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
-            // Called before the fields below are assigned, while the propellant still holds its
-            // earlier values. Its result adds the hand-edited note to the log line.
-            bool handEdited = PropellantThermoRegeneration.NoteFieldsWritten(propellant, cstar, fields.SpecHeat, fields.MolarMass, density);
-            propellant.Density = density;
-            propellant.CStar = cstar;
-            propellant.SetBallisticA(-1, fields.BurnRateCoefficient);
-            propellant.SetBallisticN(-1, fields.PressureExponent);
-            propellant.SpecificHeatRatio = fields.SpecHeat;
-            propellant.MolarMass = fields.MolarMass;
-            propellant.ErosiveBetaOverride = fields.ErosiveBetaOverride;
-            propellant.ErosiveViscosityOverride = fields.ErosiveViscosityOverride;
-            propellant.ErosivePrandtlOverride = fields.ErosivePrandtlOverride;
-            propellant.ErosiveSurfaceTempOverride = fields.ErosiveSurfaceTempOverride;
-            propellant.ErosiveSolidSpecificHeatOverride = fields.ErosiveSolidSpecificHeatOverride;
-            propellant.ErosiveCombustionTempOverride = fields.ErosiveCombustionTempOverride;
-            propellant.ErosiveRoughnessOverride = fields.ErosiveRoughnessOverride;
-            propellant.Notes = fields.Notes;
+            bool handEdited = WritePropellantFields(propellant, fields);
 
             // Computed before ExitPropellantEditMode, because that call clears
             // _propellantEditOriginalName and the New/Edit distinction would be lost.
@@ -312,6 +292,34 @@ namespace PelteTix.UI
                 $"(ISPStar={propellant.ISPStar:0.#}, {propellant.PVPs.Count} PVP band(s))" +
                 (handEdited ? " (hand-edited - no longer marked as computed)" : ""));
             await TriggerAutoSimulateAsync(freshThermo: false);
+        }
+
+        /// <summary>Writes the typed propellant fields into <paramref name="propellant"/>, for Save and
+        /// Save As alike. True when a typed value drops its "computed by the thermo analysis" mark.</summary>
+        private bool WritePropellantFields(Propellant propellant, PropellantFieldValues fields)
+        {
+            // Metric entries are converted back to lb/in³ and ft/s, the units the propellant
+            // stores.
+            double density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
+            double cstar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
+            // Called before the fields below are assigned, while the propellant still holds its
+            // earlier values. Its result adds the hand-edited note to Save's log line.
+            bool handEdited = PropellantThermoRegeneration.NoteFieldsWritten(propellant, cstar, fields.SpecHeat, fields.MolarMass, density);
+            propellant.Density = density;
+            propellant.CStar = cstar;
+            propellant.SetBallisticA(-1, fields.BurnRateCoefficient);
+            propellant.SetBallisticN(-1, fields.PressureExponent);
+            propellant.SpecificHeatRatio = fields.SpecHeat;
+            propellant.MolarMass = fields.MolarMass;
+            propellant.ErosiveBetaOverride = fields.ErosiveBetaOverride;
+            propellant.ErosiveViscosityOverride = fields.ErosiveViscosityOverride;
+            propellant.ErosivePrandtlOverride = fields.ErosivePrandtlOverride;
+            propellant.ErosiveSurfaceTempOverride = fields.ErosiveSurfaceTempOverride;
+            propellant.ErosiveSolidSpecificHeatOverride = fields.ErosiveSolidSpecificHeatOverride;
+            propellant.ErosiveCombustionTempOverride = fields.ErosiveCombustionTempOverride;
+            propellant.ErosiveRoughnessOverride = fields.ErosiveRoughnessOverride;
+            propellant.Notes = fields.Notes;
+            return handEdited;
         }
 
         private async void OnPropellantSaveAsClicked(object? sender, RoutedEventArgs e)
@@ -338,25 +346,8 @@ namespace PelteTix.UI
             // values. Only the fields typed on screen replace the source's values.
             var clone = ClonePropellant(source);
             clone.Name = newName;
-            double density = _metricUnits ? UnitConversions.ConvertGCC_LBcuIN(fields.Density) : fields.Density;
-            double cstar = _metricUnits ? UnitConversions.ConvertMSEC_FTSEC(fields.CStar) : fields.CStar;
-            // As in Save: called while the copy still holds the source's values, so typed values
-            // that differ drop the copied "computed by the thermo analysis" mark.
-            PropellantThermoRegeneration.NoteFieldsWritten(clone, cstar, fields.SpecHeat, fields.MolarMass, density);
-            clone.Density = density;
-            clone.CStar = cstar;
-            clone.SetBallisticA(-1, fields.BurnRateCoefficient);
-            clone.SetBallisticN(-1, fields.PressureExponent);
-            clone.SpecificHeatRatio = fields.SpecHeat;
-            clone.MolarMass = fields.MolarMass;
-            clone.ErosiveBetaOverride = fields.ErosiveBetaOverride;
-            clone.ErosiveViscosityOverride = fields.ErosiveViscosityOverride;
-            clone.ErosivePrandtlOverride = fields.ErosivePrandtlOverride;
-            clone.ErosiveSurfaceTempOverride = fields.ErosiveSurfaceTempOverride;
-            clone.ErosiveSolidSpecificHeatOverride = fields.ErosiveSolidSpecificHeatOverride;
-            clone.ErosiveCombustionTempOverride = fields.ErosiveCombustionTempOverride;
-            clone.ErosiveRoughnessOverride = fields.ErosiveRoughnessOverride;
-            clone.Notes = fields.Notes;
+            // As in Save: typed values that differ drop the copied "computed by the thermo analysis" mark.
+            WritePropellantFields(clone, fields);
             // Added only after every value is set, so a cancelled name dialog leaves the database
             // untouched.
             AppSession.Propellants.Add(clone);
