@@ -61,6 +61,10 @@ public class ThermoTests
             Assert.Equal(-668600, glycerol.HeatOfFormationJPerMol);
             Assert.Equal(IngredientRole.Plasticizer, glycerol.Role);
             Assert.Equal(IngredientTable.SeedOnly().All.Count + 1, table.All.Count);
+
+            File.WriteAllText(path, "<Ingredients Version=\"1\"><Ingredient Name=\"Al powder\" Species=\"AL(cr)\" Density=\"2.7\"/></Ingredients>");
+            var hot = IngredientTable.Load(path).Find("Al powder").ToReactant(500);
+            Assert.InRange(hot.EnthalpyJPerMol, 4000, 6000);
         }
         finally
         {

@@ -32,6 +32,9 @@ namespace PelteTix.Thermo.Ingredients
         /// <summary>Where this ingredient's data came from. Free text.</summary>
         public string Source { get; }
 
+        /// <summary>The NASA species an entry was read from by its Species attribute; null otherwise.</summary>
+        internal string SpeciesName { get; init; }
+
         /// <summary>Creates an ingredient from an already parsed formula.</summary>
         public Ingredient(
             string name,
@@ -114,7 +117,7 @@ namespace PelteTix.Thermo.Ingredients
         /// </para>
         /// <para>
         /// At any other temperature the enthalpy is taken from <see cref="SpeciesTable"/>, matched by both name
-        /// and formula. An ingredient that has no such match is refused, naming the ingredient, rather than
+        /// (the species it was read from, else its own name) and formula. An ingredient that has no such match is refused, naming the ingredient, rather than
         /// returning a Reactant that carries the wrong enthalpy.
         /// </para>
         /// </remarks>
@@ -135,7 +138,7 @@ namespace PelteTix.Thermo.Ingredients
 
             // A table entry is used only when it has curve-fit intervals and the same formula. A
             // species that merely shares the name therefore cannot lend its enthalpy.
-            var match = SpeciesTable.Find(Name);
+            var match = SpeciesTable.Find(SpeciesName ?? Name);
             if (match != null && match.Intervals.Count > 0 && SameFormula(match.Formula, Formula))
             {
                 return Reactant.FromSpecies(match, temperatureK);

@@ -190,9 +190,9 @@ namespace PelteTix.Thermo.Ingredients
                     "thermodynamic data. Species names are case-sensitive and are NASA's own (AL(cr), KNO3(a), C(gr)).");
             }
 
-            // The table's formula and enthalpy are copied into a plain Ingredient. Nothing records
-            // that it came from a species, so writing it out produces a Formula entry.
-            return new Ingredient(name, species.Formula, species.HeatOfFormationJPerMol, density, role, source);
+            // The table's formula and enthalpy are copied into a plain Ingredient. Only the species
+            // name is kept, for ToReactant; writing it out still produces a Formula entry.
+            return new Ingredient(name, species.Formula, species.HeatOfFormationJPerMol, density, role, source) { SpeciesName = speciesName };
         }
 
         private static double ReadRequiredDouble(XElement element, string attribute, string where)
