@@ -117,8 +117,8 @@ namespace PelteTix.Thermo.Ingredients
         /// </para>
         /// <para>
         /// At any other temperature the enthalpy is taken from <see cref="SpeciesTable"/>, matched by both name
-        /// (the species it was read from, else its own name) and formula. An ingredient that has no such match is refused, naming the ingredient, rather than
-        /// returning a Reactant that carries the wrong enthalpy.
+        /// (the species it was read from, else its own name) and formula. An ingredient that has no such match
+        /// is refused, naming the ingredient, rather than returning a Reactant that carries the wrong enthalpy.
         /// </para>
         /// </remarks>
         public Reactant ToReactant(double temperatureK = 298.15)
